@@ -5,6 +5,7 @@ using System.Reactive.Linq;
 using System.Reactive.Subjects;
 using NorleZo.ApplicationFramework.Undo;
 using NorleZo.ArtemiSuite.MeasurementPointLibrary.Miscellaneous;
+using NorleZo.ArtemiSuite.MeasurementPointLibrary.Undo;
 using NorleZo.MeasurementPointLibrary.Properties;
 using NorleZo.Fundamentals.CoordinateSystem;
 using NorleZo.MeasuringSetup.Sensors;

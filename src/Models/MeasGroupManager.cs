@@ -3,7 +3,6 @@ namespace NorleZo.ArtemiSuite.MeasurementPointLibrary.Models
     #region Using Directives
 
     using NorleZo.ApplicationFramework.Undo;
-    using NorleZo.ArtemiSuite.MeasurementPointLibrary.MeasurementPointTable;
     using NorleZo.MeasuringSetup.Abstraction;
     using NorleZo.MeasuringSetup.Sensors;
     using NorleZo.MeasuringSetup.UI;
@@ -357,11 +356,11 @@ namespace NorleZo.ArtemiSuite.MeasurementPointLibrary.Models
         {
             return this.removeGroups(groups, false);
         }
-        public Miscellaneous.AddMeasGroupAction GetUndoableActionAddMeasGroup(List<MeasGroup> groups)
+        public Undo.AddMeasGroupAction GetUndoableActionAddMeasGroup(List<MeasGroup> groups)
         {
             // Undo of an add uses TryRemoveGroups. Groups that points have been assigned to since
             // the add are kept and not removed.
-            Miscellaneous.AddMeasGroupAction action = new Miscellaneous.AddMeasGroupAction(this.TryRemoveGroups, this.AddMeasGroups, groups);
+            Undo.AddMeasGroupAction action = new Undo.AddMeasGroupAction(this.TryRemoveGroups, this.AddMeasGroups, groups);
             return action;
         }
 

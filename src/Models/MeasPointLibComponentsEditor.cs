@@ -9,6 +9,7 @@ using System.Windows.Media.Media3D;
 using NorleZo.ApplicationFramework.Undo;
 using NorleZo.ArtemiSuite.MeasurementPointLibrary.Miscellaneous;
 using NorleZo.ArtemiSuite.MeasurementPointLibrary.Properties;
+using NorleZo.ArtemiSuite.MeasurementPointLibrary.Undo;
 using NorleZo.Fundamentals;
 using NorleZo.Fundamentals.Attributes;
 using NorleZo.Fundamentals.CoordinateSystem;
@@ -173,14 +174,14 @@ namespace NorleZo.ArtemiSuite.MeasurementPointLibrary.Models
 
             SkeletonEditor = new SkeletonEditor(this.MeasurablePointsWithPositionObservable, this.LinesObservable, this.SelectedPointsObservable, this.SelectedLinesObservable, this.HoveredPointObservable, this.HoveredLineObservable, this.SelectedSensorDirectionsObservable, this.MeasGroupManager.MeasGroupsObservable);
             CompositeDisposable subscriptions = new CompositeDisposable();
-            _ = subscriptions.Add(SkeletonEditor.PointCreationRequested.Subscribe(createMeasurablePoint));
-            _ = subscriptions.Add(SkeletonEditor.SetPointSelectionObservbale.Subscribe(setSelectedPoints));
-            _ = subscriptions.Add(SkeletonEditor.SetLineSelectionObservable.Subscribe(setSelectedLines));
-            _ = subscriptions.Add(SkeletonEditor.LineCreationRequested.Subscribe(_ => createLinesBetweenSelectedPoints()));
-            _ = subscriptions.Add(SkeletonEditor.SetHoveredPointObservable.Subscribe(setHoveredPoint));
-            _ = subscriptions.Add(SkeletonEditor.DeleteSelectedItemsRequest.Subscribe(_ => deleteSelectedItems()));
-            _ = subscriptions.Add(SkeletonEditor.SetHoveredLineObservable.DistinctUntilChanged().Subscribe(setHoveredLine));
-            _ = subscriptions.Add(SkeletonEditor.ClearSelectionRequestedObservable.Subscribe(_ => clearSelection()));
+            subscriptions.Add(SkeletonEditor.PointCreationRequested.Subscribe(createMeasurablePoint));
+            subscriptions.Add(SkeletonEditor.SetPointSelectionObservbale.Subscribe(setSelectedPoints));
+            subscriptions.Add(SkeletonEditor.SetLineSelectionObservable.Subscribe(setSelectedLines));
+            subscriptions.Add(SkeletonEditor.LineCreationRequested.Subscribe(_ => createLinesBetweenSelectedPoints()));
+            subscriptions.Add(SkeletonEditor.SetHoveredPointObservable.Subscribe(setHoveredPoint));
+            subscriptions.Add(SkeletonEditor.DeleteSelectedItemsRequest.Subscribe(_ => deleteSelectedItems()));
+            subscriptions.Add(SkeletonEditor.SetHoveredLineObservable.DistinctUntilChanged().Subscribe(setHoveredLine));
+            subscriptions.Add(SkeletonEditor.ClearSelectionRequestedObservable.Subscribe(_ => clearSelection()));
             skeletonEditorSubscriptions = subscriptions;
             attribsChangedSubscription = new CompositeDisposable();
 
@@ -202,9 +203,9 @@ namespace NorleZo.ArtemiSuite.MeasurementPointLibrary.Models
                 });
 
                 CompositeDisposable undoActionSubscription = new CompositeDisposable();
-                _ = undoActionSubscription.Add(Observable.FromEventPattern(undoService, nameof(undoService.Undoing))
+                undoActionSubscription.Add(Observable.FromEventPattern(undoService, nameof(undoService.Undoing))
                     .Subscribe(_ => onUndoing()));
-                _ = undoActionSubscription.Add(Observable.FromEventPattern(undoService, nameof(undoService.Redoing))
+                undoActionSubscription.Add(Observable.FromEventPattern(undoService, nameof(undoService.Redoing))
                     .Subscribe(_ => onRedoing()));
                 this.undoActionSubscription = undoActionSubscription;
             }

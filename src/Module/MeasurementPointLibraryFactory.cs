@@ -1,8 +1,12 @@
+using System;
 using System.ComponentModel.Composition;
 using System.IO;
+using NorleZo.ApplicationEnvironment;
+using NorleZo.ApplicationFramework.Commands;
 using NorleZo.ArtemiSuite.MeasurementPointLibrary.Properties;
 using NorleZo.ArtemiSuite.MeasurementPointLibrary.Views;
 using NorleZo.ArtemiSuite.Shared.Module;
+using NorleZo.Fundamentals.UI;
 using NorleZo.Globalization;
 using NorleZo.MeasurementPointLibrary.Models;
 using NorleZo.MeasurementPointLibrary.Properties;
@@ -64,8 +68,17 @@ namespace NorleZo.ArtemiSuite.MeasurementPointLibrary.Module
             return base.onCreateNew(newDocumentName, content);
         }
 
+        [Import] private Func<IProgressReporting> createProgress;
+        [Import(AllowDefault = true)] private IRecentResults recentResults;
+        [Import(AllowDefault = true)] private IApplicationInfo applicationInfo;
+
         public void OnImportsSatisfied()
         {
+            // The documents are constructed without the host's services, by this factory and by
+            // the workbook persister alike, so they take them from here.
+            MeasPointLibDocumentContent.CreateProgress = createProgress;
+            MeasPointLibDocumentContent.RecentResults = recentResults;
+            MeasPointLibDocumentContent.ApplicationInfo = applicationInfo;
         }
 
         public HelpTopic HelpTopicId => HelpTopic.ASM_MeasurementPointLibrary;

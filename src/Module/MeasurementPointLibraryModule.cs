@@ -1,7 +1,6 @@
 using System.ComponentModel.Composition;
 using NorleZo.ApplicationFramework.Commands;
 using NorleZo.ArtemiSuite.Commands;
-using NorleZo.ArtemiSuite.MeasurementPointLibrary.Commands;
 using NorleZo.ArtemiSuite.MeasurementPointLibrary.Properties;
 using NorleZo.ArtemiSuite.Shared.Module;
 using NorleZo.ArtemiSuite.Shared.Module.Commands;

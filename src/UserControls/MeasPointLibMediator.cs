@@ -1,3 +1,4 @@
+using NorleZo.ArtemiSuite.MeasurementPointLibrary.Miscellaneous;
 using NorleZo.ArtemiSuite.MeasurementPointLibrary.Models;
 using NorleZo.PropertyPages;
 using System.Collections.Generic;

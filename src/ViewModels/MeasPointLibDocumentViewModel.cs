@@ -13,6 +13,7 @@ using NorleZo.ApplicationFramework.Commands;
 using NorleZo.ApplicationFramework.Undo;
 using NorleZo.ArtemiSuite.MeasurementPointLibrary.Miscellaneous;
 using NorleZo.ArtemiSuite.MeasurementPointLibrary.Models;
+using NorleZo.ArtemiSuite.MeasurementPointLibrary.UserControls;
 using NorleZo.MeasuringSetup.Sensors;
 using NorleZo.MeasurementPointLibrary.MeasurementPointImport;
 using NorleZo.MeasurementPointLibrary.ThreeDModelImport;

@@ -1,5 +1,3 @@
-using NorleZo.ArtemiSuite.MeasurementPointLibrary.Commands;
-using NorleZo.ArtemiSuite.MeasurementPointLibrary.Design.DesignTime;
 using NorleZo.ArtemiSuite.MeasurementPointLibrary.Miscellaneous;
 using NorleZo.ArtemiSuite.MeasurementPointLibrary.Models;
 using NorleZo.ApplicationFramework;
@@ -86,17 +84,17 @@ namespace NorleZo.ArtemiSuite.MeasurementPointLibrary.ViewModels
             CutPointsAndAddToClipboard = new RelayCommand(Cut, () => IsCutAllowed);
 
             var compositeDisposable = new CompositeDisposable();
-            compositeDisposable.Add(libComponentsEditor.MeasurablePointsAdded.Subscribe(measPoints =>
+            compositeDisposable.Add(libComponentsEditor.MeasurablePointsAddedObservable.Subscribe(measPoints =>
             {
                 onPointsAdded(measPoints);
                 RefreshCommand.RaiseCanExecuteChanged();
             }));
-            compositeDisposable.Add(libComponentsEditor.MeasurablePointsRemoved.Subscribe(measPoints =>
+            compositeDisposable.Add(libComponentsEditor.MeasurablePointsRemovedObservable.Subscribe(measPoints =>
             {
                 onPointsRemoved(measPoints);
                 RefreshCommand.RaiseCanExecuteChanged();
             }));
-            compositeDisposable.Add(libComponentsEditor.MeasurablePointsCleared.Subscribe(_ =>
+            compositeDisposable.Add(libComponentsEditor.MeasurablePointsClearedObservable.Subscribe(_ =>
             {
                 onPointsCleared();
                 RefreshCommand.RaiseCanExecuteChanged();
@@ -119,7 +117,7 @@ namespace NorleZo.ArtemiSuite.MeasurementPointLibrary.ViewModels
                 .ObserveOnDispatcher()
                 .Subscribe(c => libComponentsEditor.SetSelectedPoints(measPointVMList.SelectedItems.Select(vm => vm.MeasurablePoint))));
 
-            compositeDisposable.Add(libComponentsEditor.SelectedPointsChanged.Subscribe(selPoints =>
+            compositeDisposable.Add(libComponentsEditor.SelectedPointsObservable.Subscribe(selPoints =>
             {
                 // The editor's sequence is materialised once, because it is enumerated again for
                 // each view model in the Contains check below.
@@ -161,9 +159,9 @@ namespace NorleZo.ArtemiSuite.MeasurementPointLibrary.ViewModels
                 // negative number, is formatted into the plural text.
                 if (PointAdditionNumber == 1)
                 {
-                    return MeasurementPointLibrary.Properties.MeasurementPointLibrary_Strings.Descr_ToolTip_AddSinglePoint;
+                    return NorleZo.MeasurementPointLibrary.Properties.MeasurementPointLibrary_Strings.Descr_ToolTip_AddSinglePoint;
                 }
-                return String.Format(MeasurementPointLibrary.Properties.MeasurementPointLibrary_Strings.Descr_ToolTip_AddMultiplePoints, PointAdditionNumber);
+                return String.Format(NorleZo.MeasurementPointLibrary.Properties.MeasurementPointLibrary_Strings.Descr_ToolTip_AddMultiplePoints, PointAdditionNumber);
             }
         }
 
@@ -173,9 +171,9 @@ namespace NorleZo.ArtemiSuite.MeasurementPointLibrary.ViewModels
             {
                 if (PointAdditionNumber == 1)
                 {
-                    return MeasurementPointLibrary.Properties.MeasurementPointLibrary_Strings.Cmd_AddSinglePoint;
+                    return NorleZo.MeasurementPointLibrary.Properties.MeasurementPointLibrary_Strings.Cmd_AddSinglePoint;
                 }
-                return String.Format(MeasurementPointLibrary.Properties.MeasurementPointLibrary_Strings.Cmd_AddMultiplePoints, PointAdditionNumber);
+                return String.Format(NorleZo.MeasurementPointLibrary.Properties.MeasurementPointLibrary_Strings.Cmd_AddMultiplePoints, PointAdditionNumber);
             }
         }
 
@@ -360,7 +358,7 @@ namespace NorleZo.ArtemiSuite.MeasurementPointLibrary.ViewModels
         {
             if (point.HasGroup())
             {
-                return MeasGroupManager.GetIndexOf(point.GetGroup());
+                return MeasGroupManager.GetIndexOf(point.GetGroup() as MeasGroup);
             }
             else
             {
@@ -404,7 +402,7 @@ namespace NorleZo.ArtemiSuite.MeasurementPointLibrary.ViewModels
             var measpointCsdData = ClipboardHelper.DataObjectToMeasurablePointsAndCoordinateSystemDescriptors(Clipboard.GetDataObject());
             // Points and their coordinate-system descriptors are passed together, so the editor
             // can clone both and keep each point linked to its descriptor.
-            libComponentsEditor.ClonePointsAndCoordinateSystemDescriptors(measpointCsdData.csdMeasPointsMap, measpointCsdData.measPoints);
+            libComponentsEditor.ClonePointsAndCoordinateSystemDescriptors(measpointCsdData.measurablePointsByCoordinateSystemDescriptor, measpointCsdData.measurablePointsWithoutCoordinateSystemDescriptors);
         }
 
         public void Delete()

@@ -75,15 +75,31 @@ namespace NorleZo.ArtemiSuite.MeasurementPointLibrary.Views.PropertyPages
         }
 
         /// <summary>
-        /// Gets the selected object (like MeasurablePointsObservable) for which to show the properties
+        /// Gets or sets the selected object (like MeasurablePointsObservable) for which to show the properties
         /// </summary>
         public object SelectedObject
         {
             get
             {
-                // There is no setter, so the host can read the selected object from this page but
-                // cannot assign it here.
+                // The host assigns the transporter through the setter and can read it back here.
                 return this.selectedMeasurablePointsObservable;
+            }
+
+            set
+            {
+                // As on the sibling pages, anything but a transporter clears the page, and the
+                // previous view model is disposed before the new one is made.
+                this.selectedMeasurablePointsObservable = value as TransporterToPropPageForEditingMeasPoint;
+                this.measPointEditorPropertyPageViewModel?.Dispose();
+                this.measPointEditorPropertyPageViewModel = null;
+
+                if (this.selectedMeasurablePointsObservable != null)
+                {
+                    this.measPointEditorPropertyPageViewModel = new MeasPointEditorPropertyPageViewModel(
+                        this.selectedMeasurablePointsObservable, this.fileViewerService == null ? null : this.fileViewerService.ShowInFileViewer);
+                }
+
+                this.DataContext = this.measPointEditorPropertyPageViewModel;
             }
         }
 

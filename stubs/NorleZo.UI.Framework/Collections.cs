@@ -1,0 +1,70 @@
+// Stand-in for the host's UI framework collections (NorleZo.UI.Framework.Collections); not the
+// real library, only the members this module uses.
+using System;
+using System.Collections;
+using System.Collections.Generic;
+using System.Collections.ObjectModel;
+using System.Linq;
+using System.Reactive;
+using System.Reactive.Linq;
+
+namespace NorleZo.UI.Framework.Collections
+{
+    /// <summary>
+    /// A list of items with a selected subset; items that leave the list leave the selection too.
+    /// </summary>
+    public class SelectionList<T> : ObservableCollection<T>
+    {
+        public SelectionList(IEnumerable<T> items)
+            : base(items)
+        {
+        }
+
+        public SelectionList(IEnumerable source, Func<object, T> createItem)
+            : base(source.Cast<object>().Select(createItem))
+        {
+        }
+
+        public ObservableCollection<T> SelectedItems { get; } = new ObservableCollection<T>();
+
+        public IObservable<Unit> SelectedItemsChanges => Observable
+            .FromEventPattern<System.Collections.Specialized.NotifyCollectionChangedEventHandler, System.Collections.Specialized.NotifyCollectionChangedEventArgs>(
+                h => SelectedItems.CollectionChanged += h, h => SelectedItems.CollectionChanged -= h)
+            .Select(_ => Unit.Default);
+
+        public void ResetSelection(IEnumerable<T> items)
+        {
+            List<T> newSelection = items.Where(Contains).ToList();
+            SelectedItems.Clear();
+            newSelection.ForEach(SelectedItems.Add);
+        }
+
+        public void AddRange(IEnumerable<T> items)
+        {
+            foreach (T item in items.ToList())
+            {
+                Add(item);
+            }
+        }
+
+        public void RemoveRange(IEnumerable<T> items)
+        {
+            foreach (T item in items.ToList())
+            {
+                Remove(item);
+            }
+        }
+
+        protected override void RemoveItem(int index)
+        {
+            SelectedItems.Remove(this[index]);
+            base.RemoveItem(index);
+        }
+
+        protected override void ClearItems()
+        {
+            SelectedItems.Clear();
+            base.ClearItems();
+        }
+    }
+}
