@@ -1,7 +1,9 @@
 // Stand-in for the host's WPF application framework (NorleZo.ApplicationFramework.UI.Wpf); not the
 // real library: a plain tree view with the members this module uses.
 using System;
+using System.Windows;
 using System.Windows.Controls;
+using System.Windows.Input;
 using NorleZo.ApplicationFramework;
 using NorleZo.ApplicationFramework.Undo;
 
@@ -32,7 +34,26 @@ namespace NorleZo.ApplicationFramework.UI.Wpf
 
         public IUndoService UndoService { get; set; }
 
-        public IComposite RootItem => throw new NotImplementedException();
+        public static readonly DependencyProperty RootItemProperty = DependencyProperty.Register(
+            nameof(RootItem), typeof(IComposite), typeof(ItemTreeView));
+
+        /// <summary>
+        /// Run with an ObservableEventArgs holding the newly selected item (not its row view model).
+        /// </summary>
+        public static readonly DependencyProperty SelectionChangedCommandProperty = DependencyProperty.Register(
+            nameof(SelectionChangedCommand), typeof(ICommand), typeof(ItemTreeView));
+
+        public IComposite RootItem
+        {
+            get => (IComposite)GetValue(RootItemProperty);
+            set => SetValue(RootItemProperty, value);
+        }
+
+        public ICommand SelectionChangedCommand
+        {
+            get => (ICommand)GetValue(SelectionChangedCommandProperty);
+            set => SetValue(SelectionChangedCommandProperty, value);
+        }
 
         public bool IsRenameAllowed => throw new NotImplementedException();
 
