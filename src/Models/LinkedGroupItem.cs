@@ -20,14 +20,17 @@ namespace NorleZo.ArtemiSuite.MeasurementPointLibrary.Models
         private readonly MeasGroup linkedGroup;
         private readonly IDisposable subscriptions;
 
-        public LinkedGroupItem(MeasGroup linkedGroup, string id) : base(linkedGroup.Name, id, null)
+        public LinkedGroupItem(MeasGroup linkedGroup, string id) : base(linkedGroup?.Name, id, null)
         {
             this.linkedGroup = linkedGroup;
             var d  = new CompositeDisposable();
             // Names are synchronised in both directions: a group rename updates the tree item and
-            // a tree rename updates the group.
-            d.Add(linkedGroup.NameObservable.Subscribe(name => base.DisplayName = name));
-            d.Add(this.DisplayNameObservable.Subscribe(name => linkedGroup.Name = name));
+            // a tree rename updates the group. A model part without a group has nothing to sync.
+            if (linkedGroup != null)
+            {
+                d.Add(linkedGroup.NameObservable.Subscribe(name => base.DisplayName = name));
+                d.Add(this.DisplayNameObservable.Subscribe(name => linkedGroup.Name = name));
+            }
 
             this.subscriptions = d;
         }

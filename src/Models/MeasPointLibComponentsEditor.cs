@@ -571,8 +571,9 @@ namespace NorleZo.ArtemiSuite.MeasurementPointLibrary.Models
         public Vector3D GetDefaultPointPosition()
         {
             // Centre of the model's bounding box, or of the positioned points when no model is
-            // set.
-            return this.ThreeDModel is not null ? this.ThreeDModel.RootItem.GetVolume().Item2 : measurablePoints.Keys.Where(point => point.HasPosition()).Select(point => point.GetPosition()).ToArray().GetVolume().Item2;
+            // set; the volume holds the box's two opposite corners.
+            Tuple<Vector3D, Vector3D> volume = this.ThreeDModel is not null ? this.ThreeDModel.RootItem.GetVolume() : measurablePoints.Keys.Where(point => point.HasPosition()).Select(point => point.GetPosition()).ToArray().GetVolume();
+            return (volume.Item1 + volume.Item2) / 2;
         }
 
         /// <summary>

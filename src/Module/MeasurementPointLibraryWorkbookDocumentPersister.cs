@@ -34,7 +34,7 @@ namespace NorleZo.ArtemiSuite.MeasurementPointLibrary.Module
             string filepathInWorkBook = documentContext.GetFilePath(documentNameWithExtension);
 
             // The workbook context may return a path without the extension, so it is added again;
-            // the file is written there but the path returned is the one the context gave.
+            // the file is written there and that path is returned.
             string filePath = filepathInWorkBook.EndsWith(FileTypes.MeasurementPointLibrary.Extension)
                 ? filepathInWorkBook
                 : filepathInWorkBook + FileTypes.MeasurementPointLibrary.Extension;
@@ -52,7 +52,7 @@ namespace NorleZo.ArtemiSuite.MeasurementPointLibrary.Module
                 f => MeasPointLibrarySerialization.Serialize(measurementPointLibrary, f.FullName,
                     MeasurementPointPersistanceHandler.SerializeAppInfo(applicationInfo)));
 
-            return filepathInWorkBook;
+            return filePath;
         }
 
         protected override IDocument restoreDocumentFromFile(string sourcePath, string documentName,

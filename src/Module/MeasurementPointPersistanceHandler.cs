@@ -172,7 +172,7 @@ namespace NorleZo.ArtemiSuite.MeasurementPointLibrary.Module
 
         private bool internalSaveToFile(string targetFile)
         {
-            var resultObservable = new Subject<bool>();
+            var resultObservable = new ReplaySubject<bool>(1);
 
             saving.OnNext(Unit.Default);
             // The write runs on the default scheduler through an intermediate file, so a failed
@@ -199,7 +199,7 @@ namespace NorleZo.ArtemiSuite.MeasurementPointLibrary.Module
                     });
 
             // Blocks the caller until the background save reports success or failure, so Save
-            // returns a real result.
+            // returns a real result; the subject keeps a result reported before this wait.
             return resultObservable.FirstAsync().Wait();
         }
 

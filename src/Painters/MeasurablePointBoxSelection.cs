@@ -165,7 +165,7 @@ namespace NorleZo.ArtemiSuite.MeasurementPointLibrary.Painters
             {
                 // On the first update of a drag, an empty rectangle at the anchor stands for the
                 // previous box, so everything inside the new box counts as newly selected.
-                lastSelectionRect = new System.Windows.Rect(startPosition.Value, System.Windows.Size.Empty);
+                lastSelectionRect = new System.Windows.Rect(startPosition.Value, new System.Windows.Size(0, 0));
             }
 
             bool requiresChange = false;

@@ -5,8 +5,11 @@ using System.Collections;
 using System.Collections.Generic;
 using System.Collections.ObjectModel;
 using System.Linq;
+using System.Collections.Specialized;
 using System.Reactive;
 using System.Reactive.Linq;
+using System.Windows;
+using System.Windows.Controls;
 
 namespace NorleZo.UI.Framework.Collections
 {
@@ -65,6 +68,65 @@ namespace NorleZo.UI.Framework.Collections
         {
             SelectedItems.Clear();
             base.ClearItems();
+        }
+    }
+
+    /// <summary>
+    /// Binds a list box's selection to a SelectionList's selected items, both ways.
+    /// </summary>
+    public static class SelectionListBehavior
+    {
+        public static readonly DependencyProperty SelectionListProperty = DependencyProperty.RegisterAttached(
+            "SelectionList", typeof(IList), typeof(SelectionListBehavior), new PropertyMetadata(null, onSelectionListChanged));
+
+        public static IList GetSelectionList(DependencyObject element) => (IList)element.GetValue(SelectionListProperty);
+
+        public static void SetSelectionList(DependencyObject element, IList value) => element.SetValue(SelectionListProperty, value);
+
+        private static void onSelectionListChanged(DependencyObject element, DependencyPropertyChangedEventArgs e)
+        {
+            if (element is not ListBox listBox || e.NewValue == null)
+            {
+                return;
+            }
+
+            var selectedItems = (IList)e.NewValue.GetType().GetProperty(nameof(SelectionList<object>.SelectedItems)).GetValue(e.NewValue);
+            bool syncing = false;
+            void sync(Action update)
+            {
+                if (syncing)
+                {
+                    return;
+                }
+
+                syncing = true;
+                update();
+                syncing = false;
+            }
+
+            listBox.SelectionChanged += (_, args) => sync(() =>
+            {
+                foreach (object item in args.RemovedItems)
+                {
+                    selectedItems.Remove(item);
+                }
+
+                foreach (object item in args.AddedItems)
+                {
+                    if (!selectedItems.Contains(item))
+                    {
+                        selectedItems.Add(item);
+                    }
+                }
+            });
+            ((INotifyCollectionChanged)selectedItems).CollectionChanged += (_, _) => sync(() =>
+            {
+                listBox.SelectedItems.Clear();
+                foreach (object item in selectedItems)
+                {
+                    listBox.SelectedItems.Add(item);
+                }
+            });
         }
     }
 }

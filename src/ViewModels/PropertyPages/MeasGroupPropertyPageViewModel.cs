@@ -18,10 +18,11 @@ namespace NorleZo.ArtemiSuite.MeasurementPointLibrary.ViewModels.PropertyPages
     /// <summary>
     /// Disposes both child lists, which were created by this page.
     /// </summary>
-    protected void onDispose()
+    protected override void OnDispose()
     {
       UserDefinedGroupListViewModel.Dispose();
       ModelGroupListViewModel.Dispose();
+      base.OnDispose();
     }
 
     public UserDefinedGroupListViewModel UserDefinedGroupListViewModel { get; }
