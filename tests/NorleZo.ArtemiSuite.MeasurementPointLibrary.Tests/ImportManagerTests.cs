@@ -1,0 +1,76 @@
+using System;
+using System.Collections.Generic;
+using System.IO;
+using System.Linq;
+using System.Threading;
+using System.Threading.Tasks;
+using NorleZo.ArtemiSuite.MeasurementPointLibrary.Models;
+using NorleZo.MeasuringSetup.Sensors;
+using NorleZo.Quantities;
+using NorleZo.ThreeDModel;
+using Xunit;
+
+namespace NorleZo.ArtemiSuite.MeasurementPointLibrary.Tests
+{
+    public class ImportManagerTests : IDisposable
+    {
+        private readonly string directory = Directory.CreateTempSubdirectory("mpl-import").FullName;
+        private readonly ImportManager manager = new ImportManager();
+
+        public void Dispose()
+        {
+            manager.Dispose();
+            Directory.Delete(directory, true);
+        }
+
+        [Fact]
+        public async Task StlFileIsPublishedAsModel()
+        {
+            const string facet = "facet normal 0 0 1\n outer loop\n  vertex {0}\n  vertex {1}\n  vertex {2}\n endloop\nendfacet\n";
+            string stl = "solid plate\n" + string.Format(facet, "0 0 0", "1000 0 0", "0 1000 0") + string.Format(facet, "1000 0 0", "1000 1000 0", "0 1000 0")
+                + "endsolid plate\nsolid tip\n" + string.Format(facet, "0 0 5", "1 0 5", "0 1 5") + "endsolid tip\n";
+            ThreeDModel.ThreeDModel model = null;
+            using IDisposable subscription = manager.OriginalThreeDModelObservable.Subscribe(published => model = published);
+
+            await manager.ImportThreeDModel(write("part.stl", stl), false, UnitFactory.Create("mm"), 0, CancellationToken.None);
+
+            Assert.Equal(new[] { 4, 3 }, model.RootItem.GetModelStructures().Select(structure => structure.ModelPoints.Count()));
+            Assert.Equal(1.0, model.RootItem.GetModelPoints().Max(point => point.X));
+        }
+
+        [Fact]
+        public async Task UnknownAndMissingFilesAreRefused()
+        {
+            await Assert.ThrowsAsync<ImportManager.InvalidFileTypeException>(
+                () => manager.ImportThreeDModel(write("points.txt", "1 2 3"), false, null, 0, CancellationToken.None));
+            await Assert.ThrowsAsync<FileNotFoundException>(
+                () => manager.ImportThreeDModel(Path.Combine(directory, "missing.stl"), false, null, 0, CancellationToken.None));
+        }
+
+        [Fact]
+        public async Task UffFilePublishesSkeletonWithPointsAndLines()
+        {
+            string uff = "    -1\n  2411\n"
+                + "         1         1         1        11\n   0.0D+00   0.0D+00   0.0D+00\n"
+                + "         2         1         1        11\n   1.0D+01   0.0D+00   0.0D+00\n"
+                + "         3         1         1        11\n   1.0D+01   2.0D+01   0.0D+00\n"
+                + "    -1\n    -1\n    82\n         1         3         1\nTrace\n         1         2         3\n    -1\n";
+            ThreeDSkeleton skeleton = null;
+            using IDisposable subscription = manager.SkeletonObservable.Subscribe(published => skeleton = published);
+
+            await manager.ImportThreeDModel(write("grid.uff", uff), true, UnitFactory.Create("mm"), 0, CancellationToken.None);
+
+            List<IMeasurablePoint> points = skeleton.MeasurablePoints.ToList();
+            Assert.Equal(new[] { 1, 2, 3 }, points.Select(point => point.GetNumber()));
+            Assert.Equal(new[] { (points[0], points[1]), (points[1], points[2]) }, skeleton.Lines);
+            Assert.Equal(0.02, points[2].AttributeStorage.GetAttribute<Position>().Coordinates[1], 12);
+        }
+
+        private string write(string name, string content)
+        {
+            string path = Path.Combine(directory, name);
+            File.WriteAllText(path, content);
+            return path;
+        }
+    }
+}
