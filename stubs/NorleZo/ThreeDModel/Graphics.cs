@@ -5,20 +5,29 @@
 using System;
 using System.Collections.Generic;
 using System.Collections.ObjectModel;
+using System.Linq;
 using System.Reactive;
 using System.Reactive.Concurrency;
+using System.Reactive.Disposables;
 using System.Reactive.Linq;
 using System.Reactive.Subjects;
 using System.Windows;
+using System.Windows.Controls;
+using System.Windows.Data;
 using System.Windows.Documents;
 using System.Windows.Input;
 using System.Windows.Media;
 using System.Windows.Media.Media3D;
 using System.Xml.Linq;
+using NorleZo.ApplicationFramework;
+using NorleZo.ApplicationFramework.Undo;
 using NorleZo.MeasuringSetup.Sensors;
 using NorleZo.SlimDx.Controls;
 using NorleZo.SlimDx.SDK;
+using NorleZo.ThreeDModel.SDK.UI;
 using NorleZo.ThreeDModel.UI;
+using NorleZo.UI.Framework;
+using NorleZo.UI.Framework.Infrastructure;
 using NorleZo.Xml;
 
 namespace NorleZo.ThreeDModel
@@ -43,30 +52,79 @@ namespace NorleZo.ThreeDModel
         SkeletonsAndMissingMeshParts
     }
 
+    /// <summary>
+    /// How a 3D model is shown: its draw mode.
+    /// </summary>
     public sealed class ThreeDModelConfig : IThreeDDataConfig
     {
-        public static ThreeDModelConfig Default => throw new NotImplementedException();
+        private const string drawModeAttribute = "DrawMode";
 
-        public IObservable<DrawMode> DrawModeObservable => throw new NotImplementedException();
+        private readonly BehaviorSubject<DrawMode> drawMode = new BehaviorSubject<DrawMode>(DrawMode.Solid);
+        private readonly Subject<bool> dirty = new Subject<bool>();
 
-        public IObservable<bool> DirtyObservable => throw new NotImplementedException();
+        /// <summary>A new config with the default draw mode; each call gives its own instance.</summary>
+        public static ThreeDModelConfig Default => new ThreeDModelConfig();
 
-        public void SetAppropriateConfig(ThreeDModel model) => throw new NotImplementedException();
+        /// <summary>The current draw mode, then each change.</summary>
+        public IObservable<DrawMode> DrawModeObservable => drawMode.AsObservable();
 
-        public void ToXml(XElement rootElement, IStorageContext context) => throw new NotImplementedException();
+        /// <summary>Emits true when the draw mode is changed.</summary>
+        public IObservable<bool> DirtyObservable => dirty.AsObservable();
 
-        public void FromXml(XElement rootElement, ITypeRepository typeRepository, IStorageContext context) => throw new NotImplementedException();
+        /// <summary>
+        /// Draws a model with triangles solid and shows only the skeletons for a model without
+        /// triangles (or no model).
+        /// </summary>
+        public void SetAppropriateConfig(ThreeDModel model)
+        {
+            bool hasTriangles = model != null && model.RootItem.GetModelStructures().Any(structure => structure.ModelTriangles.Any());
+            setDrawMode(hasTriangles ? DrawMode.Solid : DrawMode.SkeletonsOnly);
+        }
+
+        public void ToXml(XElement rootElement, IStorageContext context)
+        {
+            rootElement.SetAttributeValue(drawModeAttribute, drawMode.Value);
+        }
+
+        /// <summary>
+        /// Restores the stored draw mode; loading does not mark the config dirty.
+        /// </summary>
+        public void FromXml(XElement rootElement, ITypeRepository typeRepository, IStorageContext context)
+        {
+            if (Enum.TryParse((string)rootElement.Attribute(drawModeAttribute), out DrawMode mode) && mode != drawMode.Value)
+            {
+                drawMode.OnNext(mode);
+            }
+        }
+
+        private void setDrawMode(DrawMode mode)
+        {
+            if (mode != drawMode.Value)
+            {
+                drawMode.OnNext(mode);
+                dirty.OnNext(true);
+            }
+        }
     }
 
+    /// <summary>
+    /// How a skeleton is shown; this stand-in has nothing to store.
+    /// </summary>
     public sealed class ThreeDSkeletonConfig : IThreeDDataConfig
     {
-        public static ThreeDSkeletonConfig Default => throw new NotImplementedException();
+        /// <summary>A new config; each call gives its own instance.</summary>
+        public static ThreeDSkeletonConfig Default => new ThreeDSkeletonConfig();
 
-        public IObservable<bool> DirtyObservable => throw new NotImplementedException();
+        /// <summary>Never emits: there is nothing to change.</summary>
+        public IObservable<bool> DirtyObservable => Observable.Never<bool>();
 
-        public void ToXml(XElement rootElement, IStorageContext context) => throw new NotImplementedException();
+        public void ToXml(XElement rootElement, IStorageContext context)
+        {
+        }
 
-        public void FromXml(XElement rootElement, ITypeRepository typeRepository, IStorageContext context) => throw new NotImplementedException();
+        public void FromXml(XElement rootElement, ITypeRepository typeRepository, IStorageContext context)
+        {
+        }
     }
 
     /// <summary>
@@ -74,25 +132,26 @@ namespace NorleZo.ThreeDModel
     /// </summary>
     public static class ThreeDProperties
     {
-        public static Color HoveredMeasurablePointColor => throw new NotImplementedException();
+        public static Color HoveredMeasurablePointColor => Color.FromRgb(255, 200, 0);
 
-        public static Color SelectedMeasurablePointColor => throw new NotImplementedException();
+        public static Color SelectedMeasurablePointColor => Color.FromRgb(230, 40, 40);
 
-        public static Color HoveredSelectedMeasurablePointColor => throw new NotImplementedException();
+        public static Color HoveredSelectedMeasurablePointColor => Color.FromRgb(255, 120, 0);
 
-        public static Color MeasurablePointColor => throw new NotImplementedException();
+        public static Color MeasurablePointColor => Color.FromRgb(0, 110, 200);
 
-        public static Color SkeletonLineColor => throw new NotImplementedException();
+        public static Color SkeletonLineColor => Color.FromRgb(60, 60, 60);
 
-        public static Color SensorDirectionColor => throw new NotImplementedException();
+        public static Color SensorDirectionColor => Color.FromRgb(0, 160, 0);
 
-        public static float MeasurablePointSize => throw new NotImplementedException();
+        /// <summary>Never 0: the module divides by it.</summary>
+        public static float MeasurablePointSize => 4f;
 
-        public static float MinMeasurablePointSizeInPercentageOfMaxWorldSize => throw new NotImplementedException();
+        public static float MinMeasurablePointSizeInPercentageOfMaxWorldSize => 0.5f;
 
-        public static float MaxMeasurablePointSizeInPercentageOfMaxWorldSize => throw new NotImplementedException();
+        public static float MaxMeasurablePointSizeInPercentageOfMaxWorldSize => 2f;
 
-        public static float SkeletonLineWidth => throw new NotImplementedException();
+        public static float SkeletonLineWidth => 2f;
     }
 }
 
@@ -108,85 +167,289 @@ namespace NorleZo.ThreeDModel.UI
     /// <summary>
     /// Base of the row view models of an item tree.
     /// </summary>
-    public class ItemViewModelBase<T> : NorleZo.UI.Framework.Infrastructure.ViewModelBase
+    public class ItemViewModelBase<T> : ViewModelBase
     {
-        public T Item => throw new NotImplementedException();
+        private T item;
+        private IDisposable itemSubscription = Disposable.Empty;
 
-        public NorleZo.ApplicationFramework.Undo.IUndoService UndoService => throw new NotImplementedException();
+        /// <summary>
+        /// The item of the row. Setting it ends the subscription made for the previous item and
+        /// makes a new one through addItemSubscription.
+        /// </summary>
+        public T Item
+        {
+            get => item;
+            set
+            {
+                itemSubscription.Dispose();
+                item = value;
+                itemSubscription = addItemSubscription(value) ?? Disposable.Empty;
+                OnPropertyChanged(nameof(Item));
+            }
+        }
 
-        protected virtual IDisposable addItemSubscription(T newItem) => throw new NotImplementedException();
-    }
+        public IUndoService UndoService { get; set; }
 
-    public class VisibilityItemBase
-    {
-    }
+        /// <summary>
+        /// Subscribes to the new item; the result is disposed when the item is replaced or the view
+        /// model is disposed.
+        /// </summary>
+        protected virtual IDisposable addItemSubscription(T newItem) => Disposable.Empty;
 
-    public class ItemViewModel : ItemViewModelBase<VisibilityItemBase>
-    {
-    }
-
-    public sealed class VisibilityTreeViewModel : IDisposable
-    {
-        public VisibilityTreeViewModel(ModelTreeItem rootItem) => throw new NotImplementedException();
-
-        public IObservable<Unit> VisibilityObservable => throw new NotImplementedException();
-
-        public IEnumerable<ItemBase> VisibleItems => throw new NotImplementedException();
-
-        public void Dispose() => throw new NotImplementedException();
-    }
-
-    public sealed class VisibilityManagerViewModel
-    {
-        public IEnumerable<IMeasGroup> VisibleGroups => throw new NotImplementedException();
-
-        public IObservable<Unit> VisibilityObservable => throw new NotImplementedException();
-
-        public bool HasModelGroups => throw new NotImplementedException();
-
-        public bool HasUserDefinedGroups => throw new NotImplementedException();
-
-        public VisibilityItemBase ModelGroupsRootItem => throw new NotImplementedException();
-
-        public VisibilityItemBase UserDefinedGroupsRootItem => throw new NotImplementedException();
-    }
-
-    public sealed class ContextMenuViewModel
-    {
-        public VisibilityManagerViewModel VisibilityManagerViewModel => throw new NotImplementedException();
-
-        public void AddMenuEntry(NorleZo.UI.Framework.MenuEntry entry) => throw new NotImplementedException();
-
-        public void RemoveMenuEntry(NorleZo.UI.Framework.MenuEntry entry) => throw new NotImplementedException();
-    }
-
-    public sealed class ThreeDGraphicViewModel : IDisposable
-    {
-        public ThreeDGraphicViewModel(NorleZo.ThreeDModel.SDK.UI.IThreeDGraphic graphic, bool showContextMenu) => throw new NotImplementedException();
-
-        public ContextMenuViewModel ContextMenuViewModel => throw new NotImplementedException();
-
-        public bool IsContextMenuEnabled { get => throw new NotImplementedException(); set => throw new NotImplementedException(); }
-
-        public void Dispose() => throw new NotImplementedException();
+        protected override void OnDispose()
+        {
+            itemSubscription.Dispose();
+            base.OnDispose();
+        }
     }
 
     /// <summary>
-    /// The 3D view of a ThreeDGraphicViewModel.
+    /// A node of a visibility tree: a name, whether it is shown, and its children.
     /// </summary>
-    public class ThreeDGraphicControl : System.Windows.Controls.UserControl
+    public class VisibilityItemBase : IComposite
     {
+        public VisibilityItemBase(string name)
+        {
+            Name = name;
+        }
+
+        public string Name { get; }
+
+        public bool IsVisible { get; set; } = true;
+
+        public ObservableCollection<VisibilityItemBase> Children { get; } = new ObservableCollection<VisibilityItemBase>();
+
+        IEnumerable<IComposite> IComposite.Children() => Children;
     }
 
+    /// <summary>
+    /// The plain row view model of a visibility item.
+    /// </summary>
+    public class ItemViewModel : ItemViewModelBase<VisibilityItemBase>
+    {
+        public string DisplayName => Item?.Name;
+
+        public bool IsVisible
+        {
+            get => Item?.IsVisible ?? false;
+            set
+            {
+                if (Item != null && Item.IsVisible != value)
+                {
+                    Item.IsVisible = value;
+                    OnPropertyChanged(nameof(IsVisible));
+                }
+            }
+        }
+    }
+
+    /// <summary>
+    /// The visibility of the items of a model tree.
+    /// </summary>
+    public sealed class VisibilityTreeViewModel : IDisposable
+    {
+        private readonly ModelTreeItem rootItem;
+        private readonly Subject<Unit> visibilityChanged = new Subject<Unit>();
+
+        public VisibilityTreeViewModel(ModelTreeItem rootItem)
+        {
+            this.rootItem = rootItem;
+        }
+
+        /// <summary>Emits when a visibility is changed through SetIsVisible.</summary>
+        public IObservable<Unit> VisibilityObservable => visibilityChanged.AsObservable();
+
+        /// <summary>The items that are visible together with all their ancestors.</summary>
+        public IEnumerable<ItemBase> VisibleItems => visibleItems(rootItem);
+
+        /// <summary>Shows or hides an item of the tree.</summary>
+        public void SetIsVisible(ModelTreeItem item, bool isVisible)
+        {
+            if (item.IsVisible != isVisible)
+            {
+                item.IsVisible = isVisible;
+                visibilityChanged.OnNext(Unit.Default);
+            }
+        }
+
+        public void Dispose() => visibilityChanged.OnCompleted();
+
+        private static IEnumerable<ItemBase> visibleItems(ModelTreeItem item)
+        {
+            return item.IsVisible
+                ? item.Children.OfType<ModelTreeItem>().SelectMany(visibleItems).Prepend(item)
+                : Enumerable.Empty<ItemBase>();
+        }
+    }
+
+    /// <summary>
+    /// The visibility of the measurement groups; in this stand-in every group is visible.
+    /// </summary>
+    public sealed class VisibilityManagerViewModel
+    {
+        /// <summary>A collection that contains every group.</summary>
+        public IEnumerable<IMeasGroup> VisibleGroups { get; } = new AllGroups();
+
+        /// <summary>Never emits: nothing changes a visibility here.</summary>
+        public IObservable<Unit> VisibilityObservable => Observable.Never<Unit>();
+
+        public bool HasModelGroups => false;
+
+        public bool HasUserDefinedGroups => false;
+
+        public VisibilityItemBase ModelGroupsRootItem => null;
+
+        public VisibilityItemBase UserDefinedGroupsRootItem => null;
+
+        /// <summary>
+        /// Empty when enumerated, but Contains is true for every group.
+        /// </summary>
+        private sealed class AllGroups : ICollection<IMeasGroup>
+        {
+            public int Count => 0;
+
+            public bool IsReadOnly => true;
+
+            public bool Contains(IMeasGroup item) => true;
+
+            public void CopyTo(IMeasGroup[] array, int arrayIndex)
+            {
+            }
+
+            public IEnumerator<IMeasGroup> GetEnumerator() => Enumerable.Empty<IMeasGroup>().GetEnumerator();
+
+            System.Collections.IEnumerator System.Collections.IEnumerable.GetEnumerator() => GetEnumerator();
+
+            public void Add(IMeasGroup item) => throw new NotSupportedException();
+
+            public void Clear() => throw new NotSupportedException();
+
+            public bool Remove(IMeasGroup item) => throw new NotSupportedException();
+        }
+    }
+
+    /// <summary>
+    /// The entries of the 3D view's context menu, ordered by MenuEntry.Order.
+    /// </summary>
+    public sealed class ContextMenuViewModel
+    {
+        private readonly ObservableCollection<MenuEntry> menuEntries = new ObservableCollection<MenuEntry>();
+
+        public ContextMenuViewModel()
+        {
+            MenuEntries = new ReadOnlyObservableCollection<MenuEntry>(menuEntries);
+        }
+
+        /// <summary>The entries, shown by ThreeDGraphicControl.</summary>
+        public ReadOnlyObservableCollection<MenuEntry> MenuEntries { get; }
+
+        public VisibilityManagerViewModel VisibilityManagerViewModel { get; } = new VisibilityManagerViewModel();
+
+        /// <summary>Inserts the entry after those of lower or equal order; an entry already there is left alone.</summary>
+        public void AddMenuEntry(MenuEntry entry)
+        {
+            if (menuEntries.Contains(entry))
+            {
+                return;
+            }
+
+            int index = 0;
+            while (index < menuEntries.Count && menuEntries[index].Order <= entry.Order)
+            {
+                index++;
+            }
+
+            menuEntries.Insert(index, entry);
+        }
+
+        public void RemoveMenuEntry(MenuEntry entry) => menuEntries.Remove(entry);
+    }
+
+    /// <summary>
+    /// The view model of a 3D view: its graphic and context menu.
+    /// </summary>
+    public sealed class ThreeDGraphicViewModel : ViewModelBase
+    {
+        private bool isContextMenuEnabled;
+
+        public ThreeDGraphicViewModel(IThreeDGraphic graphic, bool showContextMenu)
+        {
+            Graphic = graphic;
+            isContextMenuEnabled = showContextMenu;
+        }
+
+        /// <summary>The graphic shown; it stays owned by the caller.</summary>
+        public IThreeDGraphic Graphic { get; }
+
+        public ContextMenuViewModel ContextMenuViewModel { get; } = new ContextMenuViewModel();
+
+        public bool IsContextMenuEnabled
+        {
+            get => isContextMenuEnabled;
+            set
+            {
+                if (isContextMenuEnabled != value)
+                {
+                    isContextMenuEnabled = value;
+                    OnPropertyChanged(nameof(IsContextMenuEnabled));
+                }
+            }
+        }
+    }
+
+    /// <summary>
+    /// The 3D view of a ThreeDGraphicViewModel (its DataContext). This stand-in draws nothing: it
+    /// shows a note and the view model's context menu.
+    /// </summary>
+    public class ThreeDGraphicControl : UserControl
+    {
+        public ThreeDGraphicControl()
+        {
+            Content = new Border
+            {
+                Background = Brushes.WhiteSmoke,
+                BorderBrush = Brushes.Gray,
+                BorderThickness = new Thickness(1),
+                Child = new TextBlock
+                {
+                    Text = "No 3D renderer is available here.",
+                    Foreground = Brushes.Gray,
+                    HorizontalAlignment = HorizontalAlignment.Center,
+                    VerticalAlignment = VerticalAlignment.Center,
+                },
+            };
+
+            var itemStyle = new Style(typeof(MenuItem));
+            itemStyle.Setters.Add(new Setter(HeaderedItemsControl.HeaderProperty, new Binding(nameof(MenuEntry.Header))));
+            itemStyle.Setters.Add(new Setter(MenuItem.CommandProperty, new Binding(nameof(MenuEntry.Command))));
+
+            var contextMenu = new ContextMenu { ItemContainerStyle = itemStyle };
+            contextMenu.SetBinding(DataContextProperty, new Binding(nameof(DataContext)) { Source = this });
+            contextMenu.SetBinding(ItemsControl.ItemsSourceProperty, new Binding(nameof(ThreeDGraphicViewModel.ContextMenuViewModel) + "." + nameof(ContextMenuViewModel.MenuEntries)));
+            ContextMenu = contextMenu;
+            SetBinding(ContextMenuService.IsEnabledProperty, new Binding(nameof(ThreeDGraphicViewModel.IsContextMenuEnabled)));
+        }
+    }
+
+    /// <summary>
+    /// Whether a measurement group is shown; in this stand-in it always is.
+    /// </summary>
     public sealed class MeasGroupVisibilityItem
     {
-        public MeasGroupVisibilityItem(MeasGroup group) => throw new NotImplementedException();
+        private readonly MeasGroup group;
 
-        public bool IsVisible => throw new NotImplementedException();
+        public MeasGroupVisibilityItem(MeasGroup group)
+        {
+            this.group = group;
+        }
 
-        public IObservable<bool> IsVisibleObservable => throw new NotImplementedException();
+        public bool IsVisible => true;
 
-        public IObservable<Unit> ColorChangedObservable => throw new NotImplementedException();
+        /// <summary>Gives true and ends.</summary>
+        public IObservable<bool> IsVisibleObservable => Observable.Return(true);
+
+        /// <summary>Emits when the group's colour changes.</summary>
+        public IObservable<Unit> ColorChangedObservable => group.ColorObservable.Skip(1).Select(_ => Unit.Default);
     }
 }
 
@@ -232,16 +495,49 @@ namespace NorleZo.ThreeDModel.SDK.UI
         public const int RegularMeasurement = 1;
     }
 
+    /// <summary>
+    /// The data sources of a graphic and their configs, one per slot.
+    /// </summary>
     public class ThreeDDataSources
     {
-        public ThreeDDataSources(Func<IThreeDDataSource, IThreeDDataConfig, bool> isConfigValid, Func<IThreeDDataSource, IThreeDDataConfig> createDefaultConfig) => throw new NotImplementedException();
+        private readonly Func<IThreeDDataSource, IThreeDDataConfig, bool> isConfigValid;
+        private readonly Func<IThreeDDataSource, IThreeDDataConfig> createDefaultConfig;
+        private readonly Dictionary<int, (IThreeDDataSource source, IThreeDDataConfig config)> slots = new Dictionary<int, (IThreeDDataSource, IThreeDDataConfig)>();
 
-        public void Set(int slot, IThreeDDataSource source, IThreeDDataConfig config = null) => throw new NotImplementedException();
+        public ThreeDDataSources(Func<IThreeDDataSource, IThreeDDataConfig, bool> isConfigValid, Func<IThreeDDataSource, IThreeDDataConfig> createDefaultConfig)
+        {
+            this.isConfigValid = isConfigValid;
+            this.createDefaultConfig = createDefaultConfig;
+        }
+
+        /// <summary>
+        /// Puts the source into the slot; a null source empties it. Without a config the default
+        /// one is created; a config that does not fit the source is refused.
+        /// </summary>
+        public void Set(int slot, IThreeDDataSource source, IThreeDDataConfig config = null)
+        {
+            if (source == null)
+            {
+                slots.Remove(slot);
+                return;
+            }
+
+            config ??= createDefaultConfig(source);
+            if (!isConfigValid(source, config))
+            {
+                throw new ArgumentException("The config does not fit the data source.", nameof(config));
+            }
+
+            slots[slot] = (source, config);
+        }
     }
 
+    /// <summary>
+    /// Which parts of a graphic are shown; this stand-in holds nothing.
+    /// </summary>
     public class VisibilityManager
     {
-        public VisibilityManager Clone() => throw new NotImplementedException();
+        public VisibilityManager Clone() => new VisibilityManager();
     }
 
     public enum Interaction
@@ -254,26 +550,63 @@ namespace NorleZo.ThreeDModel.SDK.UI
         Link
     }
 
+    /// <summary>
+    /// The interactions a graphic offers.
+    /// </summary>
     public sealed class InteractionManager : IDisposable
     {
-        public void EnableInteraction(Interaction interaction) => throw new NotImplementedException();
+        private readonly HashSet<Interaction> enabledInteractions = new HashSet<Interaction>();
 
-        public void Dispose() => throw new NotImplementedException();
+        public void EnableInteraction(Interaction interaction) => enabledInteractions.Add(interaction);
+
+        public void Dispose() => enabledInteractions.Clear();
     }
 
+    /// <summary>
+    /// A graphic that shows a 3D model in slot 0 and a skeleton in slot 1. Clones share the data
+    /// sources and get their own room and visibility managers.
+    /// </summary>
     public class ThreeDGraphic : IThreeDGraphic
     {
-        public RoomManager RoomManager => throw new NotImplementedException();
+        public ThreeDGraphic()
+            : this(new RoomManager(), new ThreeDDataSources(isConfigValid, createDefaultConfig), new VisibilityManager())
+        {
+        }
 
-        public ThreeDDataSources DataSources => throw new NotImplementedException();
+        private ThreeDGraphic(RoomManager roomManager, ThreeDDataSources dataSources, VisibilityManager visibilityManager)
+        {
+            RoomManager = roomManager;
+            DataSources = dataSources;
+            VisibilityManager = visibilityManager;
+        }
 
-        public IThreeDGraphicPainterFactory PainterFactory => throw new NotImplementedException();
+        public RoomManager RoomManager { get; }
 
-        public VisibilityManager VisibilityManager => throw new NotImplementedException();
+        public ThreeDDataSources DataSources { get; }
 
-        public IThreeDGraphic Clone() => throw new NotImplementedException();
+        public IThreeDGraphicPainterFactory PainterFactory { get; } = new DefaultPainterFactory();
 
-        public void Dispose() => throw new NotImplementedException();
+        public VisibilityManager VisibilityManager { get; }
+
+        public IThreeDGraphic Clone() => new ThreeDGraphic(RoomManager.Clone(), DataSources, VisibilityManager.Clone());
+
+        public void Dispose() => RoomManager.Dispose();
+
+        private static bool isConfigValid(IThreeDDataSource source, IThreeDDataConfig config)
+        {
+            return source is ThreeDModel ? config is ThreeDModelConfig : source is ThreeDSkeleton && config is ThreeDSkeletonConfig;
+        }
+
+        private static IThreeDDataConfig createDefaultConfig(IThreeDDataSource source)
+        {
+            return source is ThreeDModel ? ThreeDModelConfig.Default : source is ThreeDSkeleton ? ThreeDSkeletonConfig.Default : null;
+        }
+
+        private sealed class DefaultPainterFactory : IThreeDGraphicPainterFactory
+        {
+            public ThreeDGraphicPainter Create(IThreeDDataSource threeDDataSource, IThreeDDataConfig threeDDataConfig, RoomManager roomManager, object drawLock)
+                => ThreeDGraphicPainterFactory.Create(threeDDataSource, threeDDataConfig, roomManager, drawLock);
+        }
     }
 
     public interface IThreeDGraphicPainterFactory
@@ -281,9 +614,29 @@ namespace NorleZo.ThreeDModel.SDK.UI
         ThreeDGraphicPainter Create(IThreeDDataSource threeDDataSource, IThreeDDataConfig threeDDataConfig, RoomManager roomManager, object drawLock);
     }
 
+    /// <summary>
+    /// The library's painters for its own data sources; here a painter that draws nothing.
+    /// </summary>
     public static class ThreeDGraphicPainterFactory
     {
-        public static ThreeDGraphicPainter Create(IThreeDDataSource threeDDataSource, IThreeDDataConfig threeDDataConfig, RoomManager roomManager, object drawLock) => throw new NotImplementedException();
+        public static ThreeDGraphicPainter Create(IThreeDDataSource threeDDataSource, IThreeDDataConfig threeDDataConfig, RoomManager roomManager, object drawLock) => new EmptyPainter();
+
+        private sealed class EmptyPainter : ThreeDGraphicPainter
+        {
+            protected override void onCreatePainters(SlimDxDevice device, IScheduler scheduler)
+            {
+            }
+
+            protected override void onRemovePainters()
+            {
+            }
+
+            protected override void onDrawPainters(SlimDxDevice device)
+            {
+            }
+
+            protected override Tuple<Vector3D, Vector3D> getVolume() => null;
+        }
     }
 
     public interface IGroupVisibilityItemsProvider
@@ -301,22 +654,40 @@ namespace NorleZo.ThreeDModel.SDK.UI
     {
     }
 
+    /// <summary>
+    /// The mouse and keyboard input of a 3D view; nothing drives these observables here.
+    /// </summary>
     public class ThreeDInteractionServices
     {
-        public IObservable<Vector3D> MouseMoveObservable => throw new NotImplementedException();
+        /// <summary>The mouse position in pixels in X and Y, Z = 0.</summary>
+        public IObservable<Vector3D> MouseMoveObservable { get; } = Observable.Never<Vector3D>();
 
-        public IObservable<Unit> MouseClickObservable => throw new NotImplementedException();
+        public IObservable<Unit> MouseClickObservable { get; } = Observable.Never<Unit>();
 
-        public IObservable<KeyEventArgs> PreviewKeyDownObservable => throw new NotImplementedException();
+        public IObservable<KeyEventArgs> PreviewKeyDownObservable { get; } = Observable.Never<KeyEventArgs>();
 
-        public IObservable<KeyEventArgs> PreviewKeyUpObservable => throw new NotImplementedException();
+        public IObservable<KeyEventArgs> PreviewKeyUpObservable { get; } = Observable.Never<KeyEventArgs>();
 
-        public IObservable<Unit> MouseLeaveObservable => throw new NotImplementedException();
+        public IObservable<Unit> MouseLeaveObservable { get; } = Observable.Never<Unit>();
     }
 
+    /// <summary>
+    /// A key, with modifiers, and what it does in the view.
+    /// </summary>
     public class HelpEntry
     {
-        public HelpEntry(Key key, ModifierKeys modifiers, string text) => throw new NotImplementedException();
+        public HelpEntry(Key key, ModifierKeys modifiers, string text)
+        {
+            Key = key;
+            Modifiers = modifiers;
+            Text = text;
+        }
+
+        public Key Key { get; }
+
+        public ModifierKeys Modifiers { get; }
+
+        public string Text { get; }
     }
 
     public enum SkeletonMode
@@ -337,70 +708,156 @@ namespace NorleZo.ThreeDModel.SDK.UI
 
     public static class LabelPatternTypeExtensions
     {
-        public static LabelPatternType Next(this LabelPatternType type) => throw new NotImplementedException();
-    }
-
-    public sealed class ThreeDSkeletonControlViewModel : IDisposable
-    {
-        public SkeletonMode SkeletonMode { get => throw new NotImplementedException(); set => throw new NotImplementedException(); }
-
-        public IObservable<SkeletonMode> SkeletonModeObservable => throw new NotImplementedException();
-
-        public LabelPatternType LabelPatternType { get => throw new NotImplementedException(); set => throw new NotImplementedException(); }
-
-        public IObservable<LabelPatternType> LabelPatternTypeObservable => throw new NotImplementedException();
-
-        public void Dispose() => throw new NotImplementedException();
-    }
-
-    public sealed class PointMovementControl
-    {
-        public PointMovementControl(Action roomSizeChanged) => throw new NotImplementedException();
-
-        public Tuple<Vector3D, Vector3D> Volume => throw new NotImplementedException();
-
-        public IObservable<Unit> DirtyObservable => throw new NotImplementedException();
-
-        public void CreatePainter(SlimDxDevice device) => throw new NotImplementedException();
-
-        public void RemovePainters() => throw new NotImplementedException();
-
-        public void Draw(RoomManager roomManager) => throw new NotImplementedException();
-
-        public void SetSelectedPoints(List<MeasurablePoint> points) => throw new NotImplementedException();
-
-        public void SetControllerViewModel(PointMovementControllerViewModel controllerViewModel) => throw new NotImplementedException();
-
-        public void ClearControllerViewModel() => throw new NotImplementedException();
-
-        public void UpdateVolume(Tuple<Vector3D, Vector3D> volume) => throw new NotImplementedException();
-    }
-
-    public sealed class MeasurablePointLabelsPainter : IDisposable
-    {
-        public MeasurablePointLabelsPainter(SlimDxDevice device) => throw new NotImplementedException();
-
-        public void UpdateMeasurablePointLabels(IEnumerable<MeasurablePoint> points) => throw new NotImplementedException();
-
-        public void Draw(LabelPatternType pattern) => throw new NotImplementedException();
-
-        public void Dispose() => throw new NotImplementedException();
+        /// <summary>The following value, after the last one the first.</summary>
+        public static LabelPatternType Next(this LabelPatternType type)
+            => type == LabelPatternType.NumberAndName ? LabelPatternType.None : type + 1;
     }
 
     /// <summary>
-    /// Base of the painters that draw a data source in a 3D graphic.
+    /// How a skeleton is shown: which parts and which labels.
+    /// </summary>
+    public sealed class ThreeDSkeletonControlViewModel : IDisposable
+    {
+        private readonly BehaviorSubject<SkeletonMode> skeletonMode = new BehaviorSubject<SkeletonMode>(SkeletonMode.Complete);
+        private readonly BehaviorSubject<LabelPatternType> labelPatternType = new BehaviorSubject<LabelPatternType>(LabelPatternType.None);
+
+        public SkeletonMode SkeletonMode
+        {
+            get => skeletonMode.Value;
+            set
+            {
+                if (skeletonMode.Value != value)
+                {
+                    skeletonMode.OnNext(value);
+                }
+            }
+        }
+
+        /// <summary>The current mode, then each change.</summary>
+        public IObservable<SkeletonMode> SkeletonModeObservable => skeletonMode.AsObservable();
+
+        public LabelPatternType LabelPatternType
+        {
+            get => labelPatternType.Value;
+            set
+            {
+                if (labelPatternType.Value != value)
+                {
+                    labelPatternType.OnNext(value);
+                }
+            }
+        }
+
+        /// <summary>The current label pattern, then each change.</summary>
+        public IObservable<LabelPatternType> LabelPatternTypeObservable => labelPatternType.AsObservable();
+
+        public void Dispose()
+        {
+            skeletonMode.OnCompleted();
+            labelPatternType.OnCompleted();
+        }
+    }
+
+    /// <summary>
+    /// Moves the selected points with the mouse while a controller view model is set; this
+    /// stand-in only holds what it is given and draws nothing.
+    /// </summary>
+    public sealed class PointMovementControl
+    {
+        private readonly Action roomSizeChanged;
+        private List<MeasurablePoint> selectedPoints = new List<MeasurablePoint>();
+        private PointMovementControllerViewModel controllerViewModel;
+        private Tuple<Vector3D, Vector3D> volume;
+
+        public PointMovementControl(Action roomSizeChanged)
+        {
+            this.roomSizeChanged = roomSizeChanged;
+        }
+
+        /// <summary>The volume to keep in view; null while no controller view model is set.</summary>
+        public Tuple<Vector3D, Vector3D> Volume => controllerViewModel == null ? null : volume;
+
+        /// <summary>Never emits: nothing is moved here.</summary>
+        public IObservable<Unit> DirtyObservable => Observable.Never<Unit>();
+
+        public void CreatePainter(SlimDxDevice device)
+        {
+        }
+
+        public void RemovePainters()
+        {
+        }
+
+        public void Draw(RoomManager roomManager)
+        {
+        }
+
+        /// <summary>The points to move; null for none.</summary>
+        public void SetSelectedPoints(List<MeasurablePoint> points) => selectedPoints = points ?? new List<MeasurablePoint>();
+
+        /// <summary>Sets the controller (null for none); Volume may change, so the room is told.</summary>
+        public void SetControllerViewModel(PointMovementControllerViewModel controllerViewModel)
+        {
+            this.controllerViewModel = controllerViewModel;
+            roomSizeChanged?.Invoke();
+        }
+
+        public void ClearControllerViewModel() => SetControllerViewModel(null);
+
+        public void UpdateVolume(Tuple<Vector3D, Vector3D> volume) => this.volume = volume;
+    }
+
+    /// <summary>
+    /// Draws the labels of the points; this stand-in only holds the points.
+    /// </summary>
+    public sealed class MeasurablePointLabelsPainter : IDisposable
+    {
+        private List<MeasurablePoint> points = new List<MeasurablePoint>();
+
+        public MeasurablePointLabelsPainter(SlimDxDevice device)
+        {
+        }
+
+        public void UpdateMeasurablePointLabels(IEnumerable<MeasurablePoint> points) => this.points = points?.ToList() ?? new List<MeasurablePoint>();
+
+        public void Draw(LabelPatternType pattern)
+        {
+        }
+
+        public void Dispose() => points.Clear();
+    }
+
+    /// <summary>
+    /// Base of the painters that draw a data source in a 3D graphic. In this stand-in the host
+    /// calls nothing; requests from the painter are only counted.
     /// </summary>
     public abstract class ThreeDGraphicPainter : IDisposable
     {
+        private bool disposed;
+        private int renderRequests;
+        private int roomSizeChanges;
+        private Cursor cursor;
+
         protected ICollection<ThreeDSkeletonControlViewModel> threeDControlViewModels { get; } = new Collection<ThreeDSkeletonControlViewModel>();
 
-        public void Dispose() => throw new NotImplementedException();
+        /// <summary>Calls onDispose once.</summary>
+        public void Dispose()
+        {
+            if (disposed)
+            {
+                return;
+            }
 
-        protected void renderRequest() => throw new NotImplementedException();
+            disposed = true;
+            onDispose();
+        }
 
-        protected void roomSizeChanged() => throw new NotImplementedException();
+        protected void renderRequest() => renderRequests++;
 
-        protected void setCursor(Cursor cursor) => throw new NotImplementedException();
+        protected void roomSizeChanged() => roomSizeChanges++;
+
+        /// <summary>Records the cursor to show; null for the default one.</summary>
+        protected void setCursor(Cursor cursor) => this.cursor = cursor;
 
         protected abstract void onCreatePainters(SlimDxDevice device, IScheduler scheduler);
 
@@ -422,7 +879,8 @@ namespace NorleZo.ThreeDModel.SDK.UI
 
         protected abstract Tuple<Vector3D, Vector3D> getVolume();
 
-        protected virtual Vector3D? getIntersectedWorldPosition(Vector3D screenPosition) => throw new NotImplementedException();
+        /// <summary>The world position under a screen position; null here, as no surface is hit.</summary>
+        protected virtual Vector3D? getIntersectedWorldPosition(Vector3D screenPosition) => null;
 
         protected virtual IEnumerable<HelpEntry> getHelpEntries() => Array.Empty<HelpEntry>();
 
@@ -441,67 +899,115 @@ namespace NorleZo.ThreeDModel.SDK.UI
 namespace NorleZo.SlimDx.Controls
 {
     /// <summary>
-    /// The camera and room of a 3D view.
+    /// The camera and room of a 3D view. This stand-in has a fixed orthographic camera looking
+    /// along +Z with one world unit per pixel: screen X/Y are world X/Y and the depth is world Z.
     /// </summary>
     public sealed class RoomManager : IDisposable
     {
-        public IObservable<Unit> ViewObservable => throw new NotImplementedException();
+        private readonly BehaviorSubject<Unit> view = new BehaviorSubject<Unit>(Unit.Default);
+        private int resets;
 
-        public RoomManager Clone() => throw new NotImplementedException();
+        /// <summary>Emits once on subscribe; the fixed camera never changes.</summary>
+        public IObservable<Unit> ViewObservable => view.AsObservable();
 
-        public void Reset(bool resetRotation, bool resetZoom, bool resetPan) => throw new NotImplementedException();
+        public RoomManager Clone() => new RoomManager();
 
-        public SlimDX.Ray ScreenWorldRay(float x, float y) => throw new NotImplementedException();
+        /// <summary>Only counted: the camera is fixed.</summary>
+        public void Reset(bool resetRotation, bool resetZoom, bool resetPan) => resets++;
 
-        public SlimDX.Vector3 ProjectWorld(SlimDX.Vector3 world) => throw new NotImplementedException();
+        /// <summary>The ray through a pixel, starting far in front of the scene.</summary>
+        public SlimDX.Ray ScreenWorldRay(float x, float y)
+        {
+            return new SlimDX.Ray
+            {
+                Position = new SlimDX.Vector3(x, y, -1e6f),
+                Direction = new SlimDX.Vector3(0, 0, 1),
+            };
+        }
 
-        public SlimDX.Vector3 Unproject(float x, float y) => throw new NotImplementedException();
+        /// <summary>Pixel X and Y and the depth of a world position.</summary>
+        public SlimDX.Vector3 ProjectWorld(SlimDX.Vector3 world) => new SlimDX.Vector3(world.X, world.Y, world.Z);
 
-        public SlimDX.Vector3 View2World(SlimDX.Vector3 view) => throw new NotImplementedException();
+        public SlimDX.Vector3 Unproject(float x, float y) => new SlimDX.Vector3(x, y, 0);
 
-        public void Dispose() => throw new NotImplementedException();
+        public SlimDX.Vector3 View2World(SlimDX.Vector3 view) => new SlimDX.Vector3(view.X, view.Y, view.Z);
+
+        public void Dispose() => view.OnCompleted();
     }
 }
 
 namespace NorleZo.SlimDx.SDK
 {
+    /// <summary>
+    /// The Direct3D device; empty here.
+    /// </summary>
     public class SlimDxDevice
     {
     }
 
+    /// <summary>
+    /// Draws spheres; this stand-in holds the last points and draws nothing.
+    /// </summary>
     public sealed class SpherePainter : IDisposable
     {
-        public static SpherePainter CreateClipped(SlimDxDevice device, float size, float minPercentage, float maxPercentage) => throw new NotImplementedException();
+        private (Vector3D position, Color color)[] points = Array.Empty<(Vector3D, Color)>();
 
-        public static SpherePainter CreateScaled(SlimDxDevice device, SpherePainter template, float scale, float alpha, int drawOrder) => throw new NotImplementedException();
+        private SpherePainter()
+        {
+        }
 
-        public void UpdatePoints(params (Vector3D position, Color color)[] points) => throw new NotImplementedException();
+        public static SpherePainter CreateClipped(SlimDxDevice device, float size, float minPercentage, float maxPercentage) => new SpherePainter();
 
-        public void ClearPoints() => throw new NotImplementedException();
+        public static SpherePainter CreateScaled(SlimDxDevice device, SpherePainter template, float scale, float alpha, int drawOrder) => new SpherePainter();
 
-        public void Draw(RoomManager roomManager) => throw new NotImplementedException();
+        public void UpdatePoints(params (Vector3D position, Color color)[] points) => this.points = points ?? Array.Empty<(Vector3D, Color)>();
 
-        public void Dispose() => throw new NotImplementedException();
+        public void ClearPoints() => points = Array.Empty<(Vector3D, Color)>();
+
+        public void Draw(RoomManager roomManager)
+        {
+        }
+
+        public void Dispose() => ClearPoints();
     }
 
+    /// <summary>
+    /// Draws lines as cylinders; this stand-in holds the last lines and draws nothing.
+    /// </summary>
     public sealed class CylinderPainter : IDisposable
     {
-        public static CylinderPainter CreateClipped(SlimDxDevice device, float width, float minPercentage, float maxPercentage) => throw new NotImplementedException();
+        private (Vector3D, Vector3D, Color)[] lines = Array.Empty<(Vector3D, Vector3D, Color)>();
 
-        public static CylinderPainter CreateScaled(SlimDxDevice device, CylinderPainter template, float scale, float alpha, int drawOrder) => throw new NotImplementedException();
+        private CylinderPainter()
+        {
+        }
 
-        public void UpdateLines((Vector3D, Vector3D, Color)[] lines) => throw new NotImplementedException();
+        public static CylinderPainter CreateClipped(SlimDxDevice device, float width, float minPercentage, float maxPercentage) => new CylinderPainter();
 
-        public void ClearLines() => throw new NotImplementedException();
+        public static CylinderPainter CreateScaled(SlimDxDevice device, CylinderPainter template, float scale, float alpha, int drawOrder) => new CylinderPainter();
 
-        public void Draw(RoomManager roomManager) => throw new NotImplementedException();
+        public void UpdateLines((Vector3D, Vector3D, Color)[] lines) => this.lines = lines ?? Array.Empty<(Vector3D, Vector3D, Color)>();
 
-        public void Dispose() => throw new NotImplementedException();
+        public void ClearLines() => lines = Array.Empty<(Vector3D, Vector3D, Color)>();
+
+        public void Draw(RoomManager roomManager)
+        {
+        }
+
+        public void Dispose() => ClearLines();
     }
 
+    /// <summary>
+    /// Draws flat lines; this stand-in holds the last lines and draws nothing.
+    /// </summary>
     public sealed class LinePainter : IDisposable
     {
-        public LinePainter(SlimDxDevice device, float width, int effectLevel) => throw new NotImplementedException();
+        private List<Tuple<Vector3D, Vector3D, Color>> lines = new List<Tuple<Vector3D, Vector3D, Color>>();
+
+        public LinePainter(SlimDxDevice device, float width, int effectLevel)
+        {
+            Width = width;
+        }
 
         public int Pattern { get; set; }
 
@@ -509,23 +1015,35 @@ namespace NorleZo.SlimDx.SDK
 
         public float Width { get; set; }
 
-        public void UpdatePoints(IEnumerable<Tuple<Vector3D, Vector3D, Color>> lines) => throw new NotImplementedException();
+        /// <summary>The lines to draw; null for none.</summary>
+        public void UpdatePoints(IEnumerable<Tuple<Vector3D, Vector3D, Color>> lines) => this.lines = lines?.ToList() ?? new List<Tuple<Vector3D, Vector3D, Color>>();
 
-        public void Draw() => throw new NotImplementedException();
+        public void Draw()
+        {
+        }
 
-        public void Dispose() => throw new NotImplementedException();
+        public void Dispose() => lines.Clear();
     }
 
+    /// <summary>
+    /// Draws arrows; this stand-in holds the last arrows and draws nothing.
+    /// </summary>
     public sealed class ArrowPainter : IDisposable
     {
-        public ArrowPainter(SlimDxDevice device) => throw new NotImplementedException();
+        private (Vector3D origin, Vector3D direction, Color color)[] arrows = Array.Empty<(Vector3D, Vector3D, Color)>();
 
-        public void UpdateArrows((Vector3D origin, Vector3D direction, Color color)[] arrows) => throw new NotImplementedException();
+        public ArrowPainter(SlimDxDevice device)
+        {
+        }
 
-        public void ClearArrows() => throw new NotImplementedException();
+        public void UpdateArrows((Vector3D origin, Vector3D direction, Color color)[] arrows) => this.arrows = arrows ?? Array.Empty<(Vector3D, Vector3D, Color)>();
 
-        public void Draw(RoomManager roomManager) => throw new NotImplementedException();
+        public void ClearArrows() => arrows = Array.Empty<(Vector3D, Vector3D, Color)>();
 
-        public void Dispose() => throw new NotImplementedException();
+        public void Draw(RoomManager roomManager)
+        {
+        }
+
+        public void Dispose() => ClearArrows();
     }
 }
