@@ -65,9 +65,12 @@ namespace NorleZo.ApplicationFramework.UI.Wpf
         public static readonly DependencyProperty SelectionChangedCommandProperty = DependencyProperty.Register(
             nameof(SelectionChangedCommand), typeof(ICommand), typeof(ItemTreeView));
 
+        /// <summary>
+        /// The item the tree shows below; an empty tree has an empty root.
+        /// </summary>
         public IComposite RootItem
         {
-            get => (IComposite)GetValue(RootItemProperty);
+            get => (IComposite)GetValue(RootItemProperty) ?? new NorleZo.ThreeDModel.UI.ItemBase(null, null, null);
             set => SetValue(RootItemProperty, value);
         }
 
@@ -160,9 +163,9 @@ namespace NorleZo.ApplicationFramework.UI.Wpf
             }
 
             Items.Clear();
-            if (RootItem != null)
+            if (GetValue(RootItemProperty) is IComposite rootItem)
             {
-                Items.Add(new Row(this, RootItem));
+                Items.Add(new Row(this, rootItem));
             }
         }
 

@@ -256,21 +256,11 @@ namespace NorleZo.ThreeDModel.UI
             this.rootItem = rootItem;
         }
 
-        /// <summary>Emits when a visibility is changed through SetIsVisible.</summary>
+        /// <summary>Emits when a visibility is changed in the tree; this stand-in shows no tree, so it never does.</summary>
         public IObservable<Unit> VisibilityObservable => visibilityChanged.AsObservable();
 
         /// <summary>The items that are visible together with all their ancestors.</summary>
         public IEnumerable<ItemBase> VisibleItems => visibleItems(rootItem);
-
-        /// <summary>Shows or hides an item of the tree.</summary>
-        public void SetIsVisible(ModelTreeItem item, bool isVisible)
-        {
-            if (item.IsVisible != isVisible)
-            {
-                item.IsVisible = isVisible;
-                visibilityChanged.OnNext(Unit.Default);
-            }
-        }
 
         public void Dispose() => visibilityChanged.OnCompleted();
 
