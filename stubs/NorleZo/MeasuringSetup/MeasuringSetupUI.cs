@@ -153,8 +153,6 @@ namespace NorleZo.MeasuringSetup.UI.ViewModels
 
         public MeasGroup Group { get; }
 
-        public string Name => Group.Name;
-
         public Color Color
         {
             get => Group.Color;
@@ -176,13 +174,10 @@ namespace NorleZo.MeasuringSetup.UI.ViewModels
         public CoordSystemViewModel(CoordinateSystemDescriptor descriptor, bool useAsInitialName, IUndoService undoService)
         {
             CoordSystem = descriptor;
-            UseAsInitialName = useAsInitialName;
             this.undoService = undoService;
         }
 
         public CoordinateSystemDescriptor CoordSystem { get; }
-
-        public bool UseAsInitialName { get; }
 
         public CoordinateSystemType SystemType => CoordSystem.SystemType;
 

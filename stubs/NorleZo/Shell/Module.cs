@@ -203,10 +203,7 @@ namespace NorleZo.ArtemiSuite.Shared.Module
     {
         protected SimpleWorkbookDocumentPersisterBase(IDocumentFactory factory)
         {
-            Factory = factory;
         }
-
-        public IDocumentFactory Factory { get; }
 
         public string SaveCopyOfDocument(IDocument document, IWorkbookDocumentContext documentContext)
             => saveCopyOfDocumentToFile(document as T, documentContext);

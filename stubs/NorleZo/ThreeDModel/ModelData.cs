@@ -416,15 +416,12 @@ namespace NorleZo.ThreeDModel.UI
         {
             Name = name;
             ID = id;
-            Tag = tag;
             displayName = new BehaviorSubject<string>(name);
         }
 
         public string Name { get; }
 
         public string ID { get; }
-
-        public object Tag { get; }
 
         public ItemBase Parent { get; private set; }
 
