@@ -101,7 +101,8 @@ namespace NorleZo.ArtemiSuite.MeasurementPointLibrary.Models
 
         /// <summary>
         /// Looks for the manager that holds the group in the static registry. When no manager holds
-        /// it, the name is returned unchanged.
+        /// it, the name is returned unchanged. The group itself is left out of the comparison, so a
+        /// rename in case only keeps the new name.
         /// </summary>
         public static string GetUniqueName(MeasGroup targetGroup, string targetName)
         {
@@ -109,7 +110,7 @@ namespace NorleZo.ArtemiSuite.MeasurementPointLibrary.Models
             {
                 if (manager.measGroups.Contains(targetGroup))
                 {
-                    return manager.getUniqueGroupName(targetName);
+                    return manager.getUniqueGroupName(targetName, targetGroup);
                 }
             }
             return targetName;
@@ -452,11 +453,12 @@ namespace NorleZo.ArtemiSuite.MeasurementPointLibrary.Models
         /// Returns the name unchanged when no group has it, ignoring case. Otherwise it strips
         /// trailing digits and numbers from 1 upward, taking the first free name. For example,
         /// "Door2" with "Door2" and "Door 1" taken becomes "Door 2". The parsed old suffix is never
-        /// used for the result, so numbering always restarts at 1.
+        /// used for the result, so numbering always restarts at 1. The renamed group, if given, is
+        /// not compared.
         /// </summary>
-        private string getUniqueGroupName(string groupName)
+        private string getUniqueGroupName(string groupName, MeasGroup renamedGroup = null)
         {
-            if (!this.measGroups.Any(group => group.Name.Equals(groupName, StringComparison.CurrentCultureIgnoreCase)))
+            if (!this.measGroups.Any(group => group != renamedGroup && group.Name.Equals(groupName, StringComparison.CurrentCultureIgnoreCase)))
             {
                 return groupName;
             }
@@ -475,7 +477,7 @@ namespace NorleZo.ArtemiSuite.MeasurementPointLibrary.Models
             int.TryParse(suffixString, out int suffixStringNumber);
 
             string newName = baseString.Trim() + " " + suffixNumber;
-            while (this.measGroups.Any(group => group.Name.Equals(newName, StringComparison.CurrentCultureIgnoreCase)))
+            while (this.measGroups.Any(group => group != renamedGroup && group.Name.Equals(newName, StringComparison.CurrentCultureIgnoreCase)))
             {
                 newName = baseString.Trim() + " " + (++suffixNumber);
             }

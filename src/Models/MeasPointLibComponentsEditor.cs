@@ -215,8 +215,11 @@ namespace NorleZo.ArtemiSuite.MeasurementPointLibrary.Models
         {
             // Descriptors are replaced before points are added, because addMeasurablePoints gives
             // points without a descriptor the first registered one. Lines are extracted
-            // afterwards, because addLines looks up each vertex in measurablePoints.
-            CoordinateSystemDescriptorManager.ReplaceCoordinateSystemDescriptors(lib.AssignedCoordinateSystemDescriptors.OfType<CoordinateSystemDescriptor>());
+            // afterwards, because addLines looks up each vertex in measurablePoints. A library
+            // whose points use no descriptor starts from its unassigned ones, so an empty list
+            // does not add three defaults beside the saved systems.
+            var assignedDescriptors = lib.AssignedCoordinateSystemDescriptors.OfType<CoordinateSystemDescriptor>().ToList();
+            CoordinateSystemDescriptorManager.ReplaceCoordinateSystemDescriptors(assignedDescriptors.Any() ? assignedDescriptors : lib.UnassignedCoordinateSystemDescriptors.OfType<CoordinateSystemDescriptor>());
             MeasGroupManager.ReplaceMeasGroups(lib.Groups.OfType<MeasGroup>());
             addMeasurablePoints(lib.MeasurablePoints.OfType<MeasurablePoint>());
             extractAndReplaceLines(lib.ThreeDSkeletonModel);

@@ -44,7 +44,7 @@ namespace NorleZo.ArtemiSuite.MeasurementPointLibrary.ViewModels
 
         private readonly IDisposable subscriptionsLibComponentsEditor;
 
-        private int pointAdditionNumber;
+        private int pointAdditionNumber = 1;
 
         #endregion Fields
 

@@ -81,6 +81,17 @@ namespace NorleZo.ArtemiSuite.MeasurementPointLibrary.Tests
         }
 
         [Fact]
+        public void RenamedGroupIsNotComparedWithItself()
+        {
+            var group = new MeasGroup("Group");
+            manager.AddMeasGroup(group);
+            manager.AddMeasGroup(new MeasGroup("Door"));
+
+            Assert.Equal("GROUP", MeasGroupManager.GetUniqueName(group, "GROUP"));
+            Assert.Equal("door 1", MeasGroupManager.GetUniqueName(group, "door"));
+        }
+
+        [Fact]
         public void ImportedGroupsAreMergedIntoLinkedOnesAndReplaceUnlinkedOnes()
         {
             var linked = new MeasGroup("Wing", "Wing");
