@@ -84,17 +84,19 @@ namespace NorleZo.ArtemiSuite.MeasurementPointLibrary.ViewModels
             CutPointsAndAddToClipboard = new RelayCommand(Cut, () => IsCutAllowed);
 
             var compositeDisposable = new CompositeDisposable();
-            compositeDisposable.Add(libComponentsEditor.MeasurablePointsAddedObservable.Subscribe(measPoints =>
+            // Imports change the editor on a worker thread, so the list and its view follow the
+            // editor on the dispatcher.
+            compositeDisposable.Add(libComponentsEditor.MeasurablePointsAddedObservable.ObserveOnDispatcher().Subscribe(measPoints =>
             {
                 onPointsAdded(measPoints);
                 RefreshCommand.RaiseCanExecuteChanged();
             }));
-            compositeDisposable.Add(libComponentsEditor.MeasurablePointsRemovedObservable.Subscribe(measPoints =>
+            compositeDisposable.Add(libComponentsEditor.MeasurablePointsRemovedObservable.ObserveOnDispatcher().Subscribe(measPoints =>
             {
                 onPointsRemoved(measPoints);
                 RefreshCommand.RaiseCanExecuteChanged();
             }));
-            compositeDisposable.Add(libComponentsEditor.MeasurablePointsClearedObservable.Subscribe(_ =>
+            compositeDisposable.Add(libComponentsEditor.MeasurablePointsClearedObservable.ObserveOnDispatcher().Subscribe(_ =>
             {
                 onPointsCleared();
                 RefreshCommand.RaiseCanExecuteChanged();
@@ -117,7 +119,7 @@ namespace NorleZo.ArtemiSuite.MeasurementPointLibrary.ViewModels
                 .ObserveOnDispatcher()
                 .Subscribe(c => libComponentsEditor.SetSelectedPoints(measPointVMList.SelectedItems.Select(vm => vm.MeasurablePoint))));
 
-            compositeDisposable.Add(libComponentsEditor.SelectedPointsObservable.Subscribe(selPoints =>
+            compositeDisposable.Add(libComponentsEditor.SelectedPointsObservable.ObserveOnDispatcher().Subscribe(selPoints =>
             {
                 // The editor's sequence is materialised once, because it is enumerated again for
                 // each view model in the Contains check below.

@@ -4,6 +4,7 @@ using System;
 using System.ComponentModel;
 using System.Windows.Input;
 using System.Windows.Media;
+using System.Windows.Threading;
 
 namespace NorleZo.UI.Framework.Infrastructure
 {
@@ -39,12 +40,14 @@ namespace NorleZo.UI.Framework.Infrastructure
 
     /// <summary>
     /// A command that runs a delegate; its state is requeried with WPF's CommandManager and on
-    /// RaiseCanExecuteChanged.
+    /// RaiseCanExecuteChanged, which may be called from any thread and is raised on the thread
+    /// that created the command.
     /// </summary>
     public class RelayCommand : ICommand
     {
         private readonly Action execute;
         private readonly Func<bool> canExecute;
+        private readonly Dispatcher dispatcher = Dispatcher.CurrentDispatcher;
         private event EventHandler canExecuteChanged;
 
         public RelayCommand(Action execute, Func<bool> canExecute = null)
@@ -71,16 +74,17 @@ namespace NorleZo.UI.Framework.Infrastructure
 
         public void Execute(object parameter) => execute();
 
-        public void RaiseCanExecuteChanged() => canExecuteChanged?.Invoke(this, EventArgs.Empty);
+        public void RaiseCanExecuteChanged() => dispatcher.Invoke(() => canExecuteChanged?.Invoke(this, EventArgs.Empty));
     }
 
     /// <summary>
-    /// A command that runs a delegate with its parameter.
+    /// A command that runs a delegate with its parameter; RaiseCanExecuteChanged as above.
     /// </summary>
     public class RelayCommand<T> : ICommand
     {
         private readonly Action<T> execute;
         private readonly Func<T, bool> canExecute;
+        private readonly Dispatcher dispatcher = Dispatcher.CurrentDispatcher;
         private event EventHandler canExecuteChanged;
 
         public RelayCommand(Action<T> execute, Func<T, bool> canExecute = null)
@@ -107,7 +111,7 @@ namespace NorleZo.UI.Framework.Infrastructure
 
         public void Execute(object parameter) => execute(convert(parameter));
 
-        public void RaiseCanExecuteChanged() => canExecuteChanged?.Invoke(this, EventArgs.Empty);
+        public void RaiseCanExecuteChanged() => dispatcher.Invoke(() => canExecuteChanged?.Invoke(this, EventArgs.Empty));
 
         private static T convert(object parameter)
         {

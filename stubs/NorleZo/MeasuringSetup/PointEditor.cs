@@ -167,11 +167,12 @@ namespace NorleZo.MeasuringSetup.UI.ViewModels
             return values.Count == 1 ? values[0] : default;
         }
 
+        /// <summary>The module may announce changes from a worker thread; the lists change on this one.</summary>
         private void subscribe<T>(IObservable<T> source, Action<T> onNext)
         {
             if (source != null)
             {
-                subscriptions.Add(source.Subscribe(onNext));
+                subscriptions.Add(source.ObserveOnDispatcher().Subscribe(onNext));
             }
         }
 

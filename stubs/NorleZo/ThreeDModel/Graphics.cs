@@ -18,6 +18,7 @@ using System.Windows.Documents;
 using System.Windows.Input;
 using System.Windows.Media;
 using System.Windows.Media.Media3D;
+using System.Windows.Threading;
 using System.Xml.Linq;
 using NorleZo.ApplicationFramework;
 using NorleZo.ApplicationFramework.Undo;
@@ -319,11 +320,13 @@ namespace NorleZo.ThreeDModel.UI
     }
 
     /// <summary>
-    /// The entries of the 3D view's context menu, ordered by MenuEntry.Order.
+    /// The entries of the 3D view's context menu, ordered by MenuEntry.Order. Entries may be added
+    /// or removed from any thread; the change is made on the thread that created the menu.
     /// </summary>
     public sealed class ContextMenuViewModel
     {
         private readonly ObservableCollection<MenuEntry> menuEntries = new ObservableCollection<MenuEntry>();
+        private readonly Dispatcher dispatcher = Dispatcher.CurrentDispatcher;
 
         public ContextMenuViewModel()
         {
@@ -336,7 +339,7 @@ namespace NorleZo.ThreeDModel.UI
         public VisibilityManagerViewModel VisibilityManagerViewModel { get; } = new VisibilityManagerViewModel();
 
         /// <summary>Inserts the entry after those of lower or equal order; an entry already there is left alone.</summary>
-        public void AddMenuEntry(MenuEntry entry)
+        public void AddMenuEntry(MenuEntry entry) => dispatcher.Invoke(() =>
         {
             if (menuEntries.Contains(entry))
             {
@@ -350,9 +353,9 @@ namespace NorleZo.ThreeDModel.UI
             }
 
             menuEntries.Insert(index, entry);
-        }
+        });
 
-        public void RemoveMenuEntry(MenuEntry entry) => menuEntries.Remove(entry);
+        public void RemoveMenuEntry(MenuEntry entry) => dispatcher.Invoke(() => menuEntries.Remove(entry));
     }
 
     /// <summary>
