@@ -205,121 +205,6 @@ namespace NorleZo.ThreeDModel.UI
     }
 
     /// <summary>
-    /// A node of a visibility tree: a name, whether it is shown, and its children.
-    /// </summary>
-    public class VisibilityItemBase : IComposite
-    {
-        public VisibilityItemBase(string name)
-        {
-            Name = name;
-        }
-
-        public string Name { get; }
-
-        public bool IsVisible { get; set; } = true;
-
-        public ObservableCollection<VisibilityItemBase> Children { get; } = new ObservableCollection<VisibilityItemBase>();
-
-        IEnumerable<IComposite> IComposite.Children() => Children;
-    }
-
-    /// <summary>
-    /// The plain row view model of a visibility item.
-    /// </summary>
-    public class ItemViewModel : ItemViewModelBase<VisibilityItemBase>
-    {
-        public string DisplayName => Item?.Name;
-
-        public bool IsVisible
-        {
-            get => Item?.IsVisible ?? false;
-            set
-            {
-                if (Item != null && Item.IsVisible != value)
-                {
-                    Item.IsVisible = value;
-                    OnPropertyChanged(nameof(IsVisible));
-                }
-            }
-        }
-    }
-
-    /// <summary>
-    /// The visibility of the items of a model tree.
-    /// </summary>
-    public sealed class VisibilityTreeViewModel : IDisposable
-    {
-        private readonly ModelTreeItem rootItem;
-        private readonly Subject<Unit> visibilityChanged = new Subject<Unit>();
-
-        public VisibilityTreeViewModel(ModelTreeItem rootItem)
-        {
-            this.rootItem = rootItem;
-        }
-
-        /// <summary>Emits when a visibility is changed in the tree; this stand-in shows no tree, so it never does.</summary>
-        public IObservable<Unit> VisibilityObservable => visibilityChanged.AsObservable();
-
-        /// <summary>The items that are visible together with all their ancestors.</summary>
-        public IEnumerable<ItemBase> VisibleItems => visibleItems(rootItem);
-
-        public void Dispose() => visibilityChanged.OnCompleted();
-
-        private static IEnumerable<ItemBase> visibleItems(ModelTreeItem item)
-        {
-            return item.IsVisible
-                ? item.Children.OfType<ModelTreeItem>().SelectMany(visibleItems).Prepend(item)
-                : Enumerable.Empty<ItemBase>();
-        }
-    }
-
-    /// <summary>
-    /// The visibility of the measurement groups; in this stand-in every group is visible.
-    /// </summary>
-    public sealed class VisibilityManagerViewModel
-    {
-        /// <summary>A collection that contains every group.</summary>
-        public IEnumerable<IMeasGroup> VisibleGroups { get; } = new AllGroups();
-
-        /// <summary>Never emits: nothing changes a visibility here.</summary>
-        public IObservable<Unit> VisibilityObservable => Observable.Never<Unit>();
-
-        public bool HasModelGroups => false;
-
-        public bool HasUserDefinedGroups => false;
-
-        public VisibilityItemBase ModelGroupsRootItem => null;
-
-        public VisibilityItemBase UserDefinedGroupsRootItem => null;
-
-        /// <summary>
-        /// Empty when enumerated, but Contains is true for every group.
-        /// </summary>
-        private sealed class AllGroups : ICollection<IMeasGroup>
-        {
-            public int Count => 0;
-
-            public bool IsReadOnly => true;
-
-            public bool Contains(IMeasGroup item) => true;
-
-            public void CopyTo(IMeasGroup[] array, int arrayIndex)
-            {
-            }
-
-            public IEnumerator<IMeasGroup> GetEnumerator() => Enumerable.Empty<IMeasGroup>().GetEnumerator();
-
-            System.Collections.IEnumerator System.Collections.IEnumerable.GetEnumerator() => GetEnumerator();
-
-            public void Add(IMeasGroup item) => throw new NotSupportedException();
-
-            public void Clear() => throw new NotSupportedException();
-
-            public bool Remove(IMeasGroup item) => throw new NotSupportedException();
-        }
-    }
-
-    /// <summary>
     /// The entries of the 3D view's context menu, ordered by MenuEntry.Order. Entries may be added
     /// or removed from any thread; the change is made on the thread that created the menu.
     /// </summary>
@@ -496,6 +381,7 @@ namespace NorleZo.ThreeDModel.SDK.UI
         private readonly Func<IThreeDDataSource, IThreeDDataConfig, bool> isConfigValid;
         private readonly Func<IThreeDDataSource, IThreeDDataConfig> createDefaultConfig;
         private readonly Dictionary<int, (IThreeDDataSource source, IThreeDDataConfig config)> slots = new Dictionary<int, (IThreeDDataSource, IThreeDDataConfig)>();
+        private readonly Subject<int> slotChanged = new Subject<int>();
 
         public ThreeDDataSources(Func<IThreeDDataSource, IThreeDDataConfig, bool> isConfigValid, Func<IThreeDDataSource, IThreeDDataConfig> createDefaultConfig)
         {
@@ -511,18 +397,42 @@ namespace NorleZo.ThreeDModel.SDK.UI
         {
             if (source == null)
             {
-                slots.Remove(slot);
-                return;
+                lock (slots)
+                {
+                    slots.Remove(slot);
+                }
             }
-
-            config ??= createDefaultConfig(source);
-            if (!isConfigValid(source, config))
+            else
             {
-                throw new ArgumentException("The config does not fit the data source.", nameof(config));
+                config ??= createDefaultConfig(source);
+                if (!isConfigValid(source, config))
+                {
+                    throw new ArgumentException("The config does not fit the data source.", nameof(config));
+                }
+
+                lock (slots)
+                {
+                    slots[slot] = (source, config);
+                }
             }
 
-            slots[slot] = (source, config);
+            slotChanged.OnNext(slot);
         }
+
+        /// <summary>The filled slots with their sources and configs, for the host's views.</summary>
+        internal IReadOnlyDictionary<int, (IThreeDDataSource source, IThreeDDataConfig config)> Slots
+        {
+            get
+            {
+                lock (slots)
+                {
+                    return new Dictionary<int, (IThreeDDataSource, IThreeDDataConfig)>(slots);
+                }
+            }
+        }
+
+        /// <summary>Emits the slot that was set or emptied, on the thread that set it.</summary>
+        internal IObservable<int> SlotChanged => slotChanged.AsObservable();
     }
 
     /// <summary>
@@ -559,7 +469,7 @@ namespace NorleZo.ThreeDModel.SDK.UI
     /// A graphic that shows a 3D model in slot 0 and a skeleton in slot 1. Clones share the data
     /// sources and get their own room and visibility managers.
     /// </summary>
-    public class ThreeDGraphic : IThreeDGraphic
+    public class ThreeDGraphic : IThreeDGraphic, IThreeDDataSourcesProvider, IRoomManagerProvider
     {
         public ThreeDGraphic()
             : this(new RoomManager(), new ThreeDDataSources(isConfigValid, createDefaultConfig), new VisibilityManager())
