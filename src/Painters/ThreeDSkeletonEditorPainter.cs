@@ -868,9 +868,9 @@ namespace NorleZo.ArtemiSuite.MeasurementPointLibrary.Painters
                     var screenPos = roomManager.ProjectWorld(worldPos);
                     var dist = SlimDX.Vector3.Distance(screenPos, targetPos);
 
-                    // Only points within the on-screen hover radius and not hidden behind the
-                    // model are considered, and the closest one wins.
-                    if (dist < ConstValues.HoveringDistanceOnScreen && dist < distance && isMeasurablePointVisible(worldPos, screenPos))
+                    // Only points within the on-screen hover radius, of a shown group and not
+                    // hidden behind the model are considered, and the closest one wins.
+                    if (dist < ConstValues.HoveringDistanceOnScreen && dist < distance && isPointVisible(measPoint) && isMeasurablePointVisible(worldPos, screenPos))
                     {
                         point = measPoint;
                         distance = dist;
@@ -913,7 +913,8 @@ namespace NorleZo.ArtemiSuite.MeasurementPointLibrary.Painters
 
             foreach (var tmpLine in lines.ToList())
             {
-                if (tmpLine.Vertex1.HasPosition() && tmpLine.Vertex2.HasPosition())
+                // Lines to a point of a hidden group are not drawn, so they are not hovered either.
+                if (tmpLine.Vertex1.HasPosition() && tmpLine.Vertex2.HasPosition() && isPointVisible(tmpLine.Vertex1) && isPointVisible(tmpLine.Vertex2))
                 {
                     var screen1Pos = roomManager.ProjectWorld(tmpLine.Vertex1.GetPosition().ToVector3());
                     var screen2Pos = roomManager.ProjectWorld(tmpLine.Vertex2.GetPosition().ToVector3());

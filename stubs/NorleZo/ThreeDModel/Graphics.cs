@@ -1,7 +1,8 @@
 // Stand-in for the host's 3D graphic framework and its Direct3D renderer (NorleZo.ThreeDModel
 // configs, NorleZo.ThreeDModel.SDK.UI, NorleZo.SlimDx.Controls, NorleZo.SlimDx.SDK). Not the real
-// renderer: these plain stand-ins hold what they are given, raise nothing by themselves and draw
-// nothing, so that the module's painter and graphic code runs.
+// renderer: these plain stand-ins draw nothing. The 3D view plays the host's part toward the
+// module's painter (input, interactions, a fitted orthographic camera, adorners, group visibility),
+// so that the module's painter and graphic code runs.
 using System;
 using System.Collections.Generic;
 using System.Collections.ObjectModel;
@@ -11,6 +12,7 @@ using System.Reactive.Concurrency;
 using System.Reactive.Disposables;
 using System.Reactive.Linq;
 using System.Reactive.Subjects;
+using System.Threading;
 using System.Windows;
 using System.Windows.Controls;
 using System.Windows.Data;
@@ -276,11 +278,32 @@ namespace NorleZo.ThreeDModel.UI
     }
 
     /// <summary>
-    /// The 3D view of a ThreeDGraphicViewModel (its DataContext). This stand-in draws nothing: it
-    /// shows a note and the view model's context menu.
+    /// The 3D view of a ThreeDGraphicViewModel (its DataContext). This stand-in draws nothing, but
+    /// plays the host's part toward the graphic's painters: while it is loaded it creates one
+    /// painter per data source of the graphic (again when a slot is replaced), feeds them the mouse
+    /// and the keyboard, the chosen interaction and a camera that fits their volumes, keeps their
+    /// adorners in its adorner layer and lets them draw when they ask. Its context menu shows the
+    /// view model's entries, the interactions of a graphic that offers them and the visibility of
+    /// the measurement groups.
     /// </summary>
     public class ThreeDGraphicControl : UserControl
     {
+        private readonly Dictionary<int, (ThreeDGraphicPainter painter, IDisposable subscription)> painters = new Dictionary<int, (ThreeDGraphicPainter, IDisposable)>();
+        private readonly SlimDxDevice device = new SlimDxDevice();
+        private readonly object drawLock = new object();
+        private readonly CollectionContainer menuEntries = new CollectionContainer();
+        private readonly List<MenuItem> interactionItems = new List<MenuItem>();
+        private readonly ObservableCollection<object> interactionEntries = new ObservableCollection<object>();
+        private readonly ObservableCollection<Control> groupEntries = new ObservableCollection<Control>();
+        private readonly HashSet<MeasGroup> hiddenGroups = new HashSet<MeasGroup>();
+        private ThreeDGraphicViewModel viewModel;
+        private RoomManager roomManager;
+        private ThreeDInteractionServices interactionServices;
+        private IDisposable graphicSubscription = Disposable.Empty;
+        private Interaction interaction = Interaction.Select;
+        private int drawPending;
+        private int fitPending;
+
         public ThreeDGraphicControl()
         {
             Content = new Border
@@ -296,38 +319,241 @@ namespace NorleZo.ThreeDModel.UI
                     VerticalAlignment = VerticalAlignment.Center,
                 },
             };
+            Focusable = true;
+
+            foreach ((string header, Interaction value) in new[] { ("Select", Interaction.Select), ("Create points", Interaction.MeasPoint), ("Link points", Interaction.Link) })
+            {
+                var item = new MenuItem { Header = header, IsCheckable = true, IsChecked = value == interaction, Tag = value, Style = new Style(typeof(MenuItem)) };
+                item.Click += (_, _) => setInteraction(value);
+                interactionItems.Add(item);
+            }
 
             var itemStyle = new Style(typeof(MenuItem));
             itemStyle.Setters.Add(new Setter(HeaderedItemsControl.HeaderProperty, new Binding(nameof(MenuEntry.Header))));
             itemStyle.Setters.Add(new Setter(MenuItem.CommandProperty, new Binding(nameof(MenuEntry.Command))));
 
-            var contextMenu = new ContextMenu { ItemContainerStyle = itemStyle };
-            contextMenu.SetBinding(DataContextProperty, new Binding(nameof(DataContext)) { Source = this });
-            contextMenu.SetBinding(ItemsControl.ItemsSourceProperty, new Binding(nameof(ThreeDGraphicViewModel.ContextMenuViewModel) + "." + nameof(ContextMenuViewModel.MenuEntries)));
-            ContextMenu = contextMenu;
+            ContextMenu = new ContextMenu
+            {
+                ItemContainerStyle = itemStyle,
+                ItemsSource = new CompositeCollection
+                {
+                    menuEntries,
+                    new CollectionContainer { Collection = interactionEntries },
+                    new CollectionContainer { Collection = groupEntries },
+                },
+            };
             SetBinding(ContextMenuService.IsEnabledProperty, new Binding(nameof(ThreeDGraphicViewModel.IsContextMenuEnabled)));
+
+            Loaded += (_, _) => attach(DataContext as ThreeDGraphicViewModel);
+            Unloaded += (_, _) => attach(null);
+            DataContextChanged += (_, _) => attach(IsLoaded ? DataContext as ThreeDGraphicViewModel : null);
+            SizeChanged += (_, _) => requestFit();
+            MouseDown += (_, _) => Focus();
+        }
+
+        /// <summary>
+        /// Ends the painters of the previous view model and creates those of the new one (none for
+        /// null).
+        /// </summary>
+        private void attach(ThreeDGraphicViewModel newViewModel)
+        {
+            if (newViewModel == viewModel)
+            {
+                return;
+            }
+
+            graphicSubscription.Dispose();
+            graphicSubscription = Disposable.Empty;
+            painters.Keys.ToList().ForEach(removePainter);
+            viewModel = newViewModel;
+            menuEntries.Collection = viewModel?.ContextMenuViewModel.MenuEntries;
+            interactionEntries.Clear();
+            if (viewModel?.Graphic is not IThreeDDataSourcesProvider provider)
+            {
+                return;
+            }
+
+            if (viewModel.Graphic is IInteractionsProvider)
+            {
+                interactionEntries.Add(new Separator { Style = new Style(typeof(Separator)) });
+                interactionItems.ForEach(interactionEntries.Add);
+            }
+
+            ThreeDGraphicViewModel attached = viewModel;
+            roomManager = (viewModel.Graphic as IRoomManagerProvider)?.RoomManager ?? new RoomManager();
+            interactionServices = new ThreeDInteractionServices(this);
+            graphicSubscription = new CompositeDisposable
+            {
+                provider.DataSources.SlotChanged.Subscribe(slot => Dispatcher.BeginInvoke(() =>
+                {
+                    if (viewModel == attached)
+                    {
+                        replacePainter(slot);
+                    }
+                })),
+                roomManager.ResetRequested.Subscribe(_ => requestFit()),
+            };
+            provider.DataSources.Slots.Keys.ToList().ForEach(replacePainter);
+        }
+
+        /// <summary>
+        /// Replaces the painter of a slot by one for the slot's current data source, made by the
+        /// graphic's painter factory and started as the host starts its painters.
+        /// </summary>
+        private void replacePainter(int slot)
+        {
+            removePainter(slot);
+            var dataSources = ((IThreeDDataSourcesProvider)viewModel.Graphic).DataSources;
+            if (!dataSources.Slots.TryGetValue(slot, out var slotContent))
+            {
+                return;
+            }
+
+            ThreeDGraphicPainter painter = viewModel.Graphic.PainterFactory.Create(slotContent.source, slotContent.config, roomManager, drawLock);
+            painter.RenderRequested += requestDraw;
+            painter.RoomSizeChanged += requestFit;
+            painter.CursorChanged += () => Dispatcher.BeginInvoke(() => Cursor = painter.Cursor);
+            painter.CreatePainters(device, new DispatcherScheduler(Dispatcher));
+            painter.StartInteractionServices(interactionServices);
+            painter.SetInteraction(interaction, null);
+            AdornerLayer adornerLayer = AdornerLayer.GetAdornerLayer(this);
+            foreach (Adorner adorner in painter.CreateAdorners(this))
+            {
+                adornerLayer?.Add(adorner);
+            }
+
+            IDisposable subscription = painter is IGroupVisibilityItemsProvider groups
+                ? groups.GroupVisibilityItemsChanged.ObserveOn(new DispatcherScheduler(Dispatcher)).Subscribe(_ => listGroups(groups.GroupVisibilityItems))
+                : Disposable.Empty;
+            painters[slot] = (painter, subscription);
+            requestFit();
+            requestDraw();
+        }
+
+        private void removePainter(int slot)
+        {
+            if (!painters.Remove(slot, out var entry))
+            {
+                return;
+            }
+
+            entry.subscription.Dispose();
+            entry.painter.StopInteractionServices();
+            AdornerLayer adornerLayer = AdornerLayer.GetAdornerLayer(this);
+            foreach (Adorner adorner in entry.painter.RemoveAdorners())
+            {
+                adornerLayer?.Remove(adorner);
+            }
+
+            entry.painter.RemovePainters();
+            entry.painter.Dispose();
+            if (entry.painter is IGroupVisibilityItemsProvider)
+            {
+                groupEntries.Clear();
+            }
+        }
+
+        private void setInteraction(Interaction newInteraction)
+        {
+            interaction = newInteraction;
+            interactionItems.ForEach(item => item.IsChecked = (Interaction)item.Tag == interaction);
+            painters.Values.ToList().ForEach(entry => entry.painter.SetInteraction(interaction, null));
+        }
+
+        /// <summary>
+        /// Lists the groups as check entries; a group the user has hidden stays hidden when the
+        /// painter renews its items.
+        /// </summary>
+        private void listGroups(IEnumerable<MeasGroupVisibilityItem> items)
+        {
+            groupEntries.Clear();
+            foreach (MeasGroupVisibilityItem item in items)
+            {
+                item.IsVisible = !hiddenGroups.Contains(item.Group);
+                var entry = new MenuItem { Header = string.IsNullOrEmpty(item.Group.Name) ? "(no group)" : item.Group.Name, IsCheckable = true, IsChecked = item.IsVisible, Style = new Style(typeof(MenuItem)) };
+                entry.Click += (_, _) =>
+                {
+                    item.IsVisible = entry.IsChecked;
+                    if (item.IsVisible)
+                    {
+                        hiddenGroups.Remove(item.Group);
+                    }
+                    else
+                    {
+                        hiddenGroups.Add(item.Group);
+                    }
+                };
+                if (groupEntries.Count == 0)
+                {
+                    groupEntries.Add(new Separator { Style = new Style(typeof(Separator)) });
+                }
+
+                groupEntries.Add(entry);
+            }
+        }
+
+        /// <summary>Painters may ask from any thread; they draw once on this one.</summary>
+        private void requestDraw()
+        {
+            if (Interlocked.Exchange(ref drawPending, 1) == 0)
+            {
+                Dispatcher.BeginInvoke(DispatcherPriority.Render, () =>
+                {
+                    drawPending = 0;
+                    painters.Values.ToList().ForEach(entry => entry.painter.Draw(device));
+                });
+            }
+        }
+
+        /// <summary>
+        /// The camera shows the painters' whole volume: it is fitted after a reset, a new painter, a
+        /// changed room or size, once the pending changes of the painters are made.
+        /// </summary>
+        private void requestFit()
+        {
+            if (Interlocked.Exchange(ref fitPending, 1) == 0)
+            {
+                Dispatcher.BeginInvoke(DispatcherPriority.Background, () =>
+                {
+                    fitPending = 0;
+                    roomManager?.Fit(painters.Values.Select(entry => entry.painter.Volume), ActualWidth, ActualHeight);
+                    requestDraw();
+                });
+            }
         }
     }
 
     /// <summary>
-    /// Whether a measurement group is shown; in this stand-in it always is.
+    /// Whether the points of a measurement group are shown; the host's view sets it.
     /// </summary>
     public sealed class MeasGroupVisibilityItem
     {
-        private readonly MeasGroup group;
+        private readonly BehaviorSubject<bool> isVisible = new BehaviorSubject<bool>(true);
 
         public MeasGroupVisibilityItem(MeasGroup group)
         {
-            this.group = group;
+            Group = group;
         }
 
-        public bool IsVisible => true;
+        internal MeasGroup Group { get; }
 
-        /// <summary>Gives true and ends.</summary>
-        public IObservable<bool> IsVisibleObservable => Observable.Return(true);
+        public bool IsVisible
+        {
+            get => isVisible.Value;
+            set
+            {
+                if (isVisible.Value != value)
+                {
+                    isVisible.OnNext(value);
+                }
+            }
+        }
+
+        /// <summary>The current visibility, then each change.</summary>
+        public IObservable<bool> IsVisibleObservable => isVisible.AsObservable();
 
         /// <summary>Emits when the group's colour changes.</summary>
-        public IObservable<Unit> ColorChangedObservable => group.ColorObservable.Skip(1).Select(_ => Unit.Default);
+        public IObservable<Unit> ColorChangedObservable => Group.ColorObservable.Skip(1).Select(_ => Unit.Default);
     }
 }
 
@@ -518,14 +744,22 @@ namespace NorleZo.ThreeDModel.SDK.UI
     }
 
     /// <summary>
-    /// The library's painters for its own data sources; here a painter that draws nothing.
+    /// The library's painters for its own data sources; here a painter that draws nothing and
+    /// reports the volume of its model or skeleton, so that the view can fit it.
     /// </summary>
     public static class ThreeDGraphicPainterFactory
     {
-        public static ThreeDGraphicPainter Create(IThreeDDataSource threeDDataSource, IThreeDDataConfig threeDDataConfig, RoomManager roomManager, object drawLock) => new EmptyPainter();
+        public static ThreeDGraphicPainter Create(IThreeDDataSource threeDDataSource, IThreeDDataConfig threeDDataConfig, RoomManager roomManager, object drawLock) => new EmptyPainter(threeDDataSource);
 
         private sealed class EmptyPainter : ThreeDGraphicPainter
         {
+            private readonly IThreeDDataSource dataSource;
+
+            public EmptyPainter(IThreeDDataSource dataSource)
+            {
+                this.dataSource = dataSource;
+            }
+
             protected override void onCreatePainters(SlimDxDevice device, IScheduler scheduler)
             {
             }
@@ -538,7 +772,12 @@ namespace NorleZo.ThreeDModel.SDK.UI
             {
             }
 
-            protected override Tuple<Vector3D, Vector3D> getVolume() => null;
+            protected override Tuple<Vector3D, Vector3D> getVolume() => dataSource switch
+            {
+                ThreeDModel model => model.RootItem.GetVolume(),
+                ThreeDSkeleton skeleton => skeleton.MeasurablePoints.Where(point => point.HasPosition()).Select(point => point.GetPosition()).GetVolume(),
+                _ => null,
+            };
         }
     }
 
@@ -558,20 +797,40 @@ namespace NorleZo.ThreeDModel.SDK.UI
     }
 
     /// <summary>
-    /// The mouse and keyboard input of a 3D view; nothing drives these observables here.
+    /// The mouse and keyboard input of a 3D view, taken from the view's element.
     /// </summary>
     public class ThreeDInteractionServices
     {
+        /// <summary>A click is a press and release of the left button at nearly one place, so a drag is none.</summary>
+        private const double clickTolerance = 4;
+
+        internal ThreeDInteractionServices(UIElement element)
+        {
+            MouseMoveObservable = Observable.FromEventPattern<MouseEventHandler, MouseEventArgs>(h => element.MouseMove += h, h => element.MouseMove -= h)
+                .Select(e => e.EventArgs.GetPosition(element))
+                .Select(position => new Vector3D(position.X, position.Y, 0));
+            IObservable<Point> leftButtonUp = Observable.FromEventPattern<MouseButtonEventHandler, MouseButtonEventArgs>(h => element.MouseLeftButtonUp += h, h => element.MouseLeftButtonUp -= h)
+                .Select(e => e.EventArgs.GetPosition(element));
+            MouseClickObservable = Observable.FromEventPattern<MouseButtonEventHandler, MouseButtonEventArgs>(h => element.MouseLeftButtonDown += h, h => element.MouseLeftButtonDown -= h)
+                .Select(e => e.EventArgs.GetPosition(element))
+                .Select(down => leftButtonUp.Take(1).Where(up => (up - down).Length < clickTolerance))
+                .Switch()
+                .Select(_ => Unit.Default);
+            PreviewKeyDownObservable = Observable.FromEventPattern<KeyEventHandler, KeyEventArgs>(h => element.PreviewKeyDown += h, h => element.PreviewKeyDown -= h).Select(e => e.EventArgs);
+            PreviewKeyUpObservable = Observable.FromEventPattern<KeyEventHandler, KeyEventArgs>(h => element.PreviewKeyUp += h, h => element.PreviewKeyUp -= h).Select(e => e.EventArgs);
+            MouseLeaveObservable = Observable.FromEventPattern<MouseEventHandler, MouseEventArgs>(h => element.MouseLeave += h, h => element.MouseLeave -= h).Select(_ => Unit.Default);
+        }
+
         /// <summary>The mouse position in pixels in X and Y, Z = 0.</summary>
-        public IObservable<Vector3D> MouseMoveObservable { get; } = Observable.Never<Vector3D>();
+        public IObservable<Vector3D> MouseMoveObservable { get; }
 
-        public IObservable<Unit> MouseClickObservable { get; } = Observable.Never<Unit>();
+        public IObservable<Unit> MouseClickObservable { get; }
 
-        public IObservable<KeyEventArgs> PreviewKeyDownObservable { get; } = Observable.Never<KeyEventArgs>();
+        public IObservable<KeyEventArgs> PreviewKeyDownObservable { get; }
 
-        public IObservable<KeyEventArgs> PreviewKeyUpObservable { get; } = Observable.Never<KeyEventArgs>();
+        public IObservable<KeyEventArgs> PreviewKeyUpObservable { get; }
 
-        public IObservable<Unit> MouseLeaveObservable { get; } = Observable.Never<Unit>();
+        public IObservable<Unit> MouseLeaveObservable { get; }
     }
 
     /// <summary>
@@ -731,17 +990,29 @@ namespace NorleZo.ThreeDModel.SDK.UI
     }
 
     /// <summary>
-    /// Base of the painters that draw a data source in a 3D graphic. In this stand-in the host
-    /// calls nothing; requests from the painter are only counted.
+    /// Base of the painters that draw a data source in a 3D graphic. The host's view
+    /// (ThreeDGraphicControl) calls the hooks through the internal entry points and follows the
+    /// painter's requests, which may come from any thread.
     /// </summary>
     public abstract class ThreeDGraphicPainter : IDisposable
     {
         private bool disposed;
-        private int renderRequests;
-        private int roomSizeChanges;
-        private Cursor cursor;
 
         protected ICollection<ThreeDSkeletonControlViewModel> threeDControlViewModels { get; } = new Collection<ThreeDSkeletonControlViewModel>();
+
+        /// <summary>The painter asks to be drawn.</summary>
+        internal event Action RenderRequested;
+
+        /// <summary>The painter's volume changed.</summary>
+        internal event Action RoomSizeChanged;
+
+        /// <summary>The painter set another cursor, see Cursor.</summary>
+        internal event Action CursorChanged;
+
+        /// <summary>The cursor to show; null for the default one.</summary>
+        internal Cursor Cursor { get; private set; }
+
+        internal Tuple<Vector3D, Vector3D> Volume => getVolume();
 
         /// <summary>Calls onDispose once.</summary>
         public void Dispose()
@@ -755,12 +1026,33 @@ namespace NorleZo.ThreeDModel.SDK.UI
             onDispose();
         }
 
-        protected void renderRequest() => renderRequests++;
+        internal void CreatePainters(SlimDxDevice device, IScheduler scheduler) => onCreatePainters(device, scheduler);
 
-        protected void roomSizeChanged() => roomSizeChanges++;
+        internal void RemovePainters() => onRemovePainters();
 
-        /// <summary>Records the cursor to show; null for the default one.</summary>
-        protected void setCursor(Cursor cursor) => this.cursor = cursor;
+        internal void Draw(SlimDxDevice device) => onDrawPainters(device);
+
+        internal void StartInteractionServices(ThreeDInteractionServices interactionServices) => onStartInteractionServices(interactionServices);
+
+        internal void StopInteractionServices() => onStopInteractionServices();
+
+        internal void SetInteraction(Interaction interaction, IInteractionControllerViewModel interactionControllerViewModel) => onInteractionChanged(interaction, interactionControllerViewModel);
+
+        internal IEnumerable<Adorner> CreateAdorners(UIElement adornedElement) => onCreateAdorners(adornedElement).ToList();
+
+        /// <summary>Lazy: the caller detaches each adorner before the painter goes on to dispose it.</summary>
+        internal IEnumerable<Adorner> RemoveAdorners() => onRemoveAdorners();
+
+        protected void renderRequest() => RenderRequested?.Invoke();
+
+        protected void roomSizeChanged() => RoomSizeChanged?.Invoke();
+
+        /// <summary>Sets the cursor to show; null for the default one.</summary>
+        protected void setCursor(Cursor cursor)
+        {
+            Cursor = cursor;
+            CursorChanged?.Invoke();
+        }
 
         protected abstract void onCreatePainters(SlimDxDevice device, IScheduler scheduler);
 
@@ -802,40 +1094,90 @@ namespace NorleZo.ThreeDModel.SDK.UI
 namespace NorleZo.SlimDx.Controls
 {
     /// <summary>
-    /// The camera and room of a 3D view. This stand-in has a fixed orthographic camera looking
-    /// along +Z with one world unit per pixel: screen X/Y are world X/Y and the depth is world Z.
+    /// The camera and room of a 3D view. This stand-in has an orthographic camera that looks along
+    /// +Z: the view that shows the room fits the box around its painters' volumes into its size in
+    /// pixels (screen X to the right, screen Y down, world Y up), and every mapping below follows
+    /// that one fit. The depth is measured from a plane in front of the box.
     /// </summary>
     public sealed class RoomManager : IDisposable
     {
         private readonly BehaviorSubject<Unit> view = new BehaviorSubject<Unit>(Unit.Default);
-        private int resets;
+        private readonly Subject<Unit> resetRequested = new Subject<Unit>();
+        private volatile Camera camera = new Camera(new SlimDX.Vector3(), 1, 0, 0, -1000);
 
-        /// <summary>Emits once on subscribe; the fixed camera never changes.</summary>
+        /// <summary>Emits once on subscribe and after each fit.</summary>
         public IObservable<Unit> ViewObservable => view.AsObservable();
+
+        /// <summary>Emits when the room is reset, for the view that shows it.</summary>
+        internal IObservable<Unit> ResetRequested => resetRequested.AsObservable();
 
         public RoomManager Clone() => new RoomManager();
 
-        /// <summary>Only counted: the camera is fixed.</summary>
-        public void Reset(bool resetRotation, bool resetZoom, bool resetPan) => resets++;
+        /// <summary>Asks the view to fit the room again; there is no rotation, zoom or pan to reset.</summary>
+        public void Reset(bool resetRotation, bool resetZoom, bool resetPan) => resetRequested.OnNext(Unit.Default);
 
-        /// <summary>The ray through a pixel, starting far in front of the scene.</summary>
+        /// <summary>The ray through a pixel, from the plane in front of the room along +Z.</summary>
         public SlimDX.Ray ScreenWorldRay(float x, float y)
         {
+            Camera current = camera;
+            SlimDX.Vector3 world = View2World(Unproject(x, y));
             return new SlimDX.Ray
             {
-                Position = new SlimDX.Vector3(x, y, -1e6f),
+                Position = new SlimDX.Vector3(world.X, world.Y, current.NearZ),
                 Direction = new SlimDX.Vector3(0, 0, 1),
             };
         }
 
         /// <summary>Pixel X and Y and the depth of a world position.</summary>
-        public SlimDX.Vector3 ProjectWorld(SlimDX.Vector3 world) => new SlimDX.Vector3(world.X, world.Y, world.Z);
+        public SlimDX.Vector3 ProjectWorld(SlimDX.Vector3 world)
+        {
+            Camera current = camera;
+            return new SlimDX.Vector3(
+                (world.X - current.Center.X) * current.Scale + current.HalfWidth,
+                current.HalfHeight - (world.Y - current.Center.Y) * current.Scale,
+                world.Z - current.NearZ);
+        }
 
-        public SlimDX.Vector3 Unproject(float x, float y) => new SlimDX.Vector3(x, y, 0);
+        /// <summary>A pixel in view space: world units around the centre of the room.</summary>
+        public SlimDX.Vector3 Unproject(float x, float y)
+        {
+            Camera current = camera;
+            return new SlimDX.Vector3((x - current.HalfWidth) / current.Scale, (current.HalfHeight - y) / current.Scale, 0);
+        }
 
-        public SlimDX.Vector3 View2World(SlimDX.Vector3 view) => new SlimDX.Vector3(view.X, view.Y, view.Z);
+        public SlimDX.Vector3 View2World(SlimDX.Vector3 view) => view + camera.Center;
 
-        public void Dispose() => view.OnCompleted();
+        public void Dispose()
+        {
+            view.OnCompleted();
+            resetRequested.OnCompleted();
+        }
+
+        /// <summary>
+        /// Fits the box around the volumes (null ones left out) into a view of the given size, with
+        /// a margin; without a volume or a size the camera stays.
+        /// </summary>
+        internal void Fit(IEnumerable<Tuple<Vector3D, Vector3D>> volumes, double width, double height)
+        {
+            List<Vector3D> corners = volumes.Where(volume => volume != null).SelectMany(volume => new[] { volume.Item1, volume.Item2 }).ToList();
+            if (!corners.Any() || width <= 0 || height <= 0)
+            {
+                return;
+            }
+
+            Tuple<Vector3D, Vector3D> box = NorleZo.ThreeDModel.VolumeExtensions.GetVolume(corners);
+            Vector3D size = box.Item2 - box.Item1;
+            double extent = Math.Max(size.X / width, size.Y / height);
+            camera = new Camera(
+                NorleZo.SlimDx.Utilities.VectorConversions.ToVector3((box.Item1 + box.Item2) / 2),
+                extent > 0 ? (float)(0.9 / extent) : 1,
+                (float)width / 2,
+                (float)height / 2,
+                (float)(box.Item1.Z - size.Length - 1));
+            view.OnNext(Unit.Default);
+        }
+
+        private sealed record Camera(SlimDX.Vector3 Center, float Scale, float HalfWidth, float HalfHeight, float NearZ);
     }
 }
 
