@@ -1155,7 +1155,8 @@ namespace NorleZo.SlimDx.Controls
 
         /// <summary>
         /// Fits the box around the volumes (null ones left out) into a view of the given size, with
-        /// a margin; without a volume or a size the camera stays.
+        /// a margin; without a volume or a size the camera stays. The view is announced only when
+        /// the camera changed.
         /// </summary>
         internal void Fit(IEnumerable<Tuple<Vector3D, Vector3D>> volumes, double width, double height)
         {
@@ -1168,13 +1169,17 @@ namespace NorleZo.SlimDx.Controls
             Tuple<Vector3D, Vector3D> box = NorleZo.ThreeDModel.VolumeExtensions.GetVolume(corners);
             Vector3D size = box.Item2 - box.Item1;
             double extent = Math.Max(size.X / width, size.Y / height);
-            camera = new Camera(
+            var fitted = new Camera(
                 NorleZo.SlimDx.Utilities.VectorConversions.ToVector3((box.Item1 + box.Item2) / 2),
                 extent > 0 ? (float)(0.9 / extent) : 1,
                 (float)width / 2,
                 (float)height / 2,
                 (float)(box.Item1.Z - size.Length - 1));
-            view.OnNext(Unit.Default);
+            if (fitted != camera)
+            {
+                camera = fitted;
+                view.OnNext(Unit.Default);
+            }
         }
 
         private sealed record Camera(SlimDX.Vector3 Center, float Scale, float HalfWidth, float HalfHeight, float NearZ);
