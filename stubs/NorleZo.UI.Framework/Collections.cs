@@ -72,12 +72,17 @@ namespace NorleZo.UI.Framework.Collections
     }
 
     /// <summary>
-    /// Binds a list box's selection to a SelectionList's selected items, both ways.
+    /// Binds a list box's selection to a SelectionList's selected items, both ways; a new list
+    /// replaces the previous one.
     /// </summary>
     public static class SelectionListBehavior
     {
         public static readonly DependencyProperty SelectionListProperty = DependencyProperty.RegisterAttached(
             "SelectionList", typeof(IList), typeof(SelectionListBehavior), new PropertyMetadata(null, onSelectionListChanged));
+
+        /// <summary>Removes the handlers that join the list box to its current list.</summary>
+        private static readonly DependencyProperty detachProperty = DependencyProperty.RegisterAttached(
+            "Detach", typeof(Action), typeof(SelectionListBehavior));
 
         public static IList GetSelectionList(DependencyObject element) => (IList)element.GetValue(SelectionListProperty);
 
@@ -85,7 +90,14 @@ namespace NorleZo.UI.Framework.Collections
 
         private static void onSelectionListChanged(DependencyObject element, DependencyPropertyChangedEventArgs e)
         {
-            if (element is not ListBox listBox || e.NewValue == null)
+            if (element is not ListBox listBox)
+            {
+                return;
+            }
+
+            ((Action)listBox.GetValue(detachProperty))?.Invoke();
+            listBox.ClearValue(detachProperty);
+            if (e.NewValue == null)
             {
                 return;
             }
@@ -104,7 +116,7 @@ namespace NorleZo.UI.Framework.Collections
                 syncing = false;
             }
 
-            listBox.SelectionChanged += (_, args) => sync(() =>
+            SelectionChangedEventHandler listBoxChanged = (_, args) => sync(() =>
             {
                 foreach (object item in args.RemovedItems)
                 {
@@ -119,7 +131,7 @@ namespace NorleZo.UI.Framework.Collections
                     }
                 }
             });
-            ((INotifyCollectionChanged)selectedItems).CollectionChanged += (_, _) => sync(() =>
+            NotifyCollectionChangedEventHandler listChanged = (_, _) => sync(() =>
             {
                 listBox.SelectedItems.Clear();
                 foreach (object item in selectedItems)
@@ -127,6 +139,13 @@ namespace NorleZo.UI.Framework.Collections
                     listBox.SelectedItems.Add(item);
                 }
             });
+            listBox.SelectionChanged += listBoxChanged;
+            ((INotifyCollectionChanged)selectedItems).CollectionChanged += listChanged;
+            listBox.SetValue(detachProperty, (Action)(() =>
+            {
+                listBox.SelectionChanged -= listBoxChanged;
+                ((INotifyCollectionChanged)selectedItems).CollectionChanged -= listChanged;
+            }));
         }
     }
 }

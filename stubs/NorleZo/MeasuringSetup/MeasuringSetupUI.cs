@@ -165,7 +165,8 @@ namespace NorleZo.MeasuringSetup.UI.ViewModels
     }
 
     /// <summary>
-    /// A coordinate system as listed and renamed on its property page.
+    /// A coordinate system as listed and renamed on its property page; it follows the
+    /// descriptor's name, also when undo or redo changes it.
     /// </summary>
     public class CoordSystemViewModel : ViewModelBase
     {
@@ -175,6 +176,7 @@ namespace NorleZo.MeasuringSetup.UI.ViewModels
         {
             CoordSystem = descriptor;
             this.undoService = undoService;
+            CoordSystem.NameChanged += onNameChanged;
         }
 
         public CoordinateSystemDescriptor CoordSystem { get; }
@@ -194,9 +196,16 @@ namespace NorleZo.MeasuringSetup.UI.ViewModels
 
                 undoService?.AddAction(new PropertyChangedAction(nameof(CoordinateSystemDescriptor.Name), CoordSystem, CoordSystem.Name, value, "Rename coordinate system"));
                 CoordSystem.Name = value;
-                OnPropertyChanged(nameof(SystemName));
             }
         }
+
+        protected override void OnDispose()
+        {
+            CoordSystem.NameChanged -= onNameChanged;
+            base.OnDispose();
+        }
+
+        private void onNameChanged(object sender, EventArgs e) => OnPropertyChanged(nameof(SystemName));
     }
 }
 

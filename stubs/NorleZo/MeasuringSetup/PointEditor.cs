@@ -1,6 +1,7 @@
 // Stand-in for the measuring setup's point property editor (NorleZo.MeasuringSetup.UI.ViewModels
-// and .Controls); not the real editor: a plain view model that holds what it is given and calls
-// the module's callbacks when its values are edited, and a plain control that shows it.
+// and .Controls); not the real editor: a plain view model that holds what it is given, calls the
+// module's callbacks and records on the given undo service when its values are edited, and a
+// plain control that shows it.
 using System;
 using System.Collections.Generic;
 using System.Collections.ObjectModel;
@@ -16,6 +17,7 @@ using NorleZo.ApplicationFramework.Undo;
 using NorleZo.Fundamentals.CoordinateSystem;
 using NorleZo.MeasuringSetup.Sensors;
 using NorleZo.MeasuringSetup.UI.Model.PointProperties;
+using NorleZo.MeasuringSetup.UI.Properties;
 using NorleZo.MeasuringSetup.UI.ViewModels;
 using NorleZo.UI.Framework.Infrastructure;
 
@@ -34,6 +36,7 @@ namespace NorleZo.MeasuringSetup.UI.ViewModels
         private readonly IUndoService undoService;
         private readonly CompositeDisposable subscriptions = new CompositeDisposable();
         private Vector3D? selectedSensorDirection;
+        private bool refreshing;
 
         public MeasurablePointsViewModel(
             IEnumerable<MeasurablePoint> measurablePoints,
@@ -58,7 +61,7 @@ namespace NorleZo.MeasuringSetup.UI.ViewModels
             this.undoService = undoService;
             CoordSystemDescriptors = new ObservableCollection<CoordinateSystemDescriptor>(initialCoordSystemDescriptors ?? Enumerable.Empty<CoordinateSystemDescriptor>());
             Groups = new ObservableCollection<MeasGroup>(initialGroups ?? Enumerable.Empty<MeasGroup>());
-            SetDefaultPositionCommand = new RelayCommand(setDefaultPosition, () => actionForCurrentDefaultPointPosition != null && points.Count > 0);
+            SetDefaultPositionCommand = new RelayCommand(() => setDefaultPosition(points, MeasuringSetupUI_Strings.Descr_Undo_MeasPoint_PositionChanged), () => actionForCurrentDefaultPointPosition != null && points.Count > 0);
             ShowInFileViewerCommand = new RelayCommand(() => showInFileViewerAction(null), () => showInFileViewerAction != null);
 
             // Any attribute change of a point (also by undo) refreshes every shown value.
@@ -88,50 +91,86 @@ namespace NorleZo.MeasuringSetup.UI.ViewModels
             }
         }
 
+        /// <summary>Setting it renames the points; recorded for undo.</summary>
         public string Name
         {
             get => common(point => point.GetName());
             set
             {
-                points.ForEach(point => point.AttributeStorage.SetAttribute(new Name(value)));
+                edit("Rename measurement point", point => point.GetName(), (point, name) => setOrRemove(point, name, new Name(name)), value);
                 OnPropertyChanged(nameof(Name));
             }
         }
 
         public ObservableCollection<CoordinateSystemDescriptor> CoordSystemDescriptors { get; }
 
+        /// <summary>Setting it gives the points this coordinate system; recorded for undo.</summary>
         public CoordinateSystemDescriptor SelectedCoordSystemDescriptor
         {
             get => common(point => point.CoordSystemDescriptor);
             set
             {
-                points.ForEach(point => point.CoordSystemDescriptor = value);
+                edit("Change coordinate system of measurement point", point => point.CoordSystemDescriptor, (point, descriptor) => point.CoordSystemDescriptor = descriptor, value);
                 OnPropertyChanged(nameof(SelectedCoordSystemDescriptor));
             }
         }
 
         public ObservableCollection<MeasGroup> Groups { get; }
 
-        /// <summary>Null removes the points' group.</summary>
+        /// <summary>Null removes the points' group; recorded for undo.</summary>
         public MeasGroup SelectedGroup
         {
             get => common(point => point.GetGroup() as MeasGroup);
             set
             {
-                foreach (MeasurablePoint point in points)
-                {
-                    if (value == null)
-                    {
-                        point.AttributeStorage.RemoveAttribute<Group>();
-                    }
-                    else
-                    {
-                        point.AttributeStorage.SetAttribute(new Group(value));
-                    }
-                }
-
+                edit("Change group of measurement point", point => point.GetGroup(), (point, group) => setOrRemove(point, group, new Group(group)), value);
                 OnPropertyChanged(nameof(SelectedGroup));
             }
+        }
+
+        /// <summary>
+        /// Switching it on gives the points without a position the module's default position
+        /// (recorded for undo); switching it off removes the positions, which the module records
+        /// together with the lines it drops.
+        /// </summary>
+        public bool? HasPosition
+        {
+            get => common(point => (bool?)point.HasPosition());
+            set
+            {
+                if (value == true)
+                {
+                    setDefaultPosition(points.Where(point => !point.HasPosition()), MeasuringSetupUI_Strings.Descr_Undo_MeasPoint_HasPositionEnbaled);
+                }
+                else if (value == false)
+                {
+                    points.ForEach(point => point.AttributeStorage.RemoveAttribute<Position>());
+                }
+
+                OnPropertyChanged(nameof(HasPosition));
+            }
+        }
+
+        /// <summary>The position can be typed for a single point that has one.</summary>
+        public bool IsPositionEditable => IsSinglePoint && points[0].HasPosition();
+
+        /// <summary>The coordinates of a single point in metres; setting one moves it, recorded for undo.</summary>
+        public double? X
+        {
+            get => IsPositionEditable ? points[0].GetPosition().X : null;
+            set => move(value, position => new Vector3D(value.Value, position.Y, position.Z));
+        }
+
+        public double? Y
+        {
+            get => IsPositionEditable ? points[0].GetPosition().Y : null;
+            set => move(value, position => new Vector3D(position.X, value.Value, position.Z));
+        }
+
+        public double? Z
+        {
+            get => IsPositionEditable ? points[0].GetPosition().Z : null;
+            set => move(value, position => new Vector3D(position.X, position.Y, value.Value));
         }
 
         /// <summary>Gives the points the module's default position; recorded for undo.</summary>
@@ -167,12 +206,20 @@ namespace NorleZo.MeasuringSetup.UI.ViewModels
             return values.Count == 1 ? values[0] : default;
         }
 
-        /// <summary>The module may announce changes from a worker thread; the lists change on this one.</summary>
+        /// <summary>
+        /// The module may announce changes from a worker thread; the lists change on this one. While
+        /// they change, the selections the controls write back are not edits and are ignored.
+        /// </summary>
         private void subscribe<T>(IObservable<T> source, Action<T> onNext)
         {
             if (source != null)
             {
-                subscriptions.Add(source.ObserveOnDispatcher().Subscribe(onNext));
+                subscriptions.Add(source.ObserveOnDispatcher().Subscribe(value =>
+                {
+                    refreshing = true;
+                    onNext(value);
+                    refreshing = false;
+                }));
             }
         }
 
@@ -192,15 +239,89 @@ namespace NorleZo.MeasuringSetup.UI.ViewModels
             OnPropertyChanged(selectedPropertyName);
         }
 
-        private void setDefaultPosition()
+        private void setDefaultPosition(IEnumerable<MeasurablePoint> targets, string undoName)
         {
-            Vector3D position = actionForCurrentDefaultPointPosition();
-            foreach (MeasurablePoint point in points)
+            if (actionForCurrentDefaultPointPosition == null)
             {
-                Vector3D? oldPosition = point.HasPosition() ? point.GetPosition() : null;
-                undoService?.AddAction(new PositionChangedAction(point, oldPosition, position));
-                point.AttributeStorage.SetAttribute(new Position(position));
+                return;
             }
+
+            Vector3D position = actionForCurrentDefaultPointPosition();
+            record(undoName, targets.Select(point => new PositionChangedAction(point, point.HasPosition() ? point.GetPosition() : null, position)));
+        }
+
+        private void move(double? coordinate, Func<Vector3D, Vector3D> moved)
+        {
+            if (!IsPositionEditable || !coordinate.HasValue)
+            {
+                return;
+            }
+
+            Vector3D oldPosition = points[0].GetPosition();
+            Vector3D newPosition = moved(oldPosition);
+            if (newPosition != oldPosition)
+            {
+                var action = new PositionChangedAction(points[0], oldPosition, newPosition);
+                action.Do();
+                undoService?.AddAction(action);
+            }
+        }
+
+        /// <summary>Gives the value to each point that has another one, as one undo step.</summary>
+        private void edit<T>(string undoName, Func<MeasurablePoint, T> get, Action<MeasurablePoint, T> set, T value)
+        {
+            if (!refreshing)
+            {
+                record(undoName, points.Where(point => !Equals(get(point), value)).Select(point => new ValueChangedAction<T>(point, get(point), value, set)));
+            }
+        }
+
+        private static void setOrRemove<T>(MeasurablePoint point, object value, T attribute)
+        {
+            if (value == null)
+            {
+                point.AttributeStorage.RemoveAttribute<T>();
+            }
+            else
+            {
+                point.AttributeStorage.SetAttribute(attribute);
+            }
+        }
+
+        private void record(string undoName, IEnumerable<IUndoableAction> actions)
+        {
+            List<IUndoableAction> actionList = actions.ToList();
+            if (actionList.Count == 0)
+            {
+                return;
+            }
+
+            var step = new TransactionalAction(undoName, actionList, true);
+            step.Do();
+            undoService?.AddAction(step);
+        }
+
+        /// <summary>Sets one value of a point and back.</summary>
+        private sealed class ValueChangedAction<T> : IUndoableAction
+        {
+            private readonly MeasurablePoint point;
+            private readonly T oldValue;
+            private readonly T newValue;
+            private readonly Action<MeasurablePoint, T> set;
+
+            public ValueChangedAction(MeasurablePoint point, T oldValue, T newValue, Action<MeasurablePoint, T> set)
+            {
+                this.point = point;
+                this.oldValue = oldValue;
+                this.newValue = newValue;
+                this.set = set;
+            }
+
+            public string Name => string.Empty;
+
+            public void Do() => set(point, newValue);
+
+            public void Undo() => set(point, oldValue);
         }
     }
 }
@@ -223,12 +344,18 @@ namespace NorleZo.MeasuringSetup.UI.Controls
             directions.SetBinding(ItemsControl.ItemsSourceProperty, nameof(MeasurablePointsViewModel.SensorDirections));
             directions.SetBinding(Selector.SelectedItemProperty, nameof(MeasurablePointsViewModel.SelectedSensorDirection));
             directions.SetBinding(IsEnabledProperty, nameof(MeasurablePointsViewModel.SensorDirectionsEnabled));
+            var hasPosition = new CheckBox { Content = "Has position" };
+            hasPosition.SetBinding(ToggleButton.IsCheckedProperty, nameof(MeasurablePointsViewModel.HasPosition));
 
             var panel = new StackPanel { Margin = new Thickness(4) };
             add(panel, "Number", numberBox);
             add(panel, "Name", nameBox);
             add(panel, "Coordinate system", comboBox(nameof(MeasurablePointsViewModel.CoordSystemDescriptors), nameof(MeasurablePointsViewModel.SelectedCoordSystemDescriptor)));
             add(panel, "Group", comboBox(nameof(MeasurablePointsViewModel.Groups), nameof(MeasurablePointsViewModel.SelectedGroup)));
+            add(panel, "Position", hasPosition);
+            add(panel, "X", coordinateBox(nameof(MeasurablePointsViewModel.X)));
+            add(panel, "Y", coordinateBox(nameof(MeasurablePointsViewModel.Y)));
+            add(panel, "Z", coordinateBox(nameof(MeasurablePointsViewModel.Z)));
             add(panel, "Sensor directions", directions);
             add(panel, null, button("Set default position", nameof(MeasurablePointsViewModel.SetDefaultPositionCommand)));
             add(panel, null, button("Show in file viewer", nameof(MeasurablePointsViewModel.ShowInFileViewerCommand)));
@@ -254,6 +381,14 @@ namespace NorleZo.MeasuringSetup.UI.Controls
             comboBox.SetBinding(ItemsControl.ItemsSourceProperty, itemsPath);
             comboBox.SetBinding(Selector.SelectedItemProperty, selectedPath);
             return comboBox;
+        }
+
+        private static TextBox coordinateBox(string path)
+        {
+            var textBox = new TextBox();
+            textBox.SetBinding(TextBox.TextProperty, path);
+            textBox.SetBinding(IsEnabledProperty, nameof(MeasurablePointsViewModel.IsPositionEditable));
+            return textBox;
         }
 
         private static Button button(string text, string commandPath)

@@ -44,8 +44,15 @@ namespace NorleZo.MeasuringSetup.Sensors
 
         public AttributeStorage AttributeStorage { get; }
 
-        /// <summary>The coordinate system the point is measured in; null for none.</summary>
-        public CoordinateSystemDescriptor CoordSystemDescriptor { get; set; }
+        /// <summary>
+        /// The coordinate system the point is measured in; null for none. It is held in the
+        /// storage, so setting it is announced like any other attribute change.
+        /// </summary>
+        public CoordinateSystemDescriptor CoordSystemDescriptor
+        {
+            get => AttributeStorage.GetAttribute<CoordSystem>()?.Value;
+            set => AttributeStorage.SetAttribute(new CoordSystem(value));
+        }
 
         public XElement ToXml(object context)
         {
@@ -195,6 +202,22 @@ namespace NorleZo.MeasuringSetup.Sensors
         public IMeasGroup Value { get; }
 
         internal override XElement ToXml() => new XElement(nameof(Group), (Value as MeasGroup)?.Id ?? Value.Name);
+    }
+
+    /// <summary>
+    /// The coordinate system of a point. The library file and the clipboard write a point's
+    /// coordinate system beside the point, so it writes nothing of its own.
+    /// </summary>
+    internal sealed class CoordSystem : PointAttribute
+    {
+        public CoordSystem(CoordinateSystemDescriptor value)
+        {
+            Value = value;
+        }
+
+        public CoordinateSystemDescriptor Value { get; }
+
+        internal override XElement ToXml() => null;
     }
 
     /// <summary>The local coordinate system of a point's sensor, as a 4x4 matrix.</summary>
