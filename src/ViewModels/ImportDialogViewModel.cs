@@ -411,7 +411,7 @@ namespace NorleZo.ArtemiSuite.MeasurementPointLibrary.ViewModels
 		private void openExcel( )
 		{
 			if ( importManager.ModelImportFileType == ModelImportFileType.Excel )
-				Process.Start( importManager.FilePath );
+				Process.Start( new ProcessStartInfo( importManager.FilePath ) { UseShellExecute = true } );
 		}
 		#endregion
 

@@ -6,6 +6,7 @@ using System.Collections.Specialized;
 using System.Linq;
 using System.Windows;
 using System.Windows.Controls;
+using System.Windows.Controls.Primitives;
 using System.Windows.Data;
 using System.Windows.Input;
 using NorleZo.ApplicationFramework;
@@ -30,7 +31,8 @@ namespace NorleZo.ApplicationFramework.UI.Wpf
     }
 
     /// <summary>
-    /// Shows RootItem and the items below it through row view models chosen by item type.
+    /// Shows RootItem and the items below it through row view models chosen by item type. A row
+    /// whose view model has a settable IsVisible gets a check box for it.
     /// </summary>
     public class ItemTreeView : TreeView
     {
@@ -217,7 +219,17 @@ namespace NorleZo.ApplicationFramework.UI.Wpf
                     text.Text = item.ToString();
                 }
 
-                Header = text;
+                if (DataContext?.GetType().GetProperty("IsVisible")?.CanWrite == true)
+                {
+                    var check = new CheckBox { Margin = new Thickness(0, 0, 4, 0), VerticalAlignment = VerticalAlignment.Center };
+                    check.SetBinding(ToggleButton.IsCheckedProperty, new Binding("IsVisible"));
+                    Header = new StackPanel { Orientation = Orientation.Horizontal, Children = { check, text } };
+                }
+                else
+                {
+                    Header = text;
+                }
+
                 tree.rows[item] = this;
                 observedChildren = item.Children() as INotifyCollectionChanged;
                 if (observedChildren != null)

@@ -1,7 +1,8 @@
 // Stand-in for the measurement-point-library import and export (NorleZo.MeasurementPointLibrary
 // .MeasurementPointImport, .ThreeDModelImport and its .MeScope and .Excel parts). Not the real
-// library: it reads ASCII STL, UFF node and trace-line data sets and Excel point lists, and writes
-// ASCII STL; other CAD formats and the ME'scope link are not available here.
+// library: it reads ASCII STL, UFF node and trace-line data sets and Excel point lists (as a model
+// or as points), and writes ASCII STL; other CAD formats and the ME'scope link are not available
+// here.
 using System;
 using System.Collections.Generic;
 using System.Globalization;
@@ -22,7 +23,7 @@ using Group = NorleZo.MeasuringSetup.Sensors.Group;
 namespace NorleZo.MeasurementPointLibrary.MeasurementPointImport
 {
     /// <summary>
-    /// Reads measurement points and their trace lines from a file (here: UFF only).
+    /// Reads measurement points and their trace lines from a file (here: UFF and Excel workbooks).
     /// </summary>
     public class MeasurementPointImporter
     {
@@ -32,6 +33,11 @@ namespace NorleZo.MeasurementPointLibrary.MeasurementPointImport
         /// </summary>
         public (IEnumerable<IMeasurablePoint> points, ThreeDSkeleton skeleton)? Import(string filePath, Unit inputLengthUnit, int structureIndex)
         {
+            if (filePath.IsValidFile(FileTypes.ExcelWorkbook))
+            {
+                return importWorkbook(filePath, inputLengthUnit);
+            }
+
             if (!filePath.IsValidFile(FileTypes.Uff))
             {
                 throw new NotSupportedException($"Measurement points cannot be read from {Path.GetExtension(filePath)} files here.");
@@ -40,6 +46,26 @@ namespace NorleZo.MeasurementPointLibrary.MeasurementPointImport
             ThreeDSkeleton skeleton = ThreeDSkeleton.ExtractFromThreeDModel(
                 ThreeDModelImport.ModelImporter.Import(filePath, inputLengthUnit, structureIndex, CancellationToken.None));
             return (skeleton?.MeasurablePoints ?? Enumerable.Empty<IMeasurablePoint>(), skeleton);
+        }
+
+        /// <summary>
+        /// The rows of the workbook, read as the model import reads them: the points without
+        /// position first, then those of the skeleton of the positioned rows (grouped by structure).
+        /// </summary>
+        private static (IEnumerable<IMeasurablePoint> points, ThreeDSkeleton skeleton) importWorkbook(string filePath, Unit inputLengthUnit)
+        {
+            var points = new List<IMeasurablePoint>();
+            ThreeDSkeleton skeleton = null;
+            new ThreeDModelImport.Excel.ExcelWatcher((structures, pointsWithoutPosition) =>
+            {
+                points.AddRange(pointsWithoutPosition);
+                if (structures.Count > 0)
+                {
+                    skeleton = ThreeDSkeleton.ExtractFromThreeDModel(ThreeDModel.ThreeDModel.Create(structures, Path.GetFileNameWithoutExtension(filePath)));
+                    points.AddRange(skeleton.MeasurablePoints);
+                }
+            }, filePath, inputLengthUnit.ModelUnitScaling() ?? 1.0).ReadFile();
+            return (points, skeleton);
         }
     }
 }
@@ -79,8 +105,10 @@ namespace NorleZo.MeasurementPointLibrary.ThreeDModelImport
         }
 
         /// <summary>
-        /// Writes the structures of the tree (only the visible ones when onlyVisible is set) as
-        /// ASCII STL and returns true; returns false for JT, IGES and STEP, which need a CAD system.
+        /// Writes the structures of the tree that have triangles (only the visible ones when
+        /// onlyVisible is set) as ASCII STL and returns true; returns false and writes nothing
+        /// when there is no triangle (a model of measurement nodes only), and for JT, IGES and
+        /// STEP, which need a CAD system.
         /// </summary>
         public static bool TryExport(string filePath, ModelTreeItem rootItem, CancellationToken cancellationToken, bool onlyVisible)
         {
@@ -90,9 +118,15 @@ namespace NorleZo.MeasurementPointLibrary.ThreeDModelImport
             }
 
             IEnumerable<ModelStructure> structures = onlyVisible ? rootItem.GetVisibleModelStructures() : rootItem.GetModelStructures();
+            List<ModelStructure> withTriangles = structures.Where(structure => structure.ModelTriangles.Count > 0).ToList();
+            if (withTriangles.Count == 0)
+            {
+                return false;
+            }
+
             using (var writer = new StreamWriter(filePath))
             {
-                foreach (ModelStructure structure in structures.Where(structure => structure.ModelTriangles.Count > 0))
+                foreach (ModelStructure structure in withTriangles)
                 {
                     writer.WriteLine("solid " + structure.Name);
                     foreach (ModelTriangle triangle in structure.ModelTriangles)

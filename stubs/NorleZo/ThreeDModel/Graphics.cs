@@ -213,15 +213,17 @@ namespace NorleZo.ThreeDModel.UI
         private readonly ObservableCollection<MenuEntry> menuEntries = new ObservableCollection<MenuEntry>();
         private readonly Dispatcher dispatcher = Dispatcher.CurrentDispatcher;
 
-        public ContextMenuViewModel()
+        /// <summary>The visibility manager follows the data sources (null for none).</summary>
+        public ContextMenuViewModel(ThreeDDataSources dataSources)
         {
             MenuEntries = new ReadOnlyObservableCollection<MenuEntry>(menuEntries);
+            VisibilityManagerViewModel = new VisibilityManagerViewModel(dataSources);
         }
 
         /// <summary>The entries, shown by ThreeDGraphicControl.</summary>
         public ReadOnlyObservableCollection<MenuEntry> MenuEntries { get; }
 
-        public VisibilityManagerViewModel VisibilityManagerViewModel { get; } = new VisibilityManagerViewModel();
+        public VisibilityManagerViewModel VisibilityManagerViewModel { get; }
 
         /// <summary>Inserts the entry after those of lower or equal order; an entry already there is left alone.</summary>
         public void AddMenuEntry(MenuEntry entry) => dispatcher.Invoke(() =>
@@ -259,7 +261,11 @@ namespace NorleZo.ThreeDModel.UI
         /// <summary>The graphic shown; it stays owned by the caller.</summary>
         public IThreeDGraphic Graphic { get; }
 
-        public ContextMenuViewModel ContextMenuViewModel { get; } = new ContextMenuViewModel();
+        /// <summary>
+        /// Made on first use, which takes the menu's dispatcher from that thread; its visibility
+        /// manager follows the data sources of a graphic that has them.
+        /// </summary>
+        public ContextMenuViewModel ContextMenuViewModel => field ??= new ContextMenuViewModel((Graphic as IThreeDDataSourcesProvider)?.DataSources);
 
         public bool IsContextMenuEnabled
         {

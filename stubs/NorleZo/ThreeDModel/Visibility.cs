@@ -9,6 +9,7 @@ using System.Reactive.Linq;
 using System.Reactive.Subjects;
 using NorleZo.ApplicationFramework;
 using NorleZo.MeasuringSetup.Sensors;
+using NorleZo.ThreeDModel.SDK.UI;
 
 namespace NorleZo.ThreeDModel.UI
 {
@@ -17,14 +18,31 @@ namespace NorleZo.ThreeDModel.UI
     /// </summary>
     public class VisibilityItemBase : IComposite
     {
-        public VisibilityItemBase(string name)
+        private readonly Action<bool> visibilityChanged;
+        private bool isVisible;
+
+        /// <summary>A changed visibility is handed to visibilityChanged.</summary>
+        public VisibilityItemBase(string name, bool isVisible, Action<bool> visibilityChanged)
         {
             Name = name;
+            this.isVisible = isVisible;
+            this.visibilityChanged = visibilityChanged;
         }
 
         public string Name { get; }
 
-        public bool IsVisible { get; set; } = true;
+        public bool IsVisible
+        {
+            get => isVisible;
+            set
+            {
+                if (isVisible != value)
+                {
+                    isVisible = value;
+                    visibilityChanged(value);
+                }
+            }
+        }
 
         public ObservableCollection<VisibilityItemBase> Children { get; } = new ObservableCollection<VisibilityItemBase>();
 
@@ -57,21 +75,41 @@ namespace NorleZo.ThreeDModel.UI
     /// </summary>
     public sealed class VisibilityTreeViewModel : IDisposable
     {
+        /// <summary>The roots of the model trees in which a visibility item changed a visibility.</summary>
+        private static readonly Subject<ItemBase> changedTrees = new Subject<ItemBase>();
+
         private readonly ModelTreeItem rootItem;
-        private readonly Subject<Unit> visibilityChanged = new Subject<Unit>();
+        private readonly Subject<Unit> disposed = new Subject<Unit>();
 
         public VisibilityTreeViewModel(ModelTreeItem rootItem)
         {
             this.rootItem = rootItem;
         }
 
-        /// <summary>Emits when a visibility is changed in the tree; this stand-in shows no tree, so it never does.</summary>
-        public IObservable<Unit> VisibilityObservable => visibilityChanged.AsObservable();
+        /// <summary>Emits when a visibility item changes a visibility in this tree, until disposed.</summary>
+        public IObservable<Unit> VisibilityObservable => changedTrees.Where(root => root == rootItem).Select(_ => Unit.Default).TakeUntil(disposed);
 
         /// <summary>The items that are visible together with all their ancestors.</summary>
         public IEnumerable<ItemBase> VisibleItems => visibleItems(rootItem);
 
-        public void Dispose() => visibilityChanged.OnCompleted();
+        public void Dispose()
+        {
+            disposed.OnNext(Unit.Default);
+            disposed.OnCompleted();
+        }
+
+        /// <summary>Shows or hides the item and tells the view models of its tree.</summary>
+        internal static void SetVisible(ModelTreeItem item, bool isVisible)
+        {
+            item.IsVisible = isVisible;
+            ItemBase root = item;
+            while (root.Parent != null)
+            {
+                root = root.Parent;
+            }
+
+            changedTrees.OnNext(root);
+        }
 
         private static IEnumerable<ItemBase> visibleItems(ModelTreeItem item)
         {
@@ -82,48 +120,82 @@ namespace NorleZo.ThreeDModel.UI
     }
 
     /// <summary>
-    /// The visibility of the measurement groups; in this stand-in every group is visible.
+    /// The visibility of what a graphic shows: the tree of its model (slot 0) and the groups of
+    /// its skeleton's points (slot 1), each rebuilt when its slot is set.
     /// </summary>
     public sealed class VisibilityManagerViewModel
     {
-        /// <summary>A collection that contains every group.</summary>
-        public IEnumerable<IMeasGroup> VisibleGroups { get; } = new AllGroups();
+        private readonly Subject<Unit> visibilityChanged = new Subject<Unit>();
+        private List<(IMeasGroup group, VisibilityItemBase item)> groupItems = new List<(IMeasGroup, VisibilityItemBase)>();
 
-        /// <summary>Never emits: nothing changes a visibility here.</summary>
-        public IObservable<Unit> VisibilityObservable => Observable.Never<Unit>();
-
-        public bool HasModelGroups => false;
-
-        public bool HasUserDefinedGroups => false;
-
-        public VisibilityItemBase ModelGroupsRootItem => null;
-
-        public VisibilityItemBase UserDefinedGroupsRootItem => null;
-
-        /// <summary>
-        /// Empty when enumerated, but Contains is true for every group.
-        /// </summary>
-        private sealed class AllGroups : ICollection<IMeasGroup>
+        /// <summary>Follows the data sources; without any (null) it shows nothing.</summary>
+        public VisibilityManagerViewModel(ThreeDDataSources dataSources)
         {
-            public int Count => 0;
-
-            public bool IsReadOnly => true;
-
-            public bool Contains(IMeasGroup item) => true;
-
-            public void CopyTo(IMeasGroup[] array, int arrayIndex)
+            if (dataSources == null)
             {
+                return;
             }
 
-            public IEnumerator<IMeasGroup> GetEnumerator() => Enumerable.Empty<IMeasGroup>().GetEnumerator();
-
-            System.Collections.IEnumerator System.Collections.IEnumerable.GetEnumerator() => GetEnumerator();
-
-            public void Add(IMeasGroup item) => throw new NotSupportedException();
-
-            public void Clear() => throw new NotSupportedException();
-
-            public bool Remove(IMeasGroup item) => throw new NotSupportedException();
+            dataSources.SlotChanged.Subscribe(slot => update(slot, dataSources.Slots));
+            var slots = dataSources.Slots;
+            foreach (int slot in slots.Keys)
+            {
+                update(slot, slots);
+            }
         }
+
+        /// <summary>The groups whose item and the groups' root are ticked.</summary>
+        public IEnumerable<IMeasGroup> VisibleGroups => groupItems
+            .Where(entry => UserDefinedGroupsRootItem?.IsVisible == true && entry.item.IsVisible)
+            .Select(entry => entry.group)
+            .ToList();
+
+        /// <summary>Emits when an item is ticked or unticked and when a slot is set.</summary>
+        public IObservable<Unit> VisibilityObservable => visibilityChanged.AsObservable();
+
+        public bool HasModelGroups => ModelGroupsRootItem != null;
+
+        public bool HasUserDefinedGroups => UserDefinedGroupsRootItem != null;
+
+        /// <summary>The model's tree; each item shows and hides its model tree item.</summary>
+        public VisibilityItemBase ModelGroupsRootItem { get; private set; }
+
+        /// <summary>One item per group of the skeleton's points; null without points.</summary>
+        public VisibilityItemBase UserDefinedGroupsRootItem { get; private set; }
+
+        private void update(int slot, IReadOnlyDictionary<int, (IThreeDDataSource source, IThreeDDataConfig config)> slots)
+        {
+            IThreeDDataSource source = slots.TryGetValue(slot, out var entry) ? entry.source : null;
+            if (slot == ThreeDDataSourceType.ThreeDModel)
+            {
+                ModelGroupsRootItem = source is ThreeDModel model ? createModelItem(model.RootItem) : null;
+            }
+            else if (slot == ThreeDDataSourceType.RegularMeasurement)
+            {
+                List<IMeasGroup> groups = (source as ThreeDSkeleton)?.MeasurablePoints.Select(point => point.Group()).Distinct().ToList() ?? new List<IMeasGroup>();
+                groupItems = groups.Select(group => (group, new VisibilityItemBase(group.Name, true, onVisibilityChanged))).ToList();
+                UserDefinedGroupsRootItem = groups.Count == 0 ? null : new VisibilityItemBase("Groups", true, onVisibilityChanged);
+                groupItems.ForEach(groupItem => UserDefinedGroupsRootItem.Children.Add(groupItem.item));
+            }
+
+            visibilityChanged.OnNext(Unit.Default);
+        }
+
+        private VisibilityItemBase createModelItem(ModelTreeItem modelItem)
+        {
+            var item = new VisibilityItemBase(modelItem.DisplayName, modelItem.IsVisible, isVisible =>
+            {
+                VisibilityTreeViewModel.SetVisible(modelItem, isVisible);
+                onVisibilityChanged(isVisible);
+            });
+            foreach (ModelTreeItem child in modelItem.Children.OfType<ModelTreeItem>())
+            {
+                item.Children.Add(createModelItem(child));
+            }
+
+            return item;
+        }
+
+        private void onVisibilityChanged(bool isVisible) => visibilityChanged.OnNext(Unit.Default);
     }
 }
