@@ -258,16 +258,14 @@ namespace NorleZo.ThreeDModel.UI
         {
             Graphic = graphic;
             isContextMenuEnabled = showContextMenu;
+            ContextMenuViewModel = new ContextMenuViewModel((graphic as IThreeDDataSourcesProvider)?.DataSources);
         }
 
         /// <summary>The graphic shown; it stays owned by the caller.</summary>
         public IThreeDGraphic Graphic { get; }
 
-        /// <summary>
-        /// Made on first use, which takes the menu's dispatcher from that thread; its visibility
-        /// manager follows the data sources of a graphic that has them.
-        /// </summary>
-        public ContextMenuViewModel ContextMenuViewModel => field ??= new ContextMenuViewModel((Graphic as IThreeDDataSourcesProvider)?.DataSources);
+        /// <summary>Its visibility manager follows the data sources of a graphic that has them.</summary>
+        public ContextMenuViewModel ContextMenuViewModel { get; }
 
         public bool IsContextMenuEnabled
         {
