@@ -19,7 +19,7 @@ namespace NorleZo.ArtemiSuite.MeasurementPointLibrary.Properties {
     [global::System.CodeDom.Compiler.GeneratedCodeAttribute("Microsoft.Build.Tasks.StronglyTypedResourceBuilder", "15.1.0.0")]
     [global::System.Diagnostics.DebuggerNonUserCodeAttribute()]
     [global::System.Runtime.CompilerServices.CompilerGeneratedAttribute()]
-    internal class MeasurementPointLibrary_Module_Strings {
+    public class MeasurementPointLibrary_Module_Strings {
         
         private static global::System.Resources.ResourceManager resourceMan;
         
@@ -33,7 +33,7 @@ namespace NorleZo.ArtemiSuite.MeasurementPointLibrary.Properties {
         ///   Returns the cached ResourceManager instance used by this class.
         /// </summary>
         [global::System.ComponentModel.EditorBrowsableAttribute(global::System.ComponentModel.EditorBrowsableState.Advanced)]
-        internal static global::System.Resources.ResourceManager ResourceManager {
+        public static global::System.Resources.ResourceManager ResourceManager {
             get {
                 if (object.ReferenceEquals(resourceMan, null)) {
                     global::System.Resources.ResourceManager temp = new global::System.Resources.ResourceManager(("NorleZo.ArtemiSuite.MeasurementPointLibrary.Properties.MeasurementPointLibrary_Mo" +
@@ -49,7 +49,7 @@ namespace NorleZo.ArtemiSuite.MeasurementPointLibrary.Properties {
         ///   resource lookups using this strongly typed resource class.
         /// </summary>
         [global::System.ComponentModel.EditorBrowsableAttribute(global::System.ComponentModel.EditorBrowsableState.Advanced)]
-        internal static global::System.Globalization.CultureInfo Culture {
+        public static global::System.Globalization.CultureInfo Culture {
             get {
                 return resourceCulture;
             }
@@ -61,7 +61,7 @@ namespace NorleZo.ArtemiSuite.MeasurementPointLibrary.Properties {
         /// <summary>
         ///   Looks up a localized string similar to Delete 3D Model.
         /// </summary>
-        internal static string Cmd_DeleteModel {
+        public static string Cmd_DeleteModel {
             get {
                 return ResourceManager.GetString("Cmd_DeleteModel", resourceCulture);
             }
@@ -70,7 +70,7 @@ namespace NorleZo.ArtemiSuite.MeasurementPointLibrary.Properties {
         /// <summary>
         ///   Looks up a localized string similar to Export 3D Model....
         /// </summary>
-        internal static string Cmd_ExportModel {
+        public static string Cmd_ExportModel {
             get {
                 return ResourceManager.GetString("Cmd_ExportModel", resourceCulture);
             }
@@ -79,7 +79,7 @@ namespace NorleZo.ArtemiSuite.MeasurementPointLibrary.Properties {
         /// <summary>
         ///   Looks up a localized string similar to Import....
         /// </summary>
-        internal static string Cmd_Import {
+        public static string Cmd_Import {
             get {
                 return ResourceManager.GetString("Cmd_Import", resourceCulture);
             }
@@ -88,7 +88,7 @@ namespace NorleZo.ArtemiSuite.MeasurementPointLibrary.Properties {
         /// <summary>
         ///   Looks up a localized string similar to Delete the selected points and lines.
         /// </summary>
-        internal static string Descr_HelpEntry_DeleteSelectedPoints {
+        public static string Descr_HelpEntry_DeleteSelectedPoints {
             get {
                 return ResourceManager.GetString("Descr_HelpEntry_DeleteSelectedPoints", resourceCulture);
             }
@@ -97,7 +97,7 @@ namespace NorleZo.ArtemiSuite.MeasurementPointLibrary.Properties {
         /// <summary>
         ///   Looks up a localized string similar to Change the point labels shown.
         /// </summary>
-        internal static string Descr_HelpEntry_ShowLabels {
+        public static string Descr_HelpEntry_ShowLabels {
             get {
                 return ResourceManager.GetString("Descr_HelpEntry_ShowLabels", resourceCulture);
             }
@@ -106,7 +106,7 @@ namespace NorleZo.ArtemiSuite.MeasurementPointLibrary.Properties {
         /// <summary>
         ///   Looks up a localized string similar to Switch snapping to model vertices and edges on or off.
         /// </summary>
-        internal static string Descr_HelpEntry_ToggleSnapping {
+        public static string Descr_HelpEntry_ToggleSnapping {
             get {
                 return ResourceManager.GetString("Descr_HelpEntry_ToggleSnapping", resourceCulture);
             }
@@ -115,7 +115,7 @@ namespace NorleZo.ArtemiSuite.MeasurementPointLibrary.Properties {
         /// <summary>
         ///   Looks up a localized string similar to Clear the selection.
         /// </summary>
-        internal static string Descr_HelpEntry_UnselectSelection {
+        public static string Descr_HelpEntry_UnselectSelection {
             get {
                 return ResourceManager.GetString("Descr_HelpEntry_UnselectSelection", resourceCulture);
             }
@@ -124,7 +124,7 @@ namespace NorleZo.ArtemiSuite.MeasurementPointLibrary.Properties {
         /// <summary>
         ///   Looks up a localized string similar to This reduction level is not available for the current model..
         /// </summary>
-        internal static string Descr_ToolTip_ResamplingFactorDisabled {
+        public static string Descr_ToolTip_ResamplingFactorDisabled {
             get {
                 return ResourceManager.GetString("Descr_ToolTip_ResamplingFactorDisabled", resourceCulture);
             }
@@ -133,7 +133,7 @@ namespace NorleZo.ArtemiSuite.MeasurementPointLibrary.Properties {
         /// <summary>
         ///   Looks up a localized string similar to Add coordinate system.
         /// </summary>
-        internal static string Descr_Undo_CoordinateSystemDescriptorAdded {
+        public static string Descr_Undo_CoordinateSystemDescriptorAdded {
             get {
                 return ResourceManager.GetString("Descr_Undo_CoordinateSystemDescriptorAdded", resourceCulture);
             }
@@ -142,7 +142,7 @@ namespace NorleZo.ArtemiSuite.MeasurementPointLibrary.Properties {
         /// <summary>
         ///   Looks up a localized string similar to Delete coordinate system.
         /// </summary>
-        internal static string Descr_Undo_CoordinateSystemDescriptorDeleted {
+        public static string Descr_Undo_CoordinateSystemDescriptorDeleted {
             get {
                 return ResourceManager.GetString("Descr_Undo_CoordinateSystemDescriptorDeleted", resourceCulture);
             }
@@ -151,7 +151,7 @@ namespace NorleZo.ArtemiSuite.MeasurementPointLibrary.Properties {
         /// <summary>
         ///   Looks up a localized string similar to Change group color.
         /// </summary>
-        internal static string Descr_Undo_GroupColor {
+        public static string Descr_Undo_GroupColor {
             get {
                 return ResourceManager.GetString("Descr_Undo_GroupColor", resourceCulture);
             }
@@ -160,7 +160,7 @@ namespace NorleZo.ArtemiSuite.MeasurementPointLibrary.Properties {
         /// <summary>
         ///   Looks up a localized string similar to Add skeleton lines.
         /// </summary>
-        internal static string Descr_Undo_LinesAdded {
+        public static string Descr_Undo_LinesAdded {
             get {
                 return ResourceManager.GetString("Descr_Undo_LinesAdded", resourceCulture);
             }
@@ -169,7 +169,7 @@ namespace NorleZo.ArtemiSuite.MeasurementPointLibrary.Properties {
         /// <summary>
         ///   Looks up a localized string similar to Delete skeleton lines.
         /// </summary>
-        internal static string Descr_Undo_LinesDeleted {
+        public static string Descr_Undo_LinesDeleted {
             get {
                 return ResourceManager.GetString("Descr_Undo_LinesDeleted", resourceCulture);
             }
@@ -178,7 +178,7 @@ namespace NorleZo.ArtemiSuite.MeasurementPointLibrary.Properties {
         /// <summary>
         ///   Looks up a localized string similar to Remove position of measurement point.
         /// </summary>
-        internal static string Descr_Undo_MeasPoint_HasPositionDisabled {
+        public static string Descr_Undo_MeasPoint_HasPositionDisabled {
             get {
                 return ResourceManager.GetString("Descr_Undo_MeasPoint_HasPositionDisabled", resourceCulture);
             }
@@ -187,7 +187,7 @@ namespace NorleZo.ArtemiSuite.MeasurementPointLibrary.Properties {
         /// <summary>
         ///   Looks up a localized string similar to Change measurement point number.
         /// </summary>
-        internal static string Descr_Undo_MeasPoint_NumberChanged {
+        public static string Descr_Undo_MeasPoint_NumberChanged {
             get {
                 return ResourceManager.GetString("Descr_Undo_MeasPoint_NumberChanged", resourceCulture);
             }
@@ -196,7 +196,7 @@ namespace NorleZo.ArtemiSuite.MeasurementPointLibrary.Properties {
         /// <summary>
         ///   Looks up a localized string similar to Add measurement point group.
         /// </summary>
-        internal static string Descr_Undo_MeasurementGroupAdded {
+        public static string Descr_Undo_MeasurementGroupAdded {
             get {
                 return ResourceManager.GetString("Descr_Undo_MeasurementGroupAdded", resourceCulture);
             }
@@ -205,7 +205,7 @@ namespace NorleZo.ArtemiSuite.MeasurementPointLibrary.Properties {
         /// <summary>
         ///   Looks up a localized string similar to Delete measurement point group.
         /// </summary>
-        internal static string Descr_Undo_MeasurementGroupDeleted {
+        public static string Descr_Undo_MeasurementGroupDeleted {
             get {
                 return ResourceManager.GetString("Descr_Undo_MeasurementGroupDeleted", resourceCulture);
             }
@@ -214,7 +214,7 @@ namespace NorleZo.ArtemiSuite.MeasurementPointLibrary.Properties {
         /// <summary>
         ///   Looks up a localized string similar to Add measurement points.
         /// </summary>
-        internal static string Descr_Undo_PointsAdded {
+        public static string Descr_Undo_PointsAdded {
             get {
                 return ResourceManager.GetString("Descr_Undo_PointsAdded", resourceCulture);
             }
@@ -223,7 +223,7 @@ namespace NorleZo.ArtemiSuite.MeasurementPointLibrary.Properties {
         /// <summary>
         ///   Looks up a localized string similar to Delete measurement points.
         /// </summary>
-        internal static string Descr_Undo_PointsDeleted {
+        public static string Descr_Undo_PointsDeleted {
             get {
                 return ResourceManager.GetString("Descr_Undo_PointsDeleted", resourceCulture);
             }
@@ -232,7 +232,7 @@ namespace NorleZo.ArtemiSuite.MeasurementPointLibrary.Properties {
         /// <summary>
         ///   Looks up a localized string similar to The group &quot;{0}&quot; cannot be deleted, it is still assigned to these points:{1}.
         /// </summary>
-        internal static string Descr_UserLogger_DeletionGroupDenied {
+        public static string Descr_UserLogger_DeletionGroupDenied {
             get {
                 return ResourceManager.GetString("Descr_UserLogger_DeletionGroupDenied", resourceCulture);
             }
@@ -241,7 +241,7 @@ namespace NorleZo.ArtemiSuite.MeasurementPointLibrary.Properties {
         /// <summary>
         ///   Looks up a localized string similar to Existing measurement point groups were reused..
         /// </summary>
-        internal static string Descr_UserLogger_Info_GroupsReused {
+        public static string Descr_UserLogger_Info_GroupsReused {
             get {
                 return ResourceManager.GetString("Descr_UserLogger_Info_GroupsReused", resourceCulture);
             }
@@ -250,7 +250,7 @@ namespace NorleZo.ArtemiSuite.MeasurementPointLibrary.Properties {
         /// <summary>
         ///   Looks up a localized string similar to Export of the 3D model failed..
         /// </summary>
-        internal static string Descr_UserLogger_ModelExport_ExportFailed {
+        public static string Descr_UserLogger_ModelExport_ExportFailed {
             get {
                 return ResourceManager.GetString("Descr_UserLogger_ModelExport_ExportFailed", resourceCulture);
             }
@@ -259,7 +259,7 @@ namespace NorleZo.ArtemiSuite.MeasurementPointLibrary.Properties {
         /// <summary>
         ///   Looks up a localized string similar to The file &quot;{0}&quot; was not found..
         /// </summary>
-        internal static string Descr_UserLogger_ModelImport_FileNotFound {
+        public static string Descr_UserLogger_ModelImport_FileNotFound {
             get {
                 return ResourceManager.GetString("Descr_UserLogger_ModelImport_FileNotFound", resourceCulture);
             }
@@ -268,7 +268,7 @@ namespace NorleZo.ArtemiSuite.MeasurementPointLibrary.Properties {
         /// <summary>
         ///   Looks up a localized string similar to Import of the 3D model failed..
         /// </summary>
-        internal static string Descr_UserLogger_ModelImport_ImportModelFailed {
+        public static string Descr_UserLogger_ModelImport_ImportModelFailed {
             get {
                 return ResourceManager.GetString("Descr_UserLogger_ModelImport_ImportModelFailed", resourceCulture);
             }
@@ -277,7 +277,7 @@ namespace NorleZo.ArtemiSuite.MeasurementPointLibrary.Properties {
         /// <summary>
         ///   Looks up a localized string similar to Import of the measurement points failed..
         /// </summary>
-        internal static string Descr_UserLogger_ModelImport_ImportSkeletonFailed {
+        public static string Descr_UserLogger_ModelImport_ImportSkeletonFailed {
             get {
                 return ResourceManager.GetString("Descr_UserLogger_ModelImport_ImportSkeletonFailed", resourceCulture);
             }
@@ -286,7 +286,7 @@ namespace NorleZo.ArtemiSuite.MeasurementPointLibrary.Properties {
         /// <summary>
         ///   Looks up a localized string similar to The model has more than {0} points; consider reducing its complexity..
         /// </summary>
-        internal static string Descr_UserLogger_ModelImport_LargeModel {
+        public static string Descr_UserLogger_ModelImport_LargeModel {
             get {
                 return ResourceManager.GetString("Descr_UserLogger_ModelImport_LargeModel", resourceCulture);
             }
@@ -295,7 +295,7 @@ namespace NorleZo.ArtemiSuite.MeasurementPointLibrary.Properties {
         /// <summary>
         ///   Looks up a localized string similar to Reducing the model failed..
         /// </summary>
-        internal static string Descr_UserLogger_ModelImport_ResampleFailed {
+        public static string Descr_UserLogger_ModelImport_ResampleFailed {
             get {
                 return ResourceManager.GetString("Descr_UserLogger_ModelImport_ResampleFailed", resourceCulture);
             }
@@ -304,7 +304,7 @@ namespace NorleZo.ArtemiSuite.MeasurementPointLibrary.Properties {
         /// <summary>
         ///   Looks up a localized string similar to Saving the measurement point library &quot;{0}&quot; failed..
         /// </summary>
-        internal static string Descr_UserLogger_SaveLibraryFailed {
+        public static string Descr_UserLogger_SaveLibraryFailed {
             get {
                 return ResourceManager.GetString("Descr_UserLogger_SaveLibraryFailed", resourceCulture);
             }
@@ -313,7 +313,7 @@ namespace NorleZo.ArtemiSuite.MeasurementPointLibrary.Properties {
         /// <summary>
         ///   Looks up a localized string similar to MeasurementPointLibraryFactory.
         /// </summary>
-        internal static string dnt_MeasurementPointLibraryFactory_FactoryId {
+        public static string dnt_MeasurementPointLibraryFactory_FactoryId {
             get {
                 return ResourceManager.GetString("dnt_MeasurementPointLibraryFactory_FactoryId", resourceCulture);
             }
@@ -322,7 +322,7 @@ namespace NorleZo.ArtemiSuite.MeasurementPointLibrary.Properties {
         /// <summary>
         ///   Looks up a localized string similar to Cartesian.
         /// </summary>
-        internal static string Label_CoordSysteDescriptor_DefaultName_Cartesian {
+        public static string Label_CoordSysteDescriptor_DefaultName_Cartesian {
             get {
                 return ResourceManager.GetString("Label_CoordSysteDescriptor_DefaultName_Cartesian", resourceCulture);
             }
@@ -331,7 +331,7 @@ namespace NorleZo.ArtemiSuite.MeasurementPointLibrary.Properties {
         /// <summary>
         ///   Looks up a localized string similar to Cylindrical.
         /// </summary>
-        internal static string Label_CoordSysteDescriptor_DefaultName_Cylindrical {
+        public static string Label_CoordSysteDescriptor_DefaultName_Cylindrical {
             get {
                 return ResourceManager.GetString("Label_CoordSysteDescriptor_DefaultName_Cylindrical", resourceCulture);
             }
@@ -340,7 +340,7 @@ namespace NorleZo.ArtemiSuite.MeasurementPointLibrary.Properties {
         /// <summary>
         ///   Looks up a localized string similar to Spherical.
         /// </summary>
-        internal static string Label_CoordSysteDescriptor_DefaultName_Spherical {
+        public static string Label_CoordSysteDescriptor_DefaultName_Spherical {
             get {
                 return ResourceManager.GetString("Label_CoordSysteDescriptor_DefaultName_Spherical", resourceCulture);
             }
@@ -349,7 +349,7 @@ namespace NorleZo.ArtemiSuite.MeasurementPointLibrary.Properties {
         /// <summary>
         ///   Looks up a localized string similar to Export.
         /// </summary>
-        internal static string Label_ExportedIdentifier {
+        public static string Label_ExportedIdentifier {
             get {
                 return ResourceManager.GetString("Label_ExportedIdentifier", resourceCulture);
             }
@@ -358,7 +358,7 @@ namespace NorleZo.ArtemiSuite.MeasurementPointLibrary.Properties {
         /// <summary>
         ///   Looks up a localized string similar to Group.
         /// </summary>
-        internal static string Label_MeasGroup_DefaultName {
+        public static string Label_MeasGroup_DefaultName {
             get {
                 return ResourceManager.GetString("Label_MeasGroup_DefaultName", resourceCulture);
             }
@@ -367,7 +367,7 @@ namespace NorleZo.ArtemiSuite.MeasurementPointLibrary.Properties {
         /// <summary>
         ///   Looks up a localized string similar to 3D Model Export.
         /// </summary>
-        internal static string Label_RecentResults_ModellExport {
+        public static string Label_RecentResults_ModellExport {
             get {
                 return ResourceManager.GetString("Label_RecentResults_ModellExport", resourceCulture);
             }
@@ -376,7 +376,7 @@ namespace NorleZo.ArtemiSuite.MeasurementPointLibrary.Properties {
         /// <summary>
         ///   Looks up a localized string similar to Measurement Point Library.
         /// </summary>
-        internal static string Label_UserLogger_MeasurementPointLibrary {
+        public static string Label_UserLogger_MeasurementPointLibrary {
             get {
                 return ResourceManager.GetString("Label_UserLogger_MeasurementPointLibrary", resourceCulture);
             }
@@ -385,7 +385,7 @@ namespace NorleZo.ArtemiSuite.MeasurementPointLibrary.Properties {
         /// <summary>
         ///   Looks up a localized string similar to Model Import.
         /// </summary>
-        internal static string Label_UserLogger_ModelImport {
+        public static string Label_UserLogger_ModelImport {
             get {
                 return ResourceManager.GetString("Label_UserLogger_ModelImport", resourceCulture);
             }
@@ -394,7 +394,7 @@ namespace NorleZo.ArtemiSuite.MeasurementPointLibrary.Properties {
         /// <summary>
         ///   Looks up a localized string similar to Library of measurement points with 3D model, groups and coordinate systems.
         /// </summary>
-        internal static string MeasurementPointLibraryFactory_Description {
+        public static string MeasurementPointLibraryFactory_Description {
             get {
                 return ResourceManager.GetString("MeasurementPointLibraryFactory_Description", resourceCulture);
             }
@@ -403,7 +403,7 @@ namespace NorleZo.ArtemiSuite.MeasurementPointLibrary.Properties {
         /// <summary>
         ///   Looks up a localized string similar to Measurement Point Library.
         /// </summary>
-        internal static string MeasurementPointLibraryFactory_DocumentType {
+        public static string MeasurementPointLibraryFactory_DocumentType {
             get {
                 return ResourceManager.GetString("MeasurementPointLibraryFactory_DocumentType", resourceCulture);
             }
@@ -412,7 +412,7 @@ namespace NorleZo.ArtemiSuite.MeasurementPointLibrary.Properties {
         /// <summary>
         ///   Looks up a localized string similar to Coordinate Systems.
         /// </summary>
-        internal static string Title_CoordSysPropPage {
+        public static string Title_CoordSysPropPage {
             get {
                 return ResourceManager.GetString("Title_CoordSysPropPage", resourceCulture);
             }
@@ -421,7 +421,7 @@ namespace NorleZo.ArtemiSuite.MeasurementPointLibrary.Properties {
         /// <summary>
         ///   Looks up a localized string similar to Data Import.
         /// </summary>
-        internal static string Title_DataImport {
+        public static string Title_DataImport {
             get {
                 return ResourceManager.GetString("Title_DataImport", resourceCulture);
             }
@@ -430,7 +430,7 @@ namespace NorleZo.ArtemiSuite.MeasurementPointLibrary.Properties {
         /// <summary>
         ///   Looks up a localized string similar to Measurement Point Groups.
         /// </summary>
-        internal static string Title_MeasGroupPropertyPage {
+        public static string Title_MeasGroupPropertyPage {
             get {
                 return ResourceManager.GetString("Title_MeasGroupPropertyPage", resourceCulture);
             }
@@ -439,7 +439,7 @@ namespace NorleZo.ArtemiSuite.MeasurementPointLibrary.Properties {
         /// <summary>
         ///   Looks up a localized string similar to Import 3D Model.
         /// </summary>
-        internal static string Title_ModalWindow_ImportDialogControl {
+        public static string Title_ModalWindow_ImportDialogControl {
             get {
                 return ResourceManager.GetString("Title_ModalWindow_ImportDialogControl", resourceCulture);
             }
@@ -448,7 +448,7 @@ namespace NorleZo.ArtemiSuite.MeasurementPointLibrary.Properties {
         /// <summary>
         ///   Looks up a localized string similar to Model Structures.
         /// </summary>
-        internal static string Title_ModelImport_ModelTreeExpander {
+        public static string Title_ModelImport_ModelTreeExpander {
             get {
                 return ResourceManager.GetString("Title_ModelImport_ModelTreeExpander", resourceCulture);
             }
@@ -457,7 +457,7 @@ namespace NorleZo.ArtemiSuite.MeasurementPointLibrary.Properties {
         /// <summary>
         ///   Looks up a localized string similar to 3D Model: {0}.
         /// </summary>
-        internal static string Title_ModelViewer_Extended {
+        public static string Title_ModelViewer_Extended {
             get {
                 return ResourceManager.GetString("Title_ModelViewer_Extended", resourceCulture);
             }
@@ -466,7 +466,7 @@ namespace NorleZo.ArtemiSuite.MeasurementPointLibrary.Properties {
         /// <summary>
         ///   Looks up a localized string similar to 3D Model.
         /// </summary>
-        internal static string Title_ModelViewer_Simple {
+        public static string Title_ModelViewer_Simple {
             get {
                 return ResourceManager.GetString("Title_ModelViewer_Simple", resourceCulture);
             }
@@ -475,7 +475,7 @@ namespace NorleZo.ArtemiSuite.MeasurementPointLibrary.Properties {
         /// <summary>
         ///   Looks up a localized string similar to Importing measurement points....
         /// </summary>
-        internal static string Title_ProgessText_MeasPointImport {
+        public static string Title_ProgessText_MeasPointImport {
             get {
                 return ResourceManager.GetString("Title_ProgessText_MeasPointImport", resourceCulture);
             }
@@ -484,7 +484,7 @@ namespace NorleZo.ArtemiSuite.MeasurementPointLibrary.Properties {
         /// <summary>
         ///   Looks up a localized string similar to Export 3D Model.
         /// </summary>
-        internal static string Title_SaveFileDialog_Export {
+        public static string Title_SaveFileDialog_Export {
             get {
                 return ResourceManager.GetString("Title_SaveFileDialog_Export", resourceCulture);
             }

@@ -113,16 +113,7 @@ namespace NorleZo.UI.Framework.Infrastructure
 
         public void RaiseCanExecuteChanged() => dispatcher.Invoke(() => canExecuteChanged?.Invoke(this, EventArgs.Empty));
 
-        private static T convert(object parameter)
-        {
-            // XAML passes enum parameters as text, for example "Cylindrical".
-            if (parameter is string text && typeof(T).IsEnum)
-            {
-                return (T)Enum.Parse(typeof(T), text);
-            }
-
-            return parameter is T value ? value : default;
-        }
+        private static T convert(object parameter) => parameter is T value ? value : default;
     }
 }
 

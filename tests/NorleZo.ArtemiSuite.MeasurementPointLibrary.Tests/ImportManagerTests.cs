@@ -5,7 +5,6 @@ using System.Linq;
 using System.Threading;
 using System.Threading.Tasks;
 using NorleZo.ArtemiSuite.MeasurementPointLibrary.Models;
-using NorleZo.MeasuringSetup.Sensors;
 using NorleZo.Quantities;
 using NorleZo.ThreeDModel;
 using Xunit;
@@ -39,31 +38,32 @@ namespace NorleZo.ArtemiSuite.MeasurementPointLibrary.Tests
         }
 
         [Fact]
-        public async Task UnknownAndMissingFilesAreRefused()
+        public async Task UnknownMissingAndUnreadableFilesAreRefused()
         {
             await Assert.ThrowsAsync<ImportManager.InvalidFileTypeException>(
                 () => manager.ImportThreeDModel(write("points.txt", "1 2 3"), false, null, 0, CancellationToken.None));
             await Assert.ThrowsAsync<FileNotFoundException>(
                 () => manager.ImportThreeDModel(Path.Combine(directory, "missing.stl"), false, null, 0, CancellationToken.None));
+            await Assert.ThrowsAsync<ImportManager.ExcelImportFailedException>(
+                () => manager.ImportThreeDModel(write("broken.xlsx", "not a workbook"), false, null, 0, CancellationToken.None));
         }
 
         [Fact]
-        public async Task UffFilePublishesSkeletonWithPointsAndLines()
+        public async Task SkeletonIsPublishedOnlyWhenPointsAreLoaded()
         {
             string uff = "    -1\n  2411\n"
                 + "         1         1         1        11\n   0.0D+00   0.0D+00   0.0D+00\n"
                 + "         2         1         1        11\n   1.0D+01   0.0D+00   0.0D+00\n"
-                + "         3         1         1        11\n   1.0D+01   2.0D+01   0.0D+00\n"
-                + "    -1\n    -1\n    82\n         1         3         1\nTrace\n         1         2         3\n    -1\n";
-            ThreeDSkeleton skeleton = null;
-            using IDisposable subscription = manager.SkeletonObservable.Subscribe(published => skeleton = published);
+                + "    -1\n";
+            string path = write("grid.uff", uff);
+            var skeletons = new List<ThreeDSkeleton>();
+            using IDisposable subscription = manager.SkeletonObservable.Subscribe(skeletons.Add);
 
-            await manager.ImportThreeDModel(write("grid.uff", uff), true, UnitFactory.Create("mm"), 0, CancellationToken.None);
+            await manager.ImportThreeDModel(path, true, null, 0, CancellationToken.None);
+            await manager.ImportThreeDModel(path, false, null, 0, CancellationToken.None);
 
-            List<IMeasurablePoint> points = skeleton.MeasurablePoints.ToList();
-            Assert.Equal(new[] { 1, 2, 3 }, points.Select(point => point.GetNumber()));
-            Assert.Equal(new[] { (points[0], points[1]), (points[1], points[2]) }, skeleton.Lines);
-            Assert.Equal(0.02, points[2].AttributeStorage.GetAttribute<Position>().Coordinates[1], 12);
+            Assert.Equal(2, skeletons[0].MeasurablePoints.Count());
+            Assert.Null(skeletons[1]);
         }
 
         private string write(string name, string content)

@@ -111,7 +111,6 @@ namespace NorleZo.MeasuringSetup.UI.ViewModels
                 OnPropertyChanged(nameof(Number));
                 OnPropertyChanged(nameof(Name));
                 OnPropertyChanged(nameof(Group));
-                OnPropertyChanged(nameof(HasPosition));
             });
         }
 
@@ -120,8 +119,6 @@ namespace NorleZo.MeasuringSetup.UI.ViewModels
         public int Number => MeasurablePoint.GetNumber();
 
         public string Name => MeasurablePoint.GetName();
-
-        public bool HasPosition => MeasurablePoint.HasPosition();
 
         /// <summary>The name of the point's group, empty for none.</summary>
         public string Group => MeasurablePoint.GetGroup()?.Name ?? string.Empty;

@@ -159,9 +159,6 @@ namespace NorleZo.MeasuringSetup.Sensors
             this.coordinates = coordinates.ToArray();
         }
 
-        /// <summary>X, Y and Z.</summary>
-        public IReadOnlyList<double> Coordinates => coordinates;
-
         public Vector3D Value => new Vector3D(coordinates[0], coordinates[1], coordinates[2]);
 
         internal override XElement ToXml() => new XElement(nameof(Position), WriteDoubles(coordinates));

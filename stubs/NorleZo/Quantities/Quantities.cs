@@ -38,11 +38,8 @@ namespace NorleZo.Quantities
 
         internal Quantity(Unit baseUnit, params Unit[] otherUnits)
         {
-            BaseUnit = baseUnit;
             units = otherUnits.Prepend(baseUnit).ToList();
         }
-
-        public Unit BaseUnit { get; }
 
         public IEnumerable<Unit> GetCompatibleUnits(bool includeSelf) => includeSelf ? units : units.Skip(1);
     }
