@@ -805,19 +805,18 @@ namespace NorleZo.ThreeDModel.SDK.UI
     /// </summary>
     public class ThreeDInteractionServices
     {
-        /// <summary>A click is a press and release of the left button at nearly one place, so a drag is none.</summary>
-        private const double clickTolerance = 4;
-
         internal ThreeDInteractionServices(UIElement element)
         {
-            MouseMoveObservable = Observable.FromEventPattern<MouseEventHandler, MouseEventArgs>(h => element.MouseMove += h, h => element.MouseMove -= h)
-                .Select(e => e.EventArgs.GetPosition(element))
-                .Select(position => new Vector3D(position.X, position.Y, 0));
+            IObservable<Point> mouseMove = Observable.FromEventPattern<MouseEventHandler, MouseEventArgs>(h => element.MouseMove += h, h => element.MouseMove -= h)
+                .Select(e => e.EventArgs.GetPosition(element));
+            MouseMoveObservable = mouseMove.Select(position => new Vector3D(position.X, position.Y, 0));
             IObservable<Point> leftButtonUp = Observable.FromEventPattern<MouseButtonEventHandler, MouseButtonEventArgs>(h => element.MouseLeftButtonUp += h, h => element.MouseLeftButtonUp -= h)
                 .Select(e => e.EventArgs.GetPosition(element));
+            // A click is a press and release of the left button with no move between them: the
+            // painter clears the hover on any move with the button held, so a moved press is none.
             MouseClickObservable = Observable.FromEventPattern<MouseButtonEventHandler, MouseButtonEventArgs>(h => element.MouseLeftButtonDown += h, h => element.MouseLeftButtonDown -= h)
                 .Select(e => e.EventArgs.GetPosition(element))
-                .Select(down => leftButtonUp.Take(1).Where(up => (up - down).Length < clickTolerance))
+                .Select(down => leftButtonUp.Take(1).TakeUntil(mouseMove.Where(position => position != down)).Where(up => up == down))
                 .Switch()
                 .Select(_ => Unit.Default);
             PreviewKeyDownObservable = Observable.FromEventPattern<KeyEventHandler, KeyEventArgs>(h => element.PreviewKeyDown += h, h => element.PreviewKeyDown -= h).Select(e => e.EventArgs);
@@ -1101,13 +1100,14 @@ namespace NorleZo.SlimDx.Controls
     /// The camera and room of a 3D view. This stand-in has an orthographic camera that looks along
     /// +Z: the view that shows the room fits the box around its painters' volumes into its size in
     /// pixels (screen X to the right, screen Y down, world Y up), and every mapping below follows
-    /// that one fit. The depth is measured from a plane in front of the box.
+    /// that one fit. The depth runs from 0 at a near plane in front of the box to 1 at a far plane
+    /// behind it, each a diagonal and one unit away.
     /// </summary>
     public sealed class RoomManager : IDisposable
     {
         private readonly BehaviorSubject<Unit> view = new BehaviorSubject<Unit>(Unit.Default);
         private readonly Subject<Unit> resetRequested = new Subject<Unit>();
-        private volatile Camera camera = new Camera(new SlimDX.Vector3(), 1, 0, 0, -1000);
+        private volatile Camera camera = new Camera(new SlimDX.Vector3(), 1, 0, 0, -1000, 1000);
 
         /// <summary>Emits once on subscribe and after each fit.</summary>
         public IObservable<Unit> ViewObservable => view.AsObservable();
@@ -1120,7 +1120,7 @@ namespace NorleZo.SlimDx.Controls
         /// <summary>Asks the view to fit the room again; there is no rotation, zoom or pan to reset.</summary>
         public void Reset(bool resetRotation, bool resetZoom, bool resetPan) => resetRequested.OnNext(Unit.Default);
 
-        /// <summary>The ray through a pixel, from the plane in front of the room along +Z.</summary>
+        /// <summary>The ray through a pixel, from the near plane (depth 0) along +Z.</summary>
         public SlimDX.Ray ScreenWorldRay(float x, float y)
         {
             Camera current = camera;
@@ -1132,14 +1132,14 @@ namespace NorleZo.SlimDx.Controls
             };
         }
 
-        /// <summary>Pixel X and Y and the depth of a world position.</summary>
+        /// <summary>Pixel X and Y and the depth of a world position, 0 at the near plane and 1 at the far plane.</summary>
         public SlimDX.Vector3 ProjectWorld(SlimDX.Vector3 world)
         {
             Camera current = camera;
             return new SlimDX.Vector3(
                 (world.X - current.Center.X) * current.Scale + current.HalfWidth,
                 current.HalfHeight - (world.Y - current.Center.Y) * current.Scale,
-                world.Z - current.NearZ);
+                (world.Z - current.NearZ) / (current.FarZ - current.NearZ));
         }
 
         /// <summary>A pixel in view space: world units around the centre of the room.</summary>
@@ -1178,7 +1178,8 @@ namespace NorleZo.SlimDx.Controls
                 extent > 0 ? (float)(0.9 / extent) : 1,
                 (float)width / 2,
                 (float)height / 2,
-                (float)(box.Item1.Z - size.Length - 1));
+                (float)(box.Item1.Z - size.Length - 1),
+                (float)(box.Item2.Z + size.Length + 1));
             if (fitted != camera)
             {
                 camera = fitted;
@@ -1186,7 +1187,7 @@ namespace NorleZo.SlimDx.Controls
             }
         }
 
-        private sealed record Camera(SlimDX.Vector3 Center, float Scale, float HalfWidth, float HalfHeight, float NearZ);
+        private sealed record Camera(SlimDX.Vector3 Center, float Scale, float HalfWidth, float HalfHeight, float NearZ, float FarZ);
     }
 }
 
