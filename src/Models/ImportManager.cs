@@ -100,6 +100,10 @@ namespace NorleZo.ArtemiSuite.MeasurementPointLibrary.Models
                 else
                     this.ModelImportFileType = ModelImportFileType.CadModel;
 
+                // A spreadsheet imported earlier is no longer watched, so its edits cannot replace
+                // this model.
+                this.Dispose();
+
                 var importTask = Task.Run(() => ModelImporter.Import(filepath, inputUnit, structureIndex, cancellationToken), cancellationToken);
 
                 //import is awaited and then the result is used (structure check)

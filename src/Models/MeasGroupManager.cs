@@ -235,12 +235,17 @@ namespace NorleZo.ArtemiSuite.MeasurementPointLibrary.Models
                     }
                 }
             }
+            Dictionary<IMeasGroup, List<MeasurablePoint>> assignedGroups = this.getAssignedGroups();
             foreach (IMeasGroup importedGroup in importedGroups)
             {
                 // Groups created from imported points are always unlinked, even when the imported
-                // group had a link.
+                // group had a link. The points of an unlinked group dropped for its name move to
+                // the new group as well.
                 MeasGroup newGroup = new MeasGroup(importedGroup.Name, null);
-                foreach (MeasurablePoint point in assignedPoints.Where(point => point.GetGroup() == importedGroup))
+                IEnumerable<MeasurablePoint> droppedGroupPoints = assignedGroups
+                    .Where(item => item.Key is MeasGroup group && this.measGroups.Contains(group) && group.LinkedModelPart == null && group.Name == importedGroup.Name)
+                    .SelectMany(item => item.Value);
+                foreach (MeasurablePoint point in assignedPoints.Where(point => point.GetGroup() == importedGroup).Concat(droppedGroupPoints))
                 {
                     point.AttributeStorage.SetAttribute(new Group(newGroup));
                 }

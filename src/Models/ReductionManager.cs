@@ -71,8 +71,6 @@ namespace NorleZo.ArtemiSuite.MeasurementPointLibrary.Models
             else
             {
                 localThreeDModel = originalModel;
-                // Starting from the original means older id mappings no longer apply.
-                ReducedStructuresIdWrapper.Clear();
                 reductionFactor = TargetComplexityLevel / 100.0;
             }
 
@@ -95,18 +93,18 @@ namespace NorleZo.ArtemiSuite.MeasurementPointLibrary.Models
                 throw new System.Exception("Reduction result is empty model");
             }
 
-            onReductionFinished(task.Result, cancellationToken);
+            onReductionFinished(task.Result, localThreeDModel == originalModel, cancellationToken);
         }
 
-        private void onReductionFinished(Tuple<ThreeDModel.ThreeDModel, Dictionary<int, int>> reductionResult, CancellationToken cancellationToken)
+        private void onReductionFinished(Tuple<ThreeDModel.ThreeDModel, Dictionary<int, int>> reductionResult, bool reducedFromOriginal, CancellationToken cancellationToken)
         {
             cancellationToken.ThrowIfCancellationRequested();
 
             var (reduced, reducedStructuresIdWrapper) = reductionResult;
 
-            // An empty mapping means this result was reduced from the original, so its ids already
-            // point to original ids.
-            if (!ReducedStructuresIdWrapper.Any())
+            // A result reduced from the original already maps to original ids; older id mappings
+            // no longer apply. A cancelled or failed run keeps the previous mapping.
+            if (reducedFromOriginal)
             {
                 ReducedStructuresIdWrapper = reducedStructuresIdWrapper;
             }

@@ -4,6 +4,8 @@ using System.IO;
 using System.Linq;
 using System.Threading;
 using System.Threading.Tasks;
+using DocumentFormat.OpenXml.Packaging;
+using DocumentFormat.OpenXml.Spreadsheet;
 using NorleZo.ArtemiSuite.MeasurementPointLibrary.Models;
 using NorleZo.Quantities;
 using NorleZo.ThreeDModel;
@@ -13,6 +15,12 @@ namespace NorleZo.ArtemiSuite.MeasurementPointLibrary.Tests
 {
     public class ImportManagerTests : IDisposable
     {
+        /// <summary>A UFF file with two nodes.</summary>
+        private const string grid = "    -1\n  2411\n"
+            + "         1         1         1        11\n   0.0D+00   0.0D+00   0.0D+00\n"
+            + "         2         1         1        11\n   1.0D+01   0.0D+00   0.0D+00\n"
+            + "    -1\n";
+
         private readonly string directory = Directory.CreateTempSubdirectory("mpl-import").FullName;
         private readonly ImportManager manager = new ImportManager();
 
@@ -51,11 +59,7 @@ namespace NorleZo.ArtemiSuite.MeasurementPointLibrary.Tests
         [Fact]
         public async Task SkeletonIsPublishedOnlyWhenPointsAreLoaded()
         {
-            string uff = "    -1\n  2411\n"
-                + "         1         1         1        11\n   0.0D+00   0.0D+00   0.0D+00\n"
-                + "         2         1         1        11\n   1.0D+01   0.0D+00   0.0D+00\n"
-                + "    -1\n";
-            string path = write("grid.uff", uff);
+            string path = write("grid.uff", grid);
             var skeletons = new List<ThreeDSkeleton>();
             using IDisposable subscription = manager.SkeletonObservable.Subscribe(skeletons.Add);
 
@@ -64,6 +68,35 @@ namespace NorleZo.ArtemiSuite.MeasurementPointLibrary.Tests
 
             Assert.Equal(2, skeletons[0].MeasurablePoints.Count());
             Assert.Null(skeletons[1]);
+        }
+
+        [Fact]
+        public async Task ModelImportStopsWatchingTheEarlierWorkbook()
+        {
+            var models = new List<ThreeDModel.ThreeDModel>();
+            using IDisposable subscription = manager.OriginalThreeDModelObservable.Subscribe(models.Add);
+            await manager.ImportThreeDModel(workbook("frame.xlsx", "Frame", "1", "Corner", "0", "0", "0"), false, null, 0, CancellationToken.None);
+            await manager.ImportThreeDModel(write("grid.uff", grid), false, null, 0, CancellationToken.None);
+
+            manager.ReadExcelFile();
+
+            Assert.Equal(2, models.Count);
+            Assert.Equal(2, models.Last().RootItem.GetModelPoints().Count());
+        }
+
+        /// <summary>A workbook whose first worksheet holds one row of the given cells.</summary>
+        private string workbook(string name, params string[] cells)
+        {
+            string path = Path.Combine(directory, name);
+            using (SpreadsheetDocument document = SpreadsheetDocument.Create(path, DocumentFormat.OpenXml.SpreadsheetDocumentType.Workbook))
+            {
+                WorkbookPart workbookPart = document.AddWorkbookPart();
+                WorksheetPart worksheetPart = workbookPart.AddNewPart<WorksheetPart>();
+                worksheetPart.Worksheet = new Worksheet(new SheetData(new Row(cells.Select(text => new Cell { DataType = CellValues.InlineString, InlineString = new InlineString(new Text(text)) }))));
+                workbookPart.Workbook = new Workbook(new Sheets(new Sheet { Id = workbookPart.GetIdOfPart(worksheetPart), SheetId = 1, Name = "Points" }));
+            }
+
+            return path;
         }
 
         private string write(string name, string content)

@@ -100,12 +100,14 @@ namespace NorleZo.ArtemiSuite.MeasurementPointLibrary.Tests
             manager.ReplaceMeasGroups(new[] { linked, door, roof });
             MeasurablePoint intoWing = pointIn(new MeasGroup("Wing imported", "Wing"));
             MeasurablePoint intoDoor = pointIn(new MeasGroup("Door", "Engine"));
+            MeasurablePoint keptOnDoor = pointIn(door);
 
             manager.ImportAndReplaceGroups(new[] { intoWing, intoDoor });
 
             Assert.Same(linked, intoWing.GetGroup());
             var newDoor = (MeasGroup)intoDoor.GetGroup();
             Assert.Null(newDoor.LinkedModelPart);
+            Assert.Same(newDoor, keptOnDoor.GetGroup());
             Assert.Equal(new[] { linked, roof, newDoor }.ToHashSet(), manager.MeasGroups.ToHashSet());
         }
 

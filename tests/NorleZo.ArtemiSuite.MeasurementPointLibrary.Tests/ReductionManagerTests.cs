@@ -23,6 +23,15 @@ namespace NorleZo.ArtemiSuite.MeasurementPointLibrary.Tests
             manager.TargetComplexityLevel = 50;
             await manager.Reduce(CancellationToken.None);
             int halfCount = reduced.RootItem.GetModelPoints().Count();
+            manager.TargetComplexityLevel = 80;
+            using (var cancellation = new CancellationTokenSource())
+            {
+                // Raising the level starts over from the original; this run is cancelled.
+                Task raising = manager.Reduce(cancellation.Token);
+                cancellation.Cancel();
+                await Assert.ThrowsAnyAsync<OperationCanceledException>(() => raising);
+            }
+
             manager.TargetComplexityLevel = 20;
             await manager.Reduce(CancellationToken.None);
 
