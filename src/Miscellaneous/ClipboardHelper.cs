@@ -163,10 +163,9 @@ namespace NorleZo.ArtemiSuite.MeasurementPointLibrary.Miscellaneous
 
             var measPointsWithoutCoordinateSystemDescriptorsXML = allPoints.Element(measurablePointsWithoutDescriptorXML)?.Elements().ToList();
 
-            // Points without a descriptor get no groups either, so group links are not restored
-            // for them.
+            // Points without a descriptor are linked to the shared group list as well.
             measPointsWithoutCoordinateSystemDescriptorsXML?.ForEach(point => measPointsWithoutCoordinateSystemDescriptors
-                    .Add(MeasurablePoint.FromXml(point, null, null, null)));
+                    .Add(MeasurablePoint.FromXml(point, null, groups, null)));
 
             return (coordinateSystemDescriptorMeasurablePointsMappings, measPointsWithoutCoordinateSystemDescriptors);
         }

@@ -455,7 +455,8 @@ namespace NorleZo.ArtemiSuite.MeasurementPointLibrary.Models
         }
 
         /// <summary>
-        /// Returns the name unchanged when no group has it, ignoring case. Otherwise it strips
+        /// Returns the name unchanged when no group has it, ignoring case and surrounding spaces
+        /// as the clash test in ReplaceMeasGroups does. Otherwise it strips
         /// trailing digits and numbers from 1 upward, taking the first free name. For example,
         /// "Door2" with "Door2" and "Door 1" taken becomes "Door 2". The parsed old suffix is never
         /// used for the result, so numbering always restarts at 1. The renamed group, if given, is
@@ -463,7 +464,7 @@ namespace NorleZo.ArtemiSuite.MeasurementPointLibrary.Models
         /// </summary>
         private string getUniqueGroupName(string groupName, MeasGroup renamedGroup = null)
         {
-            if (!this.measGroups.Any(group => group != renamedGroup && group.Name.Equals(groupName, StringComparison.CurrentCultureIgnoreCase)))
+            if (!this.measGroups.Any(group => group != renamedGroup && group.Name.Trim().Equals(groupName.Trim(), StringComparison.CurrentCultureIgnoreCase)))
             {
                 return groupName;
             }
@@ -482,7 +483,7 @@ namespace NorleZo.ArtemiSuite.MeasurementPointLibrary.Models
             int.TryParse(suffixString, out int suffixStringNumber);
 
             string newName = baseString.Trim() + " " + suffixNumber;
-            while (this.measGroups.Any(group => group != renamedGroup && group.Name.Equals(newName, StringComparison.CurrentCultureIgnoreCase)))
+            while (this.measGroups.Any(group => group != renamedGroup && group.Name.Trim().Equals(newName, StringComparison.CurrentCultureIgnoreCase)))
             {
                 newName = baseString.Trim() + " " + (++suffixNumber);
             }

@@ -2,6 +2,7 @@ using System;
 using System.Collections.Generic;
 using System.Linq;
 using System.Reactive;
+using System.Reactive.Concurrency;
 using System.Reactive.Disposables;
 using System.Reactive.Linq;
 using System.Reactive.Subjects;
@@ -31,6 +32,12 @@ namespace NorleZo.ArtemiSuite.MeasurementPointLibrary.Models
         private static readonly ILog userLogger = LogManager.GetLogger(MeasurementPointLibrary_Module_Strings.Label_UserLogger_MeasurementPointLibrary);
 
         private readonly IUndoService? undoService;
+
+        /// <summary>
+        /// The buffered attribute changes are handled on the thread that created the editor (the
+        /// UI thread), so onAttribsChanged never runs beside the UI's access to points and lines.
+        /// </summary>
+        private readonly IScheduler dispatcherScheduler = DispatcherScheduler.Current;
 
         private ThreeDModel.ThreeDModel? threeDModel;
         private MeasurablePoint? hoveredPoint;
@@ -465,7 +472,7 @@ namespace NorleZo.ArtemiSuite.MeasurementPointLibrary.Models
             // The undo service does not support full imports.
             if (measPoints.Any())
             {
-                undoService!.Clear();
+                undoService?.Clear();
             }
         }
 
@@ -665,7 +672,7 @@ namespace NorleZo.ArtemiSuite.MeasurementPointLibrary.Models
             {
                 newPoints
                 .Select((point) => point.AttributeStorage.AttributesChangedObservable).Merge().Buffer(TimeSpan.FromMilliseconds(40))
-                     .Where((bufferedLists) => bufferedLists.Any()).Subscribe((bufferedLists) =>
+                     .Where((bufferedLists) => bufferedLists.Any()).ObserveOn(dispatcherScheduler).Subscribe((bufferedLists) =>
                      {
                          this.onAttribsChanged(bufferedLists.SelectMany((list) => list).Distinct());
                      })
@@ -710,7 +717,7 @@ namespace NorleZo.ArtemiSuite.MeasurementPointLibrary.Models
                 .Select((point) => point.AttributeStorage.AttributesChangedObservable)
                 .Merge()
                 .Buffer(TimeSpan.FromMilliseconds(40))
-                .Where((bufferedLists) => bufferedLists.Any()).Subscribe((bufferedLists) =>
+                .Where((bufferedLists) => bufferedLists.Any()).ObserveOn(dispatcherScheduler).Subscribe((bufferedLists) =>
                 {
                     this.onAttribsChanged(bufferedLists.SelectMany((list) => list).Distinct());
                 }));
@@ -756,7 +763,7 @@ namespace NorleZo.ArtemiSuite.MeasurementPointLibrary.Models
             {
                 measurablePoints.Keys
                 .Select((point) => point.AttributeStorage.AttributesChangedObservable).Merge().Buffer(TimeSpan.FromMilliseconds(40))
-                .Where((bufferedLists) => bufferedLists.Any()).Subscribe((bufferedLists) =>
+                .Where((bufferedLists) => bufferedLists.Any()).ObserveOn(dispatcherScheduler).Subscribe((bufferedLists) =>
                 {
                     this.onAttribsChanged(bufferedLists.SelectMany((list) => list).Distinct());
                 })
@@ -1095,10 +1102,10 @@ namespace NorleZo.ArtemiSuite.MeasurementPointLibrary.Models
             {
                 string name = clonedPoint.HasName() ? clonedPoint.GetName() + "_" + MeasurementPointLibrary_Strings.Label_CopyIdentifier : MeasurementPointLibrary_Strings.Label_CopyIdentifier;
                 clonedPoint.AttributeStorage.SetAttribute(new Name(name));
-                // This reserves the number from the live cache's maximum, not the scratch set's,
-                // so several colliding clones in one paste reserve the same value;
-                // addMeasurablePoints assigns their real numbers later through updateUniqueNumber.
-                imaginaryUniqueNumbers.Add(uniqueMeasPointNumbers.Max() + 1);
+                // The number is reserved from the scratch set's maximum, so several colliding
+                // clones in one paste reserve different values; addMeasurablePoints assigns their
+                // real numbers later through updateUniqueNumber.
+                imaginaryUniqueNumbers.Add(imaginaryUniqueNumbers.Max() + 1);
             }
             else
             {
@@ -1127,9 +1134,10 @@ namespace NorleZo.ArtemiSuite.MeasurementPointLibrary.Models
 
             group ??= MeasGroupManager.MeasGroups.Where(group => string.IsNullOrEmpty(group.LinkedModelPart)).FirstOrDefault(group => group.Name.Equals(currentGroup.Name));
 
+            group ??= newlyCreatedGroups.FirstOrDefault(group => group.Name.Equals(currentGroup.Name));
             if (group == null)
             {
-                group = newlyCreatedGroups.FirstOrDefault(group => group.Name.Equals(currentGroup.Name)) ?? new MeasGroup(currentGroup.Name);
+                group = new MeasGroup(currentGroup.Name);
 
                 newlyCreatedGroups.Add(group);
             }

@@ -24,6 +24,7 @@ namespace NorleZo.ArtemiSuite.MeasurementPointLibrary.Models
         private readonly BehaviorSubject<ThreeDModelConfig> modelConfig = new BehaviorSubject<ThreeDModelConfig>(null);
         private readonly BehaviorSubject<ThreeDModel.ThreeDModel> threeDModel = new BehaviorSubject<ThreeDModel.ThreeDModel>(null);
         private readonly List<ContextMenuAction> contextMenuActions = new List<ContextMenuAction>();
+        private readonly bool isClone;
 
         public SkeletonEditorThreeDGraphic(SkeletonEditor skeletonEditor)
         {
@@ -43,11 +44,12 @@ namespace NorleZo.ArtemiSuite.MeasurementPointLibrary.Models
         }
 
         /// <summary>
-        /// Copy constructor for Clone. Shared members are disposed by whichever instance calls
-        /// Dispose first.
+        /// Copy constructor for Clone. Shared members belong to the original graphic, so only the
+        /// original disposes them.
         /// </summary>
         private SkeletonEditorThreeDGraphic(SkeletonEditorThreeDGraphic threeDGraphic)
         {
+            isClone = true;
             dataSources = threeDGraphic.dataSources;
             roomManager = threeDGraphic.roomManager.Clone();
             interactionManager = threeDGraphic.interactionManager;
@@ -61,7 +63,10 @@ namespace NorleZo.ArtemiSuite.MeasurementPointLibrary.Models
         public void Dispose()
         {
             roomManager.Dispose();
-            interactionManager.Dispose();
+            if (!isClone)
+            {
+                interactionManager.Dispose();
+            }
         }
 
         public RoomManager RoomManager => roomManager;
