@@ -126,12 +126,16 @@ namespace NorleZo.ArtemiSuite.MeasurementPointLibrary.Painters
         private void end()
         {
             // Clearing the list here makes the next drag start with an empty selection.
-            // Subscribers do not receive a separate notification for this reset.
-            selectedPoints.Clear();
+            // Subscribers do not receive a separate notification for this reset. The lock waits
+            // for a running update, so it cannot carry its rectangle into the next drag.
+            lock (selectedPoints)
+            {
+                selectedPoints.Clear();
 
-            startPosition = null;
-            selectionRect = null;
-            lastSelectionRect = null;
+                startPosition = null;
+                selectionRect = null;
+                lastSelectionRect = null;
+            }
 
             InvalidateVisual();
         }
@@ -154,75 +158,81 @@ namespace NorleZo.ArtemiSuite.MeasurementPointLibrary.Painters
 
         private void updateSelection(System.Windows.Rect newSelectionRect)
         {
-            // An update can arrive after end() has already run on the UI thread. In that case it
-            // is ignored.
-            if (startPosition == null)
+            // Runs on a pool thread; the lock keeps end() on the UI thread from clearing the
+            // list and fields halfway through.
+            lock (selectedPoints)
             {
-                return;
-            }
-
-            if (lastSelectionRect == null)
-            {
-                // On the first update of a drag, an empty rectangle at the anchor stands for the
-                // previous box, so everything inside the new box counts as newly selected.
-                lastSelectionRect = new System.Windows.Rect(startPosition.Value, new System.Windows.Size(0, 0));
-            }
-
-            bool requiresChange = false;
-
-            Region oldRegion = new Region(
-                new RectangleF(
-                    (float)lastSelectionRect.Value.X,
-                    (float)lastSelectionRect.Value.Y,
-                    (float)lastSelectionRect.Value.Width,
-                    (float)lastSelectionRect.Value.Height));
-
-            Region newRegion = new Region(
-                new RectangleF(
-                    (float)newSelectionRect.X,
-                    (float)newSelectionRect.Y,
-                    (float)newSelectionRect.Width,
-                    (float)newSelectionRect.Height));
-
-            // Only the area that changed between the two boxes is queried. Points in the newly
-            // covered area are added, and points in the area no longer covered are removed, so
-            // points that stay inside the box are not queried again.
-            Region newlySelectedRegion = newRegion.Clone();
-            newlySelectedRegion.Exclude(oldRegion);
-
-            Region deselectedRegion = oldRegion.Clone();
-            deselectedRegion.Exclude(newRegion);
-
-            foreach (RectangleF rect in newlySelectedRegion.GetRegionScans(new System.Drawing.Drawing2D.Matrix()))
-            {
-                var pointsInRect = getVisiblePoints(rect).ToList();
-
-                if (pointsInRect.Any())
+                // An update can arrive after end() has already run on the UI thread. In that case it
+                // is ignored.
+                if (startPosition == null)
                 {
-                    selectedPoints.AddRange(pointsInRect);
-                    requiresChange = true;
+                    return;
                 }
-            }
 
-            foreach (RectangleF rect in deselectedRegion.GetRegionScans(new System.Drawing.Drawing2D.Matrix()))
-            {
-                var pointsInRect = getVisiblePoints(rect).ToList();
-
-                if (pointsInRect.Any())
+                if (lastSelectionRect == null)
                 {
-                    pointsInRect.ForEach((point) => selectedPoints.Remove(point));
-                    requiresChange = true;
+                    // On the first update of a drag, an empty rectangle at the anchor stands for the
+                    // previous box, so everything inside the new box counts as newly selected.
+                    lastSelectionRect = new System.Windows.Rect(startPosition.Value, new System.Windows.Size(0, 0));
                 }
-            }
 
-            if (requiresChange)
-            {
-                // A copy is emitted, so end() clearing selectedPoints does not change a list a
-                // subscriber already received.
-                selectionChanged.OnNext(new List<MeasurablePoint>(selectedPoints));
-            }
+                bool requiresChange = false;
 
-            lastSelectionRect = newSelectionRect;
+                using Region oldRegion = new Region(
+                    new RectangleF(
+                        (float)lastSelectionRect.Value.X,
+                        (float)lastSelectionRect.Value.Y,
+                        (float)lastSelectionRect.Value.Width,
+                        (float)lastSelectionRect.Value.Height));
+
+                using Region newRegion = new Region(
+                    new RectangleF(
+                        (float)newSelectionRect.X,
+                        (float)newSelectionRect.Y,
+                        (float)newSelectionRect.Width,
+                        (float)newSelectionRect.Height));
+
+                // Only the area that changed between the two boxes is queried. Points in the newly
+                // covered area are added, and points in the area no longer covered are removed, so
+                // points that stay inside the box are not queried again.
+                using Region newlySelectedRegion = newRegion.Clone();
+                newlySelectedRegion.Exclude(oldRegion);
+
+                using Region deselectedRegion = oldRegion.Clone();
+                deselectedRegion.Exclude(newRegion);
+
+                using var identity = new System.Drawing.Drawing2D.Matrix();
+                foreach (RectangleF rect in newlySelectedRegion.GetRegionScans(identity))
+                {
+                    var pointsInRect = getVisiblePoints(rect).ToList();
+
+                    if (pointsInRect.Any())
+                    {
+                        selectedPoints.AddRange(pointsInRect);
+                        requiresChange = true;
+                    }
+                }
+
+                foreach (RectangleF rect in deselectedRegion.GetRegionScans(identity))
+                {
+                    var pointsInRect = getVisiblePoints(rect).ToList();
+
+                    if (pointsInRect.Any())
+                    {
+                        pointsInRect.ForEach((point) => selectedPoints.Remove(point));
+                        requiresChange = true;
+                    }
+                }
+
+                if (requiresChange)
+                {
+                    // A copy is emitted, so end() clearing selectedPoints does not change a list a
+                    // subscriber already received.
+                    selectionChanged.OnNext(new List<MeasurablePoint>(selectedPoints));
+                }
+
+                lastSelectionRect = newSelectionRect;
+            }
         }
 
         protected override void OnRender(System.Windows.Media.DrawingContext drawingContext)

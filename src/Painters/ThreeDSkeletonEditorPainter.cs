@@ -958,7 +958,7 @@ namespace NorleZo.ArtemiSuite.MeasurementPointLibrary.Painters
         /// <summary>
         /// Recreates the point generator whenever the set of visible model structures changes. With
         /// null (the model removed), the generator scans an empty set and publishes no cursor
-        /// position.
+        /// position. The cursor position found on the old structures is dropped.
         /// </summary>
         private void visibleModelStructuresChanged(IEnumerable<ModelStructure> visibleModelStructures = null)
         {
@@ -969,6 +969,8 @@ namespace NorleZo.ArtemiSuite.MeasurementPointLibrary.Painters
 
             asyncPointGenerator?.Dispose();
             asyncPointGenerator = null;
+            positionOfPointAtMouseInterlocked = null;
+            currentGeneratorMode.UpdateCursor();
             asyncPointGenerator = new AsyncPointGenerator(visibleModelStructures ?? Enumerable.Empty<ModelStructure>(), roomManager);
 
             asyncPointGenerator.StartMeasurablePointScanning(skeletonEditor.MeasurablePointsWithPositionObservable);

@@ -125,6 +125,9 @@ namespace NorleZo.ArtemiSuite.MeasurementPointLibrary.ViewModels
 		{
 			subscriptions.Dispose( );
 			cancelTokenSource.Dispose( );
+			visibilitySubscriptionThreeDModel?.Dispose( );
+			visibilitySubscriptionSkeleton?.Dispose( );
+			visibilityTreeViewModelThreeD?.Dispose( );
 
 			importManager.Dispose( );
 
@@ -187,7 +190,7 @@ namespace NorleZo.ArtemiSuite.MeasurementPointLibrary.ViewModels
 					return ThreeDModel.RootItem.GetVisibleModelStructures().Sum(modelStructure => modelStructure.ModelPoints.Count());
 				}
 				
-                var modelStructureIds = ThreeDModel.RootItem.GetModelStructureItems().Select(item => item.ModelStructure.ID);
+                var modelStructureIds = ThreeDModel.RootItem.GetVisibleModelStructures().Select(structure => structure.ID);
 
 			    var count = 0;
 				if (reductionManager.ReducedStructuresIdWrapper == null)
@@ -352,6 +355,7 @@ namespace NorleZo.ArtemiSuite.MeasurementPointLibrary.ViewModels
 			{
 				userLogger.Error(MeasurementPointLibrary_Module_Strings.Descr_UserLogger_ModelImport_ImportModelFailed);
 				logger.Error( $"ImportFailed: {ex.Message} ", ex );
+				this.importFailed.OnNext( Unit.Default ) ;
 				stopProgressReportingAndOverlay( );
 			}
 			catch ( FileLoadException ex )

@@ -217,6 +217,8 @@ namespace NorleZo.ArtemiSuite.MeasurementPointLibrary.ViewModels
                 }
                 catch (Exception e)
                 {
+                    // Nothing is applied after a failure, so the library keeps its points.
+                    importedPoints = null;
                     logger.Error("Importing MeasurementPoints failed: " + e.Message, e);
                     userLogger.Error(NorleZo.ArtemiSuite.MeasurementPointLibrary.Properties.
                                         MeasurementPointLibrary_Module_Strings.Descr_UserLogger_ModelImport_ImportSkeletonFailed);
@@ -444,6 +446,7 @@ namespace NorleZo.ArtemiSuite.MeasurementPointLibrary.ViewModels
             viewModel.Dispose();
 
             stopProgressReportingAndOverlay(progress);
+            progress.Dispose();
         }
 
         /// <summary>

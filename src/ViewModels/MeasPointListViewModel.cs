@@ -102,8 +102,11 @@ namespace NorleZo.ArtemiSuite.MeasurementPointLibrary.ViewModels
                 RefreshCommand.RaiseCanExecuteChanged();
             }));
 
+            // Copy, cut, delete and clearing the selection depend on the selection, so its changes
+            // re-evaluate them as well.
             compositeDisposable.Add(Observable
                 .FromEventPattern<NotifyCollectionChangedEventHandler, NotifyCollectionChangedEventArgs>(eh => measPointVMList.CollectionChanged += eh, eh => measPointVMList.CollectionChanged -= eh)
+                .Merge(Observable.FromEventPattern<NotifyCollectionChangedEventHandler, NotifyCollectionChangedEventArgs>(eh => measPointVMList.SelectedItems.CollectionChanged += eh, eh => measPointVMList.SelectedItems.CollectionChanged -= eh))
                 .ObserveOnDispatcher()
                 .Subscribe(c =>
                 {
@@ -118,6 +121,8 @@ namespace NorleZo.ArtemiSuite.MeasurementPointLibrary.ViewModels
                 .FromEventPattern<NotifyCollectionChangedEventHandler, NotifyCollectionChangedEventArgs>(eh => measPointVMList.SelectedItems.CollectionChanged += eh, eh => measPointVMList.SelectedItems.CollectionChanged -= eh)
                 .ObserveOnDispatcher()
                 .Subscribe(c => libComponentsEditor.SetSelectedPoints(measPointVMList.SelectedItems.Select(vm => vm.MeasurablePoint))));
+
+            compositeDisposable.Add(libComponentsEditor.HoveredPointObservable.ObserveOnDispatcher().Subscribe(point => hoveredChanged.OnNext(point?.GetNumber())));
 
             compositeDisposable.Add(libComponentsEditor.SelectedPointsObservable.ObserveOnDispatcher().Subscribe(selPoints =>
             {
@@ -135,6 +140,9 @@ namespace NorleZo.ArtemiSuite.MeasurementPointLibrary.ViewModels
                 measPointVMList.ResetSelection(measPointVMList.Where(vm => selPointsList.Contains(vm.MeasurablePoint)));
             }));
             subscriptionsLibComponentsEditor = compositeDisposable;
+            // The points the editor already holds are followed from the start, not only after the
+            // next add or remove.
+            updateMeasPointVmSubscription();
         }
 
         protected override void OnDispose()

@@ -81,6 +81,10 @@ namespace NorleZo.ArtemiSuite.MeasurementPointLibrary.ViewModels
 
 			this.subscriptions.Dispose();
 
+			// A group view model created for the selection is owned here as well.
+			if (this.SelectedItem is IDisposable disposable)
+				disposable.Dispose();
+
 			// List children are copies created here, so they are disposed here; the tree items
 			// belong to the group manager and are left alone.
 			this.ListRootItem.Children
@@ -223,8 +227,10 @@ namespace NorleZo.ArtemiSuite.MeasurementPointLibrary.ViewModels
 		private void toggleTreeList()
 		{
 			this.ShowTree = !this.ShowTree;
-			// The other view has its own selection, so the old one is cleared instead of carried
-			// over.
+			// The other view has its own selection, so the old one is disposed and cleared instead
+			// of carried over.
+			if (this.SelectedItem is IDisposable disposable)
+				disposable.Dispose();
 			this.SelectedItem = null;
 		}
 

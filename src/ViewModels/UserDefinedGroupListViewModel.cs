@@ -76,6 +76,8 @@ namespace NorleZo.ArtemiSuite.MeasurementPointLibrary.ViewModels
 		protected override void OnDispose()
 		{
 			this.subscriptions.Dispose();
+			// The selection owns its view model.
+			this.selectedGroup?.Dispose();
 
 			this.ListRootItem.Children
 				.OfType<IDisposable>()
