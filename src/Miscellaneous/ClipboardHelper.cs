@@ -39,30 +39,30 @@ namespace NorleZo.ArtemiSuite.MeasurementPointLibrary.Miscellaneous
 
             var measurablePointsWithoutCoordinateSystemDescriptor = new List<IMeasurablePoint>();
             var measGroups = new List<IMeasGroup>();
-            foreach (var measurableVolumeSourcePort in measurablePoints)
+            foreach (var measurablePoint in measurablePoints)
             {
-                if (measurableVolumeSourcePort.HasICoordinateSystemDescriptor())
+                if (measurablePoint.HasICoordinateSystemDescriptor())
                 {
-                    var keyD = measurableVolumeSourcePort.GetICoordinateSystemDescriptor();
-                    if (measurablePointsByCoordinateSystemDescriptor.ContainsKey(keyD))
+                    var coordinateSystemDescriptor = measurablePoint.GetICoordinateSystemDescriptor();
+                    if (measurablePointsByCoordinateSystemDescriptor.ContainsKey(coordinateSystemDescriptor))
                     {
-                        measurablePointsByCoordinateSystemDescriptor[keyD].Add(measurableVolumeSourcePort);
+                        measurablePointsByCoordinateSystemDescriptor[coordinateSystemDescriptor].Add(measurablePoint);
                     }
                     else
                     {
-                        measurablePointsByCoordinateSystemDescriptor.Add(keyD, new List<IMeasurablePoint>() { measurableVolumeSourcePort });
+                        measurablePointsByCoordinateSystemDescriptor.Add(coordinateSystemDescriptor, new List<IMeasurablePoint>() { measurablePoint });
                     }
                 }
                 else
                 {
-                    measurablePointsWithoutCoordinateSystemDescriptor.Add(measurableVolumeSourcePort);
+                    measurablePointsWithoutCoordinateSystemDescriptor.Add(measurablePoint);
                 }
 
                 // A group is collected once per point here; duplicates are removed later with
                 // Distinct before writing.
-                if(measurableVolumeSourcePort.HasGroup())
+                if(measurablePoint.HasGroup())
                 {
-                    measGroups.Add(measurableVolumeSourcePort.GetGroup());
+                    measGroups.Add(measurablePoint.GetGroup());
                 }
             }
 
@@ -122,9 +122,9 @@ namespace NorleZo.ArtemiSuite.MeasurementPointLibrary.Miscellaneous
             // XElement.Parse throws on malformed XML, and this method does not catch it.
             var allPoints = XElement.Parse(str);
             // A missing groups element leaves the group list empty instead of failing.
-            var measGroupsXmlElemenets = allPoints.Element(measGroupsXML)?.Elements().ToList();
+            var measGroupsXmlElements = allPoints.Element(measGroupsXML)?.Elements().ToList();
             var groups = new List<NorleZo.MeasuringSetup.Sensors.MeasGroup>(); 
-            measGroupsXmlElemenets?.ForEach(group =>
+            measGroupsXmlElements?.ForEach(group =>
             {
                 groups.Add(NorleZo.MeasuringSetup.Sensors.MeasGroup.FromXml(group));
             });

@@ -28,7 +28,7 @@ public class AsyncPointGenerator
     private readonly RoomManager roomManager;
     private Dictionary<NorleZo.ThreeDModel.SDK.ModelStructure, SlimDX.BoundingBox> modelStructureScreenAreas;
     private Dictionary<NorleZo.ThreeDModel.SDK.ModelTriangle, SlimDX.BoundingBox> triangleScreenAreas;
-    private Dictionary<NorleZo.ThreeDModel.SDK.ModelTriangle, IEnumerable<SlimDX.Vector3>> triangleViewVectors;
+    private Dictionary<NorleZo.ThreeDModel.SDK.ModelTriangle, IEnumerable<SlimDX.Vector3>> triangleWorldVectors;
     private readonly Dictionary<NorleZo.ThreeDModel.SDK.ModelTriangle, IEnumerable<NorleZo.ThreeDModel.SDK.ModelPoint>> triangleVertices;
     private readonly Dictionary<(NorleZo.ThreeDModel.SDK.ModelPoint, NorleZo.ThreeDModel.SDK.ModelPoint), IEnumerable<Vector3D>> modelEdges;
     private Dictionary<NorleZo.MeasuringSetup.Sensors.MeasurablePoint, (Vector3 Pos, bool isCovered)> measurablePointScreenPositions;
@@ -194,8 +194,8 @@ public class AsyncPointGenerator
 
     private Dictionary<ModelTriangle, IEnumerable<Vector3>> triangleWorldVectorsWithInterlocking
     {
-      get => Interlocked.CompareExchange(ref this.triangleViewVectors, null, null);
-      set => Interlocked.Exchange(ref this.triangleViewVectors, value);
+      get => Interlocked.CompareExchange(ref this.triangleWorldVectors, null, null);
+      set => Interlocked.Exchange(ref this.triangleWorldVectors, value);
     }
 
     private Dictionary<MeasurablePoint, (Vector3 Pos, bool isCovered)> measurablePointScreenPositionsWithInterlocking
@@ -301,28 +301,28 @@ public class AsyncPointGenerator
       foreach (var modelStructure in modelStructures)
       {
         var modelPointList = modelStructure.ModelPoints.ToList();
-        var miaxmiModel = modelPointList.Select(mp => mp.Position).ToArray().GetVolume();
-        var edgesList = new List<Vector3D>();
+        var modelVolume = modelPointList.Select(mp => mp.Position).ToArray().GetVolume();
+        var volumeCorners = new List<Vector3D>();
         // The two corners from GetVolume are read as (minX, maxY, minZ) and (maxX, minY, maxZ);
         // the eight corners below are built from these, so the mapping must match what GetVolume
         // returns.
-        var minX = miaxmiModel.Item1.X;
-        var maxY = miaxmiModel.Item1.Y;
-        var minZ = miaxmiModel.Item1.Z;
-        var maxX = miaxmiModel.Item2.X;
-        var minY = miaxmiModel.Item2.Y;
-        var maxZ = miaxmiModel.Item2.Z;
-        edgesList.Add(miaxmiModel.Item1);
-        edgesList.Add(new Vector3D(maxX,maxY,minZ));
-        edgesList.Add(new Vector3D(maxX,maxY,maxZ));
-        edgesList.Add(new Vector3D(minX,maxY,maxZ));
-        edgesList.Add(new Vector3D(minX,minY,minZ));
-        edgesList.Add(new Vector3D(maxX,minY,minZ));
-        edgesList.Add(miaxmiModel.Item2);
-        edgesList.Add(new Vector3D(minX,minY,maxZ));
+        var minX = modelVolume.Item1.X;
+        var maxY = modelVolume.Item1.Y;
+        var minZ = modelVolume.Item1.Z;
+        var maxX = modelVolume.Item2.X;
+        var minY = modelVolume.Item2.Y;
+        var maxZ = modelVolume.Item2.Z;
+        volumeCorners.Add(modelVolume.Item1);
+        volumeCorners.Add(new Vector3D(maxX,maxY,minZ));
+        volumeCorners.Add(new Vector3D(maxX,maxY,maxZ));
+        volumeCorners.Add(new Vector3D(minX,maxY,maxZ));
+        volumeCorners.Add(new Vector3D(minX,minY,minZ));
+        volumeCorners.Add(new Vector3D(maxX,minY,minZ));
+        volumeCorners.Add(modelVolume.Item2);
+        volumeCorners.Add(new Vector3D(minX,minY,maxZ));
         // Only these eight box corners are projected for the structure's screen area, so the area
         // covers the whole structure at any view without projecting every vertex.
-        this.modelStructureVolumeCorners.Add(modelStructure, edgesList);
+        this.modelStructureVolumeCorners.Add(modelStructure, volumeCorners);
         foreach (var modelTriangle in modelStructure.ModelTriangles)
         {
           var vertex0 = modelPointList.ElementAt(modelTriangle.PointIndices[0]);
@@ -397,7 +397,7 @@ public class AsyncPointGenerator
     {
       var triangleScreenAreasToSet = new Dictionary<ModelTriangle, BoundingBox>();
       var modelStructureScreenAreasToSet = new Dictionary<ModelStructure, BoundingBox>();
-      var triangleWorldVectors = new Dictionary<ModelTriangle, IEnumerable<Vector3>>();
+      var triangleWorldVectorsToSet = new Dictionary<ModelTriangle, IEnumerable<Vector3>>();
       foreach (var modelStructure in modelStructures)
       {
         List<Vector3> boundingBoxPoints = new List<Vector3>();
@@ -426,7 +426,7 @@ public class AsyncPointGenerator
           vec2screenPos.Z = 0.0f;
           triangleScreenAreasToSet.Add(modelTriangle, BoundingBox.FromPoints(new[] { vec0screenPos, vec1screenPos, vec2screenPos }));
           var vecArray = new []{ vec0Position, vec1Position, vec2Position };
-          triangleWorldVectors.Add(modelTriangle, vecArray);
+          triangleWorldVectorsToSet.Add(modelTriangle, vecArray);
         }
       }
       // The three dictionaries are swapped one after another, so a reader can briefly pair a new
@@ -434,14 +434,14 @@ public class AsyncPointGenerator
       // succeed.
       this.modelStructureScreenAreasWithInterlocking = modelStructureScreenAreasToSet;
       this.triangleScreenAreasWithInterlocking = triangleScreenAreasToSet;
-      this.triangleWorldVectorsWithInterlocking = triangleWorldVectors;
+      this.triangleWorldVectorsWithInterlocking = triangleWorldVectorsToSet;
     }
 
     private void getSnappedPoint(Vector3 mousePos, IReadOnlyList<Vector3> triangleVerticesWorldCoord,
       ModelTriangle triangle, out Vector3? newPosWorldCoord, out List<Vector3D> normalsList)
     {
       var newNormalsList = new List<Vector3D>();
-      Vector3? newNewPos = null;
+      Vector3? snappedPosition = null;
       var vertices = this.triangleVertices[triangle].ToArray();
       var v0 = vertices[0];
       var v1 = vertices[1];
@@ -461,30 +461,30 @@ public class AsyncPointGenerator
         {
           if (distance0 <= distance2) 
           {
-            newNewPos = triangleVerticesWorldCoord[0];
+            snappedPosition = triangleVerticesWorldCoord[0];
             // Normals are rounded to four places so nearly equal normals from shared vertices
             // compare as equal to consumers.
             newNormalsList.AddRange(v0.NormalReferences.Select(reference => reference.Normal.Round(4)));
           } 
           else
           {
-            newNewPos = triangleVerticesWorldCoord[2];
+            snappedPosition = triangleVerticesWorldCoord[2];
             newNormalsList.AddRange(v2.NormalReferences.Select(reference => reference.Normal.Round(4)));
           }
         } 
         else if (distance1 <= distance2)
         {
-          newNewPos = triangleVerticesWorldCoord[1];
+          snappedPosition = triangleVerticesWorldCoord[1];
           newNormalsList.AddRange(v1.NormalReferences.Select(reference => reference.Normal.Round(4)));
         }
         else
         {
-          newNewPos = triangleVerticesWorldCoord[2];
+          snappedPosition = triangleVerticesWorldCoord[2];
           newNormalsList.AddRange(v2.NormalReferences.Select(reference => reference.Normal.Round(4)));
         }
       }
 
-      newPosWorldCoord = newNewPos;
+      newPosWorldCoord = snappedPosition;
       normalsList = newNormalsList;
     }
 
@@ -492,7 +492,7 @@ public class AsyncPointGenerator
       out List<Vector3D> normalsList)
     {
       float distanceToLine = float.MaxValue;
-      Vector3D? newNewPos = null;
+      Vector3D? snappedPosition = null;
       var newNormalsList = new List<Vector3D>();
       var edges = this.modelEdges.Keys;
       foreach (var edge in edges)
@@ -525,12 +525,12 @@ public class AsyncPointGenerator
             // The snapped point is the 3D hit projected onto the edge in world space, not the
             // screen factor, because perspective makes screen and world ratios differ.
             var newLength = Vector3D.DotProduct(diff, currentModelIntersectionPoint - A) / Vector3D.DotProduct(diff, diff);
-            newNewPos = A + Vector3D.Multiply(diff, newLength);
+            snappedPosition = A + Vector3D.Multiply(diff, newLength);
             newNormalsList = this.modelEdges[(point0, point1)].ToList();
           }
         }
       }
-      snappedLinePoint = newNewPos;
+      snappedLinePoint = snappedPosition;
       normalsList = newNormalsList;
     }
 

@@ -23,16 +23,16 @@ namespace NorleZo.ArtemiSuite.MeasurementPointLibrary.Models
         public LinkedGroupItem(MeasGroup linkedGroup, string id) : base(linkedGroup?.Name, id, null)
         {
             this.linkedGroup = linkedGroup;
-            var d  = new CompositeDisposable();
+            var disposables = new CompositeDisposable();
             // Names are synchronised in both directions: a group rename updates the tree item and
             // a tree rename updates the group. A model part without a group has nothing to sync.
             if (linkedGroup != null)
             {
-                d.Add(linkedGroup.NameObservable.Subscribe(name => base.DisplayName = name));
-                d.Add(this.DisplayNameObservable.Subscribe(name => linkedGroup.Name = name));
+                disposables.Add(linkedGroup.NameObservable.Subscribe(name => base.DisplayName = name));
+                disposables.Add(this.DisplayNameObservable.Subscribe(name => linkedGroup.Name = name));
             }
 
-            this.subscriptions = d;
+            this.subscriptions = disposables;
         }
 
         /// <summary>

@@ -182,7 +182,7 @@ namespace NorleZo.ArtemiSuite.MeasurementPointLibrary.Models
             SkeletonEditor = new SkeletonEditor(this.MeasurablePointsWithPositionObservable, this.LinesObservable, this.SelectedPointsObservable, this.SelectedLinesObservable, this.HoveredPointObservable, this.HoveredLineObservable, this.SelectedSensorDirectionsObservable, this.MeasGroupManager.MeasGroupsObservable);
             CompositeDisposable subscriptions = new CompositeDisposable();
             subscriptions.Add(SkeletonEditor.PointCreationRequested.Subscribe(createMeasurablePoint));
-            subscriptions.Add(SkeletonEditor.SetPointSelectionObservbale.Subscribe(setSelectedPoints));
+            subscriptions.Add(SkeletonEditor.SetPointSelectionObservable.Subscribe(setSelectedPoints));
             subscriptions.Add(SkeletonEditor.SetLineSelectionObservable.Subscribe(setSelectedLines));
             subscriptions.Add(SkeletonEditor.LineCreationRequested.Subscribe(_ => createLinesBetweenSelectedPoints()));
             subscriptions.Add(SkeletonEditor.SetHoveredPointObservable.Subscribe(setHoveredPoint));
@@ -448,10 +448,10 @@ namespace NorleZo.ArtemiSuite.MeasurementPointLibrary.Models
             MeasGroupManager.AddMeasGroups(clonedGroups);
             addMeasurablePoints(clonedPoints);
 
-            AddCoordinateSystemDescriptorsAction addCoodinateSystemDescrAction = CoordinateSystemDescriptorManager.GetUndoableActionAddCoordinateSystems(clonedCoordinateSystems);
+            AddCoordinateSystemDescriptorsAction addCoordinateSystemDescrAction = CoordinateSystemDescriptorManager.GetUndoableActionAddCoordinateSystems(clonedCoordinateSystems);
             AddMeasGroupAction addMeasGroupAction = MeasGroupManager.GetUndoableActionAddMeasGroup(clonedGroups);
             AddPointsAction addPointsAction = new AddPointsAction(removeMeasurablePoints, addMeasurablePoints, clonedPoints);
-            undoService?.AddAction(new TransactionalAction("Paste From Clipboard", new List<IUndoableAction>() { addCoodinateSystemDescrAction, addMeasGroupAction, addPointsAction }, true));
+            undoService?.AddAction(new TransactionalAction("Paste From Clipboard", new List<IUndoableAction>() { addCoordinateSystemDescrAction, addMeasGroupAction, addPointsAction }, true));
         }
 
         /// <summary>

@@ -113,17 +113,17 @@ namespace NorleZo.ArtemiSuite.MeasurementPointLibrary.Models
                 // Chains the two mappings: each new id maps to an id of the previous reduced
                 // model, which in turn maps to an original id. A value missing from the old
                 // mapping throws KeyNotFoundException.
-                var tmp = new Dictionary<int, int>(); 
+                var chainedIdWrapper = new Dictionary<int, int>(); 
 
                 foreach (var (currentKey, currentValue) in reducedStructuresIdWrapper.Select(x=> (x.Key, x.Value)))
                 {
                     cancellationToken.ThrowIfCancellationRequested();
 
                     var newValue = ReducedStructuresIdWrapper[currentValue];
-                    tmp.Add(currentKey, newValue);
+                    chainedIdWrapper.Add(currentKey, newValue);
                 }
 
-                ReducedStructuresIdWrapper = tmp;
+                ReducedStructuresIdWrapper = chainedIdWrapper;
             }
 
             // The level is set only after a successful publish, so a cancelled or failed run

@@ -82,7 +82,7 @@ namespace NorleZo.ArtemiSuite.MeasurementPointLibrary.Models
         public IObservable<(Vector3D MPPosition, IEnumerable<Vector3D> SensorsDirections, MeasGroup group)> PointCreationRequested
             => measPointCreationRequested.AsObservable();
 
-        public IObservable<IEnumerable<MeasurablePoint>> SetPointSelectionObservbale
+        public IObservable<IEnumerable<MeasurablePoint>> SetPointSelectionObservable
             => setPointSelectionSubject.AsObservable();
 
         public IObservable<IEnumerable<SkeletonLine>> SetLineSelectionObservable

@@ -130,12 +130,12 @@ namespace NorleZo.ArtemiSuite.MeasurementPointLibrary.Models
             {
                 // Follows the draw mode of whichever model config is current and switches to the
                 // new one each time the model is replaced.
-                var obs = modelConfig.AsObservable()
+                var drawModeObservable = modelConfig.AsObservable()
                     .Where(c => c != null)
                     .Select(c => c.DrawModeObservable)
                     .Switch();
 
-                return new SkeletonEditorConfig(threeDModel.AsObservable(), obs);
+                return new SkeletonEditorConfig(threeDModel.AsObservable(), drawModeObservable);
             }
 
             throw new ArgumentOutOfRangeException();

@@ -41,7 +41,7 @@ namespace NorleZo.ArtemiSuite.MeasurementPointLibrary.Module
         private readonly Func<string> getContentName;
 
         private readonly IUndoService undoService;
-        private readonly IDisposable disposable;
+        private readonly IDisposable dirtyStateSubscription;
 
         public MeasurementPointPersistanceHandler(
             MeasPointLibComponentsEditor libComponentsEditor,
@@ -56,7 +56,7 @@ namespace NorleZo.ArtemiSuite.MeasurementPointLibrary.Module
 
             // Each undo-service dirty change is forwarded with the current IsDirty value; the
             // subscription is released in Dispose.
-            disposable = undoService.DirtyStateChanged.Subscribe(_ => dirtyStateChanged.OnNext(IsDirty));
+            dirtyStateSubscription = undoService.DirtyStateChanged.Subscribe(_ => dirtyStateChanged.OnNext(IsDirty));
         }
 
         /// <summary>
@@ -130,7 +130,7 @@ namespace NorleZo.ArtemiSuite.MeasurementPointLibrary.Module
 
         public void Dispose()
         {
-            disposable.Dispose();
+            dirtyStateSubscription.Dispose();
         }
 
         public void ClearFile(bool shouldBeDirty)

@@ -811,12 +811,12 @@ namespace NorleZo.ArtemiSuite.MeasurementPointLibrary.Painters
 
             var measPointsWithPos = selectedPoints.ToList();
             Vector3D second;
-            var tmp = positionOfPointAtMouseInterlocked;
+            var pointAtMouse = positionOfPointAtMouseInterlocked;
             // Lines end at the surface point under the cursor when there is one. Otherwise the
             // cursor is unprojected into the view and converted to world space.
-            if (tmp is not null)
+            if (pointAtMouse is not null)
             {
-                second = tmp.Item1;
+                second = pointAtMouse.Item1;
             }
             else
             {
@@ -827,9 +827,9 @@ namespace NorleZo.ArtemiSuite.MeasurementPointLibrary.Painters
 
             List<Tuple<Vector3D, Vector3D, Color>> newPoints = new List<Tuple<Vector3D, Vector3D, Color>>();
 
-            foreach (var mpwp in measPointsWithPos)
+            foreach (var measPointWithPos in measPointsWithPos)
             {
-                newPoints.Add(Tuple.Create(mpwp.GetPosition(), second,
+                newPoints.Add(Tuple.Create(measPointWithPos.GetPosition(), second,
                                            ConstValues.SkeletonLineColor));
             }
 
@@ -1022,18 +1022,18 @@ namespace NorleZo.ArtemiSuite.MeasurementPointLibrary.Painters
 
             // Distinct() removes duplicates, so each group gets exactly one item, even when many
             // points share it.
-            var tmpGroups = measurablePoints.Select(point => (MeasGroup)point.Group()).Distinct().ToList();
+            var pointGroups = measurablePoints.Select(point => (MeasGroup)point.Group()).Distinct().ToList();
 
             foreach (var group in groups)
             {
-                if (tmpGroups.Contains(group))
+                if (pointGroups.Contains(group))
                 {
-                    tmpGroups.Remove(group);
+                    pointGroups.Remove(group);
                     groupVisibilityItems[group] = new MeasGroupVisibilityItem(group);
                 }
             }
 
-            foreach (var group in tmpGroups)
+            foreach (var group in pointGroups)
             {
                 groupVisibilityItems[group] = new MeasGroupVisibilityItem(group);
             }
@@ -1218,17 +1218,17 @@ namespace NorleZo.ArtemiSuite.MeasurementPointLibrary.Painters
                 return;
             }
 
-            var tmpMospSummedPosition = new Vector3D(0, 0, 0);
-            var tmp = measurablePoints.ToList().Select(mp => mp.GetPosition()).ToArray().GetVolume();
+            var padding = new Vector3D(0, 0, 0);
+            var pointsVolume = measurablePoints.ToList().Select(mp => mp.GetPosition()).ToArray().GetVolume();
             // When all points share one position, the bounding box would have zero size, so it is
             // widened by 5 in each direction. For example, a single point at (1,2,3) gives the
             // volume (-4,-3,-2) to (6,7,8).
-            if (tmp.Item1 == tmp.Item2)
+            if (pointsVolume.Item1 == pointsVolume.Item2)
             {
-                tmpMospSummedPosition = new Vector3D(5, 5, 5);
+                padding = new Vector3D(5, 5, 5);
             }
 
-            var newVolume = (tmp.Item1 - tmpMospSummedPosition, tmp.Item2 + tmpMospSummedPosition).ToTuple();
+            var newVolume = (pointsVolume.Item1 - padding, pointsVolume.Item2 + padding).ToTuple();
             // Tuple equality compares the two corners by value, so unchanged bounds skip the
             // room-size notification.
             if (Equals(currentVolume, newVolume))
@@ -1239,7 +1239,7 @@ namespace NorleZo.ArtemiSuite.MeasurementPointLibrary.Painters
             currentVolume = newVolume;
             // The point movement control receives the unpadded bounds, while currentVolume keeps
             // the padded ones.
-            pointMovementControl.UpdateVolume(tmp);
+            pointMovementControl.UpdateVolume(pointsVolume);
             roomSizeChanged();
         }
 

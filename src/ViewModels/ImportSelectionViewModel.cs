@@ -9,7 +9,7 @@ using NorleZo.UI.Framework.Infrastructure;
 namespace NorleZo.ArtemiSuite.MeasurementPointLibrary.ViewModels
 {
     /// <summary>
-    /// view model for <see cref="T:NorleZo.ArtemiSuite.MeasurementPointLibrary.Views.ImportSelectionView"/>
+    /// view model for <see cref="T:NorleZo.ArtemiSuite.MeasurementPointLibrary.Views.ImportSelectionControl"/>
     /// </summary>
     public sealed class ImportSelectionViewModel : ViewModelBase, IDialogDataContext
     {

@@ -130,7 +130,7 @@ namespace NorleZo.ArtemiSuite.MeasurementPointLibrary.ViewModels
                 // each view model in the Contains check below.
                 var selPointsList = selPoints.ToList();
                 // This breaks the selection loop. Changing SelectedItems pushes the selection to
-                // the editor, which raises SelectedPointsChanged again. It stops as soon as both
+                // the editor, which raises SelectedPointsObservable again. It stops as soon as both
                 // sides hold the same points in the same order.
                 if (measPointVMList.SelectedItems.Select(vm => vm.MeasurablePoint).SequenceEqual(selPointsList))
                 {

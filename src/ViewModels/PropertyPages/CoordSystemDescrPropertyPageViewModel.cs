@@ -44,7 +44,7 @@ namespace NorleZo.ArtemiSuite.MeasurementPointLibrary.ViewModels.PropertyPages
         coordinateSystemDescriptorManager.CoordinateSystemDescriptorAddedObservable.Select(_ => { return Unit.Default; }),
         coordinateSystemDescriptorManager.CoordinateSystemDescriptorsRemovedObservable.Select(_ => { return Unit.Default; }),
         coordinateSystemDescriptorManager.CoordinateSystemDescriptorsReplacedObservable.Select(_ => { return Unit.Default; })
-        ).ObserveOnDispatcher().Subscribe(_ => onCoordSystemDescirptorListChanged());
+        ).ObserveOnDispatcher().Subscribe(_ => onCoordSystemDescriptorListChanged());
 
       // A change in selection can change the single-selection property and the delete command's
       // enabled state.
@@ -126,7 +126,7 @@ namespace NorleZo.ArtemiSuite.MeasurementPointLibrary.ViewModels.PropertyPages
       }
     }
 
-    private void onCoordSystemDescirptorListChanged()
+    private void onCoordSystemDescriptorListChanged()
     {
       // reinit list
       if (descriptorViewModels is null)

@@ -23,7 +23,7 @@ namespace NorleZo.ArtemiSuite.MeasurementPointLibrary.Views.PropertyPages
         /// <summary>
         /// Backing field for <see cref="SelectedObject"/>
         /// </summary>
-        private TransporterToPropPageForEditingMeasPoint selectedMeasurablePointsObservable;
+        private TransporterToPropPageForEditingMeasPoint transporter;
 
         /// <summary>
         /// Holds the data to be displayed in the view
@@ -75,28 +75,28 @@ namespace NorleZo.ArtemiSuite.MeasurementPointLibrary.Views.PropertyPages
         }
 
         /// <summary>
-        /// Gets or sets the selected object (like MeasurablePointsObservable) for which to show the properties
+        /// Gets or sets the selected object (a <see cref="TransporterToPropPageForEditingMeasPoint"/>) for which to show the properties
         /// </summary>
         public object SelectedObject
         {
             get
             {
                 // The host assigns the transporter through the setter and can read it back here.
-                return this.selectedMeasurablePointsObservable;
+                return this.transporter;
             }
 
             set
             {
                 // As on the sibling pages, anything but a transporter clears the page, and the
                 // previous view model is disposed before the new one is made.
-                this.selectedMeasurablePointsObservable = value as TransporterToPropPageForEditingMeasPoint;
+                this.transporter = value as TransporterToPropPageForEditingMeasPoint;
                 this.measPointEditorPropertyPageViewModel?.Dispose();
                 this.measPointEditorPropertyPageViewModel = null;
 
-                if (this.selectedMeasurablePointsObservable != null)
+                if (this.transporter != null)
                 {
                     this.measPointEditorPropertyPageViewModel = new MeasPointEditorPropertyPageViewModel(
-                        this.selectedMeasurablePointsObservable, this.fileViewerService == null ? null : this.fileViewerService.ShowInFileViewer);
+                        this.transporter, this.fileViewerService == null ? null : this.fileViewerService.ShowInFileViewer);
                 }
 
                 this.DataContext = this.measPointEditorPropertyPageViewModel;
