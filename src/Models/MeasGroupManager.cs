@@ -366,14 +366,12 @@ namespace NorleZo.ArtemiSuite.MeasurementPointLibrary.Models
         {
             // Undo of an add uses TryRemoveGroups. Groups that points have been assigned to since
             // the add are kept and not removed.
-            Undo.AddMeasGroupAction action = new Undo.AddMeasGroupAction(this.TryRemoveGroups, this.AddMeasGroups, groups);
-            return action;
+            return new Undo.AddMeasGroupAction(this.TryRemoveGroups, this.AddMeasGroups, groups);
         }
 
         public Miscellaneous.DeleteMeasGroupAction GetUndoableActionDeleteMeasGroup(List<MeasGroup> removeGroups)
         {
-            Miscellaneous.DeleteMeasGroupAction action = new Miscellaneous.DeleteMeasGroupAction(this.TryRemoveGroups, this.AddMeasGroups, removeGroups);
-            return action;
+            return new Miscellaneous.DeleteMeasGroupAction(this.TryRemoveGroups, this.AddMeasGroups, removeGroups);
         }
 
         #endregion Public Methods

@@ -128,12 +128,11 @@ namespace NorleZo.ArtemiSuite.MeasurementPointLibrary.Painters
                                (_, vm) => vm.VisibleItems.OfType<ModelStructureItem>()
                                             .Select(item => item.ModelStructure));
 
-            var cd = new CompositeDisposable
+            visibilityViewModelSubscription = new CompositeDisposable
             {
                 modelStructureObservable.ObserveOnDispatcher().Subscribe(visibleModelStructuresChanged),
                 modelMeshNullObservable.ObserveOnDispatcher().Subscribe(_ => visibleModelStructuresChanged())
             };
-            visibilityViewModelSubscription = cd;
         }
 
 
@@ -1206,7 +1205,7 @@ namespace NorleZo.ArtemiSuite.MeasurementPointLibrary.Painters
         private void setDefaultCursor()
         {
             if (multiSelectionMode) return;
-            setCursor((Cursor)null);
+            setCursor(null);
         }
 
         private void calcVolume()
