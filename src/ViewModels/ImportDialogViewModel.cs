@@ -92,7 +92,7 @@ namespace NorleZo.ArtemiSuite.MeasurementPointLibrary.ViewModels
 			skeletonConfig = ThreeDSkeletonConfig.Default;
 			originalNumberOfPointsStorage = new Dictionary<int, int>();
 
-			modelComplexityLevelViewModels = new List<ComplexityLevelViewModel>( 12 );
+			modelComplexityLevelViewModels = new List<ComplexityLevelViewModel>( complexityLevels.Count );
 			complexityLevels.ForEach( level =>
 				{
 					// Levels below 10 % start disabled. updateComplexityViewModels recomputes
@@ -493,7 +493,7 @@ namespace NorleZo.ArtemiSuite.MeasurementPointLibrary.ViewModels
 
 			// Slot 1 holds the skeleton and slot 0 holds the 3D model (see
 			// updateModelThreeDGraphicDataSources).
-			threeDGraphic.DataSources.Set( 1, Skeleton, skeletonConfig );
+			threeDGraphic.DataSources.Set( ThreeDDataSourceType.RegularMeasurement, Skeleton, skeletonConfig );
 
 			OnPropertyChanged( nameof( Skeleton ) );
 			OnPropertyChanged( nameof( NumberIncludedMeasPoints ) );
@@ -573,7 +573,7 @@ namespace NorleZo.ArtemiSuite.MeasurementPointLibrary.ViewModels
 
 			// The configuration is adapted to whichever model is shown, reduced or original.
 			this.modelConfig.SetAppropriateConfig( this.ThreeDModel );
-			this.threeDGraphic.DataSources.Set( 0, this.ThreeDModel, this.modelConfig );
+			this.threeDGraphic.DataSources.Set( ThreeDDataSourceType.ThreeDModel, this.ThreeDModel, this.modelConfig );
 
 			updateVisibilityTree( );
 		}
