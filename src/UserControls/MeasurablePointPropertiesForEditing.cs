@@ -2,7 +2,7 @@ namespace NorleZo.ArtemiSuite.MeasurementPointLibrary.UserControls
 {
     /// <summary>
     /// Editing object of a set of measurable points, as told apart by
-    /// <see cref="InternalExtensions.GetGroup"/>; no job creates one.
+    /// <see cref="InternalExtensions.GetGroup"/>; nothing creates one.
     /// </summary>
     internal class MeasurablePointsForEditing
     {
@@ -10,7 +10,7 @@ namespace NorleZo.ArtemiSuite.MeasurementPointLibrary.UserControls
 
     /// <summary>
     /// Editing object of a group of measurable points, as told apart by
-    /// <see cref="InternalExtensions.GetGroup"/>; no job creates one.
+    /// <see cref="InternalExtensions.GetGroup"/>; nothing creates one.
     /// </summary>
     internal class MeasGroupForEditing
     {
