@@ -344,15 +344,15 @@ public class AsyncPointGenerator
             var reverseEdge = ((edge.Item2, edge.Item1));
             if (tempEdgeDictionary.ContainsKey(edge))
             {
-              var temp = tempEdgeDictionary[edge].ToHashSet();
-              temp.Add(modelTriangle);
-              tempEdgeDictionary[edge] = temp;
+              var edgeTriangles = tempEdgeDictionary[edge].ToHashSet();
+              edgeTriangles.Add(modelTriangle);
+              tempEdgeDictionary[edge] = edgeTriangles;
             }
             else if (tempEdgeDictionary.ContainsKey(reverseEdge))
             {
-              var temp = tempEdgeDictionary[reverseEdge].ToHashSet();
-              temp.Add(modelTriangle);
-              tempEdgeDictionary[reverseEdge] = temp;
+              var edgeTriangles = tempEdgeDictionary[reverseEdge].ToHashSet();
+              edgeTriangles.Add(modelTriangle);
+              tempEdgeDictionary[reverseEdge] = edgeTriangles;
             }
             else
             {

@@ -31,10 +31,10 @@ namespace NorleZo.ArtemiSuite.MeasurementPointLibrary.Models
         private readonly Subject<IEnumerable<SkeletonLine>> setLineSelectionSubject
             = new Subject<IEnumerable<SkeletonLine>>();
 
-        private readonly Subject<MeasurablePoint> sethoveredPoint
+        private readonly Subject<MeasurablePoint> setHoveredPointSubject
             = new Subject<MeasurablePoint>();
 
-        private readonly Subject<SkeletonLine> setHoveredLine
+        private readonly Subject<SkeletonLine> setHoveredLineSubject
             = new Subject<SkeletonLine>();
 
         private readonly Subject<Unit> deleteSelectedItemsRequested
@@ -92,13 +92,13 @@ namespace NorleZo.ArtemiSuite.MeasurementPointLibrary.Models
             => lineCreationRequested.AsObservable();
 
         public IObservable<MeasurablePoint> SetHoveredPointObservable
-            => sethoveredPoint.AsObservable();
+            => setHoveredPointSubject.AsObservable();
 
         public IObservable<Unit> DeleteSelectedItemsRequest
              => deleteSelectedItemsRequested.AsObservable();
 
         public IObservable<SkeletonLine> SetHoveredLineObservable
-            => setHoveredLine.AsObservable();
+            => setHoveredLineSubject.AsObservable();
 
         public IObservable<Unit> ClearSelectionRequestedObservable => clearSelectionRequested.AsObservable();
 
@@ -133,12 +133,12 @@ namespace NorleZo.ArtemiSuite.MeasurementPointLibrary.Models
 
         public void SetHoveredPoint(MeasurablePoint point)
         {
-            sethoveredPoint.OnNext(point);
+            setHoveredPointSubject.OnNext(point);
         }
 
         public void SetHoveredLine(SkeletonLine line)
         {
-            setHoveredLine.OnNext(line);
+            setHoveredLineSubject.OnNext(line);
         }
 
         public void RequestClearSelection()

@@ -910,13 +910,13 @@ namespace NorleZo.ArtemiSuite.MeasurementPointLibrary.Painters
             double distance = double.MaxValue;
             SkeletonLine line = null;
 
-            foreach (var tmpLine in lines.ToList())
+            foreach (var candidateLine in lines.ToList())
             {
                 // Lines to a point of a hidden group are not drawn, so they are not hovered either.
-                if (tmpLine.Vertex1.HasPosition() && tmpLine.Vertex2.HasPosition() && isPointVisible(tmpLine.Vertex1) && isPointVisible(tmpLine.Vertex2))
+                if (candidateLine.Vertex1.HasPosition() && candidateLine.Vertex2.HasPosition() && isPointVisible(candidateLine.Vertex1) && isPointVisible(candidateLine.Vertex2))
                 {
-                    var screen1Pos = roomManager.ProjectWorld(tmpLine.Vertex1.GetPosition().ToVector3());
-                    var screen2Pos = roomManager.ProjectWorld(tmpLine.Vertex2.GetPosition().ToVector3());
+                    var screen1Pos = roomManager.ProjectWorld(candidateLine.Vertex1.GetPosition().ToVector3());
+                    var screen2Pos = roomManager.ProjectWorld(candidateLine.Vertex2.GetPosition().ToVector3());
 
                     // Depth is dropped so that the distance is measured in the screen plane only.
                     screen1Pos.Z = 0;
@@ -943,7 +943,7 @@ namespace NorleZo.ArtemiSuite.MeasurementPointLibrary.Painters
                     if (dist < 10 && dist < distance)
                     {
                         distance = dist;
-                        line = tmpLine;
+                        line = candidateLine;
                     }
                 }
             }
